@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
-using CalneVio.Core.UI;
 
 namespace CalneVio.Core.Authority
 {
@@ -173,7 +172,7 @@ namespace CalneVio.Core.Authority
                         named++;
                         if (verb == "runic_grant")
                         {
-                            if (RunicServer.LearnInto(r, key, d.Id, "admin " + invoker, who) == LearnOutcome.Taught)
+                            if (RunicServer.LearnInto(r, key, d.Id, "admin " + invoker, who) == LearnOutcome.Learned)
                                 changed++;
                         }
                         else if (RunicServer.Forget(r, key, d.Id))

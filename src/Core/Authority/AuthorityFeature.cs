@@ -2,7 +2,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using CalneVio.Core.Spells;
-using CalneVio.Core.UI;
 using CalneVio.Core.Vfx;
 
 namespace CalneVio.Core.Authority

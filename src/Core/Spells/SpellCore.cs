@@ -75,6 +75,7 @@ public static class SpellCore
             // A failure is logged and Init still returns normally. The caps and labels set above
             // stay in place.
             SpellFxNet.EnsureRegistered();
+            SpellKit.EnsureRegistered();
         }
         catch(Exception e)
         {

@@ -1,0 +1,110 @@
+// Stand-in for the game's start and its world: boots BepInEx's part, the game's objects and the local player,
+// steps the frames and carries out the player's and the world's '!' commands. The tests drive it too.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Splatform;
+using UnityEngine;
+
+namespace RunicHost
+{
+    public sealed partial class HostWorld
+    {
+        public const string WorldName = "Midgard";
+        private static GameObject _manager;
+        private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>();
+        private GameObject _main;
+        public bool Running => _main != null;
+        public Player Player => Player.m_localPlayer;
+
+        /// <summary>BepInEx loads the mod once per process (its config under the save folder); then the world starts.</summary>
+        public static HostWorld Boot(string saveDir)
+        {
+            Directory.CreateDirectory(saveDir);
+            Utils.SetSaveDataPath(saveDir);
+            PlatformManager.DistributionPlatform = new LocalPlatform();
+            if (_manager == null)
+            {
+                Paths.ConfigPath = Path.Combine(saveDir, "BepInEx", "config");
+                _manager = new GameObject("BepInEx_Manager");
+                Chainloader.LoadPlugin(typeof(CalneVio.Plugin), _manager);
+            }
+            var world = new HostWorld();
+            world.Start();
+            return world;
+        }
+
+        private HostWorld()
+        {
+            _commands["tick"] = a => Tick(a.Length > 1 ? int.Parse(a[1], CultureInfo.InvariantCulture) : 1);
+            _commands["wait"] = a => Tick(Mathf.CeilToInt(float.Parse(a[1], CultureInfo.InvariantCulture) * 60f));
+            _commands["save"] = a => { ZNet.instance.Save(true); Tick(1); };
+            _commands["quit"] = a => Quit();
+            AddCommands();
+        }
+
+        partial void AddCommands();
+
+        /// <summary>The game's objects (Awake with their prefab lists filled), the world, the player, the console.</summary>
+        private void Start()
+        {
+            _main = new GameObject("_GameMain");
+            _main.SetActive(false);
+            var prefabs = new GameObject("_Prefabs");
+            prefabs.SetActive(false);
+            var db = _main.AddComponent<ObjectDB>();
+            var scene = _main.AddComponent<ZNetScene>();
+            Prefabs.Build(prefabs.transform, db, scene);
+            _main.AddComponent<ZoneSystem>();
+            _main.AddComponent<MessageHud>();
+            _main.SetActive(true);
+            prefabs.transform.SetParent(_main.transform, false);
+
+            ZNet.m_world = new global::World { m_name = WorldName };
+            _main.AddComponent<ZNet>();
+            GameObject player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
+            var p = player.GetComponent<Player>();
+            p.SetLocalPlayer();
+            p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
+            p.OnSpawned(false);
+            if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
+            Tick(1);
+        }
+
+        /// <summary>A '!' line is the player's or the world's part; any other line is typed into the console.</summary>
+        public void Do(string line)
+        {
+            if (!line.StartsWith("!")) { Console.instance.TryRunCommand(line); Tick(1); return; }
+            string[] a = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length > 0 && _commands.TryGetValue(a[0], out Action<string[]> command)) command(a);
+            else HostLog.Print("[host] unknown command: " + line);
+        }
+
+        public void Tick(int frames)
+        {
+            for (int i = 0; i < frames; i++) EngineLoop.Step();
+        }
+
+        /// <summary>Saves the world and ends it, as quitting to the menu does.</summary>
+        public void Quit()
+        {
+            if (_main == null) return;
+            ZNet.instance.Save(true);
+            if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            UnityEngine.Object.Destroy(_main);
+            _main = null;
+            EngineLoop.Step();
+        }
+
+        private sealed class LocalPlatform : IDistributionPlatform, IUser
+        {
+            public const long PlayerId = 4711;
+            public const string PlayerName = "Ymir";
+            public IUser LocalUser => this;
+            public PlatformUserID PlatformUserID => new PlatformUserID("Steam", "76561190000000001");
+        }
+    }
+}

@@ -1,0 +1,52 @@
+// Stand-in for the game's prefabs: the vanilla objects the mod looks up by name, built in code with only the
+// components and values the mod reads (art is blank).
+using UnityEngine;
+
+namespace RunicHost
+{
+    public static partial class Prefabs
+    {
+        private static Transform _holder;
+
+        /// <summary>Fills ObjectDB's items and status effects and ZNetScene's prefabs before their Awake.</summary>
+        public static void Build(Transform holder, ObjectDB db, ZNetScene scene)
+        {
+            _holder = holder;
+            GameObject player = Character<Player>("Player", "Player", global::Character.Faction.Players, 100f);
+            Skills skills = player.AddComponent<Skills>();
+            foreach (Skills.SkillType type in new[] { Skills.SkillType.Swords, Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic })
+                skills.m_skills.Add(new Skills.SkillDef { m_skill = type });
+            scene.m_prefabs.Add(player);
+            db.m_StatusEffects.Add(Effect<StatusEffect>("Wet"));
+            AddMore(db, scene);
+        }
+
+        static partial void AddMore(ObjectDB db, ZNetScene scene);
+
+        public static GameObject Object(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_holder, false);
+            return go;
+        }
+
+        public static GameObject Character<T>(string name, string displayName, global::Character.Faction faction, float health) where T : global::Character
+        {
+            GameObject go = Object(name);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+            T c = go.AddComponent<T>();
+            c.m_name = displayName;
+            c.m_faction = faction;
+            c.m_health = health;
+            return go;
+        }
+
+        public static T Effect<T>(string name) where T : StatusEffect
+        {
+            T se = ScriptableObject.CreateInstance<T>();
+            se.name = name;
+            return se;
+        }
+    }
+}
