@@ -43,10 +43,22 @@ namespace RunicHost
             _commands["wait"] = a => Tick(Mathf.CeilToInt(float.Parse(a[1], CultureInfo.InvariantCulture) * 60f));
             _commands["save"] = a => { ZNet.instance.Save(true); Tick(1); };
             _commands["quit"] = a => Quit();
-            AddCommands();
+            // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
+            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands();
+            AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
         }
 
-        partial void AddCommands();
+        partial void AddAuthorityCommands();
+        partial void AddItemsCommands();
+        partial void AddCastingCommands();
+        partial void AddSpellCommands();
+        partial void AddInscriptionsCommands();
+        partial void AddUiCommands();
+        partial void AddWorldCommands();
+        partial void AddPartnerCommands();
+
+        /// <summary>Adds a '!' command: the handler gets the words of the line, its name first.</summary>
+        public void AddCommand(string name, Action<string[]> handler) => _commands[name] = handler;
 
         /// <summary>The game's objects (Awake with their prefab lists filled), the world, the player, the console.</summary>
         private void Start()

@@ -18,10 +18,17 @@ namespace RunicHost
                 skills.m_skills.Add(new Skills.SkillDef { m_skill = type });
             scene.m_prefabs.Add(player);
             db.m_StatusEffects.Add(Effect<StatusEffect>("Wet"));
-            AddMore(db, scene);
+            db.m_items.Add(Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket));
+            // Each feature's donors live in a Prefabs.<Feature>.cs part of their own.
+            AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene);
+            AddInscriptionsPrefabs(db, scene); AddWorldPrefabs(db, scene);
         }
 
-        static partial void AddMore(ObjectDB db, ZNetScene scene);
+        static partial void AddItemsPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddCastingPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddSpellPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddInscriptionsPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddWorldPrefabs(ObjectDB db, ZNetScene scene);
 
         public static GameObject Object(string name)
         {
@@ -39,6 +46,17 @@ namespace RunicHost
             c.m_name = displayName;
             c.m_faction = faction;
             c.m_health = health;
+            return go;
+        }
+
+        public static GameObject Item(string name, string displayName, ItemDrop.ItemData.ItemType type)
+        {
+            GameObject go = Object(name);
+            go.AddComponent<ZNetView>();
+            ItemDrop.ItemData item = go.AddComponent<ItemDrop>().m_itemData;
+            item.m_shared.m_name = displayName;
+            item.m_shared.m_itemType = type;
+            item.m_dropPrefab = go;
             return go;
         }
 
