@@ -43,6 +43,10 @@ namespace RunicHost
             _commands["wait"] = a => Tick(Mathf.CeilToInt(float.Parse(a[1], CultureInfo.InvariantCulture) * 60f));
             _commands["save"] = a => { ZNet.instance.Save(true); Tick(1); };
             _commands["quit"] = a => Quit();
+            _commands["spawn"] = a => Spawn(a[1], a.Length > 3 ? new Vector3(F(a[2]), 0f, F(a[3])) : Player.transform.position + Player.transform.forward * 3f);
+            _commands["chars"] = a => { foreach (global::Character c in global::Character.GetAllCharacters()) HostLog.Print(Describe(c)); };
+            _commands["goto"] = a => Player.transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
+            _commands["kill"] = a => { FindCharacter(a[1]).SetHealth(0f); Tick(1); };
             // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
             AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands();
             AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
@@ -93,6 +97,32 @@ namespace RunicHost
             string[] a = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (a.Length > 0 && _commands.TryGetValue(a[0], out Action<string[]> command)) command(a);
             else HostLog.Print("[host] unknown command: " + line);
+        }
+
+        public static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>A character spawned from its prefab, as the game's spawners do.</summary>
+        public global::Character Spawn(string prefab, Vector3 at)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            var c = go.GetComponent<global::Character>();
+            HostLog.Print("[spawn] " + Describe(c));
+            return c;
+        }
+
+        /// <summary>"me", or the first character whose name or prefab name starts with the text.</summary>
+        public global::Character FindCharacter(string name)
+        {
+            if (name == "me") return Player;
+            return global::Character.GetAllCharacters().Find(c => c != Player && (c.GetHoverName().StartsWith(name, StringComparison.OrdinalIgnoreCase)
+                || c.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        public static string Describe(global::Character c)
+        {
+            Vector3 p = c.transform.position;
+            return string.Format(CultureInfo.InvariantCulture, "{0} hp {1:0.#}/{2:0.#} at ({3:0.#}, {4:0.#}){5}", c.GetHoverName(), c.GetHealth(),
+                c.GetMaxHealth(), p.x, p.z, c.IsDead() ? " dead" : "");
         }
 
         public void Tick(int frames)

@@ -17,6 +17,7 @@ namespace RunicHost
             foreach (Skills.SkillType type in new[] { Skills.SkillType.Swords, Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic })
                 skills.m_skills.Add(new Skills.SkillDef { m_skill = type });
             scene.m_prefabs.Add(player);
+            scene.m_prefabs.Add(Character<Humanoid>("Greyling", "Greyling", global::Character.Faction.ForestMonsters, 40f));
             db.m_StatusEffects.Add(Effect<StatusEffect>("Wet"));
             db.m_items.Add(Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket));
             // Each feature's donors live in a Prefabs.<Feature>.cs part of their own.
