@@ -17,7 +17,7 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        // Valheim's layer table.
+        // The game's layer table.
         static readonly string[] names =
         {
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain",

@@ -103,11 +103,12 @@ public partial class Localization
         }
     }
 
-    // The game loads the language's words here; the stand-in has none of its own (the host and the mod add them).
+    // The game loads the language's words here; the stand-in has only the few the mod's messages use.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)
     {
         m_translations.Clear();
+        m_translations["msg_skillup"] = "Skill improved";
         return true;
     }
 
