@@ -20,7 +20,7 @@ namespace UnityEngine
                 if (c.Ready && c.owner && c.owner.gameObject.activeInHierarchy) c.Advance();
             coroutines.RemoveAll(c => c.done);
             Each(behaviours, "LateUpdate");
-            Each(behaviours, "OnGUI");
+            IMGUI.Frame(() => Each(behaviours, "OnGUI"));
             var due = destroyQueue.Where(d => d.at <= Time.time).ToList();
             destroyQueue.RemoveAll(d => d.at <= Time.time);
             foreach (var d in due) d.obj.DestroyNow();

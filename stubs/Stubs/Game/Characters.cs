@@ -71,6 +71,7 @@ public partial class Character : MonoBehaviour
         if (m_hp > before) HostLog.Print("[hit] " + GetHoverName() + " heals " + F(m_hp - before) + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) RPC_Damage(ZNet.GetUID(), hit);
@@ -81,6 +82,7 @@ public partial class Character : MonoBehaviour
     {
         if (m_dead || m_hp <= 0f) return;
         Character attacker = hit.GetAttacker();
+        if (hit.m_blockable && IsBlocking()) BlockAttack(hit, attacker);
         m_seman.OnDamaged(hit, attacker);
         float damage = Mathf.Max(0f, hit.GetTotalDamage());
         m_hp = Mathf.Max(0f, m_hp - damage);
@@ -117,6 +119,10 @@ public partial class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; break;
             case ItemDrop.ItemData.ItemType.Legs: m_legItem = item; break;
             case ItemDrop.ItemData.ItemType.Trinket: m_trinketItem = item; break;
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon: m_rightItem = item; break;
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon: m_rightItem = item; m_leftItem = null; break;
+            case ItemDrop.ItemData.ItemType.Shield: m_leftItem = item; if (m_rightItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) m_rightItem = null; break;
+            case ItemDrop.ItemData.ItemType.Bow: case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: m_leftItem = item; m_rightItem = null; break;
             default: return false;
         }
         SetupEquipment();
@@ -129,12 +135,15 @@ public partial class Humanoid : Character
         if (m_chestItem == item) m_chestItem = null;
         if (m_legItem == item) m_legItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
         SetupEquipment();
     }
 
     // What others see worn: the item prefab hashes on the character's ZDO.
     void SetupEquipment()
     {
+        UpdateHeldAndWorn();
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_helmetItem, Hash(m_helmetItem));
@@ -154,7 +163,7 @@ public partial class Player : Humanoid
     Skills m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Update() => base.Update();
+    public new void Update() { base.Update(); UpdatePlayerCombat(Time.deltaTime); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }
