@@ -188,6 +188,7 @@ public partial class InventoryGui : MonoBehaviour
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) return;
+        if (m_craftUpgradeItem != null) { Upgrade(player); return; }
         if (!player.HaveRequirementItems(m_craftRecipe, false, 1)) { player.Message(MessageHud.MessageType.Center, "Missing requirements"); return; }
         if (player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, 1, player.GetPlayerID(), player.GetPlayerName()) == null) return;
         player.ConsumeResources(m_craftRecipe.m_resources, 1);

@@ -366,7 +366,7 @@ public partial class VisEquipment : MonoBehaviour
     public GameObject m_rightItemInstance, m_leftItemInstance, m_rightBackItemInstance, m_leftBackItemInstance, m_helmetItemInstance;
     public List<GameObject> m_chestItemInstances = new List<GameObject>(), m_legItemInstances = new List<GameObject>();
     public int m_currentRightItemQuality, m_currentLeftItemQuality, m_currentRightBackItemQuality, m_currentLeftBackItemQuality;
-    readonly int[] m_want = new int[7], m_have = new int[7], m_quality = new int[7];
+    readonly int[] m_want = new int[7], m_have = new int[7], m_quality = new int[7], m_haveQuality = new int[7];
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
 
@@ -383,8 +383,9 @@ public partial class VisEquipment : MonoBehaviour
     {
         for (int slot = 0; slot < 7; slot++)
         {
-            if (m_want[slot] == m_have[slot]) continue;
+            if (m_want[slot] == m_have[slot] && m_quality[slot] == m_haveQuality[slot]) continue;
             m_have[slot] = m_want[slot];
+            m_haveQuality[slot] = m_quality[slot];
             GameObject prefab = m_want[slot] != 0 ? ObjectDB.instance.GetItemPrefab(m_want[slot]) : null;
             if (slot >= Chest)
             {
@@ -541,7 +542,6 @@ public partial class InventoryGrid : MonoBehaviour
         Image icon = cell.transform.Find("icon").GetComponent<Image>();
         icon.enabled = item != null;
         icon.sprite = item != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
-        icon.name = item != null ? "icon " + item.m_shared.m_name : "icon";
     }
 }
 
