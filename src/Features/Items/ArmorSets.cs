@@ -15,7 +15,7 @@ namespace CalneVio.Features.Items
     /// </summary>
     internal static class ArmorSets
     {
-        internal enum Slot { Helmet, Chest, Legs }
+        internal enum Slot { Helmet, Chest, Legs, Back }
 
         internal sealed class ArmorDef
         {

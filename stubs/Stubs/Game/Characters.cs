@@ -135,6 +135,7 @@ public partial class Humanoid : Character
     // What others see worn: the item prefab hashes on the character's ZDO.
     void SetupEquipment()
     {
+        UpdateEquipmentStatusEffects();
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_helmetItem, Hash(m_helmetItem));

@@ -121,7 +121,7 @@ public partial class ItemDrop : MonoBehaviour
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
 
-        public enum ItemType { None = 0, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Legs = 11, TwoHandedWeapon = 14, TwoHandedWeaponLeft = 22, Trinket = 24 }
+        public enum ItemType { None = 0, Material = 1, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Legs = 11, TwoHandedWeapon = 14, TwoHandedWeaponLeft = 22, Trinket = 24 }
         public enum AnimationState { Unarmed = 0, Staves = 12 }
 
         [Serializable]
