@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using CalneVio;
 using CalneVio.Core;
+using CalneVio.Features.Items;
 using Xunit;
 
 namespace Runic.Tests
@@ -34,6 +36,76 @@ namespace Runic.Tests
             Clear();
             _host.Run("!give Runic_Spellbook", "!equip Runic_Spellbook");
             Assert.Equal("Runic_Spellbook", _host.World.Player.m_trinketItem.m_dropPrefab.name);
+        }
+
+        [Fact]
+        public void ASpellbookIsCraftedAtAPlacedStationFromItsMaterialsOnly()
+        {
+            Clear();
+            _host.Run("!goto 200 200", "!give Wood 30", "!give Stone 10", "!give HardAntler 3");
+            Assert.Contains("[center] Requires Workbench in range", _host.Run("!place Runic_Station 200 202"));
+            _host.Run("!place piece_workbench 203 200", "!place Runic_Station 200 202");
+            Assert.Contains("[center] Missing requirements", _host.Run("!craft Runic_Spellbook"));
+            string crafted = _host.Run("!give DeerHide 4", "!give LeatherScraps 6", "!give Resin 5", "!craft Runic_Spellbook");
+            Assert.Contains("[host] at Runic Station level 1", crafted);
+            Assert.Contains("[topleft] Crafted Runic Spellbook", crafted);
+            Assert.Equal(new[] { "Runic_Spellbook" }, _host.World.Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name));
+            _host.Run("!give FineWood 10", "!give Bronze 3", "!give GreydwarfEye 10", "!place Runic_Station_Ext2 201 203");
+            Assert.Contains("[host] at Runic Station level 2", _host.Run("!craft Runic_Spellbook"));
+        }
+
+        [Fact]
+        public void AFullClassSetAppliesItsSetEffectAndClassBonuses()
+        {
+            Clear();
+            Player p = _host.World.Player;
+            foreach (string piece in new[] { "Mage_T1_Helmet", "Mage_T3_Chest", "Mage_T1_Legs", "Paladin_T1_Legs" }) _host.Run("!give Runic_Armor_" + piece);
+            string worn = _host.Run("!equip Runic_Armor_Mage_T1_Helmet", "!equip Runic_Armor_Mage_T3_Chest", "!equip Runic_Armor_Mage_T1_Legs");
+            Assert.Contains("[status] Ymir +Mage", worn);
+            Assert.Equal(0.8f, ClassBonuses.CooldownMultiplier(p));
+            Assert.Contains("[status] Ymir -Mage", _host.Run("!equip Runic_Armor_Paladin_T1_Legs"));
+            Assert.Equal(1f, ClassBonuses.CooldownMultiplier(p));
+        }
+
+        [Fact]
+        public void UsingATabletLearnsItsRuneThenBreaksIntoShardsAndIsRateLimited()
+        {
+            Clear();
+            _host.Run("!wait 61", "!give Runic_Tablet_Berkano 4");
+            Assert.Contains("[center] You learned Berkano", _host.Run("!use Runic_Tablet_Berkano", "!tick 5"));
+            Assert.Matches(@"learned \d+ \[.*Berkano", _host.Run("runic_who"));
+            Assert.Contains("[center] You already know Berkano. The tablet breaks into 2 Black Forest Rune Shard.", _host.Run("!use Runic_Tablet_Berkano", "!tick 5"));
+            Assert.Contains("[inv] Runic_Shard_T2 \"Black Forest Rune Shard\" x2", _host.Run("!inv"));
+            int limit = RunicConfig.TabletLearnsPerMinute.Value;
+            RunicConfig.TabletLearnsPerMinute.Value = 2;
+            Assert.Contains("[center] Too many at once. Wait a moment", _host.Run("!use Runic_Tablet_Berkano", "!tick 5"));
+            RunicConfig.TabletLearnsPerMinute.Value = limit;
+            Assert.Contains("[inv] Runic_Tablet_Berkano \"Rune Tablet: Berkano\" x2", _host.Run("!inv"));
+        }
+
+        [Fact]
+        public void AnItemsSettingChangeReappliesArmourAndRecipes()
+        {
+            Assert.Contains("Helmet armour 6 set Runic_Mage | Runic Station lv1: DeerHide 10, Runic_Shard_T2 3", _host.Run("!items Runic_Armor_Mage_T1_Helmet"));
+            ItemsConfig.ArmorMultiplierMage.Value = 2f;
+            ItemsConfig.ArmorShardsPerPiece.Value = 5;
+            string changed = _host.Run("!items Runic_Armor_Mage_T1_Helmet");
+            ItemsConfig.ArmorMultiplierMage.Value = 1f;
+            ItemsConfig.ArmorShardsPerPiece.Value = 3;
+            Assert.Contains("Helmet armour 12 set Runic_Mage | Runic Station lv1: DeerHide 10, Runic_Shard_T2 5", changed);
+        }
+
+        [Fact]
+        public void TheLooksRunFromTheShippedDataAndKeepTheDonorLookWithoutTheBundle()
+        {
+            Assert.DoesNotContain("Feature Lost", _host.Output);
+            Assert.DoesNotContain("[Error", _host.Output);
+            Assert.True(ArmorSpec.Ready);
+            Assert.True(ArmorLook.IsRepainted("Runic_Armor_Paladin_T4_Chest"));
+            Assert.NotNull(ArmorLook.IconFor("Runic_Armor_Mage_T1_Helmet"));
+            Assert.Equal("Runic_Icon_tablet_Fehu.png", PrefabCloner.Get("Runic_Tablet_Fehu").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].name);
+            Assert.Contains("'Runic_Station' keeps the vanilla donor look: the bundle 'Runic.Bundles.runic_assets' is not available.", _host.Output);
+            Assert.Null(PrefabCloner.Get("Runic_Station").transform.Find(StationLook.VisualChild));
         }
     }
 }

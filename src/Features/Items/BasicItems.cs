@@ -5,7 +5,8 @@ using CalneVio.Core;
 namespace CalneVio.Features.Items
 {
     // Builds the Runic-owned basic item prefabs: socket tablets, shards and the spellbook,
-    // each cloned from a donor item and registered in the object DB.
+    // each cloned from a donor item and registered in the object DB (tablets and shards in
+    // ZNetScene too, once it is up).
     internal static class BasicItems
     {
         // --- Runtime lists ----------------------------------------------------------
@@ -71,6 +72,7 @@ namespace CalneVio.Features.Items
                     ItemIcons.ApplyTablet(sd, r);
                 }
                 PrefabCloner.RegisterInObjectDb(tab);
+                PrefabCloner.RegisterInZNetScene(tab);
             }
 
             // Tiers 1 to 8, each with its own icon, from shard_T1.png to shard_T8.png.
@@ -91,6 +93,7 @@ namespace CalneVio.Features.Items
                     ItemIcons.Apply(sd, "shard_T" + t + ".png");
                 }
                 PrefabCloner.RegisterInObjectDb(shard);
+                PrefabCloner.RegisterInZNetScene(shard);
             }
 
             // Wastes-only shard.
@@ -110,6 +113,7 @@ namespace CalneVio.Features.Items
                     ItemIcons.Apply(sd, ItemIcons.WastesShard());
                 }
                 PrefabCloner.RegisterInObjectDb(wasteShard);
+                PrefabCloner.RegisterInZNetScene(wasteShard);
             }
         }
 

@@ -25,6 +25,8 @@ namespace CalneVio.Features.Items
             RunicRegistry.AddSceneStage("Items: Runic station + extensions", StationPieces.Ensure);
             // ... and re-run the recipes, which now find it.
             RunicRegistry.AddSceneStage("Items: station recipes (after station)", StationRecipes.Ensure);
+            // Tablets and shards drop in the world, so they join ZNetScene once it is up.
+            RunicRegistry.AddSceneStage("Items: tablets and shards as world items", BasicItems.Ensure);
             // Config values may change after the stages ran, e.g. from the server;
             // re-apply on change.
             ItemsConfig.Changed += () => { ArmorSets.ReapplyAll(); StationRecipes.Ensure(); };
