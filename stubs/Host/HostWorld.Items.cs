@@ -1,5 +1,4 @@
-// Stand-in for the player's hands on items: giving, listing, equipping and using inventory items, the item and
-// piece lists, building a piece with the Hammer, and crafting at the station in reach.
+// Stand-in for the player's hands on items: giving, listing, equipping and using items, building with the Hammer, crafting at the station in reach.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -16,7 +15,12 @@ namespace RunicHost
                 foreach (ItemDrop.ItemData i in Player.GetInventory().GetAllItems())
                     HostLog.Print("[inv] " + Name(i) + " x" + i.m_stack + (Player.IsItemEquiped(i) ? " (equipped)" : ""));
             });
-            AddCommand("equip", a => { ItemDrop.ItemData i = Held(a[1]); if (i != null && Player.EquipItem(i)) HostLog.Print("[inv] equipped " + Name(i)); Tick(1); });
+            AddCommand("equip", a =>
+            {
+                ItemDrop.ItemData i = Held(a[1]);
+                if (i != null) HostLog.Print(Player.EquipItem(i) ? "[inv] equipped " + Name(i) : "[host] " + a[1] + " is not worn");
+                Tick(1);
+            });
             AddCommand("use", a => { ItemDrop.ItemData i = Held(a[1]); if (i != null) Player.UseItem(Player.GetInventory(), i, true); Tick(1); });
             AddCommand("items", a =>
             {
@@ -64,9 +68,9 @@ namespace RunicHost
         // How far the player reaches to use a station.
         const float Reach = 5f;
 
-        public void Give(string item, int amount)
+        void Give(string item, int amount)
         {
-            ItemDrop.ItemData added = Player.GetInventory().AddItem(item, amount, 1, 0L, "");
+            ItemDrop.ItemData added = Player.GetInventory().AddItem(item, amount);
             HostLog.Print(added != null ? "[inv] +" + amount + " " + Name(added) : "[host] cannot give " + item);
         }
 

@@ -1,6 +1,4 @@
-// Stand-in for the game's prefabs the Items feature clones and costs: materials, the tablet and shard donors,
-// the class armour donors with their own recipes, the Hammer's piece table, the workbench, the galdr table and
-// their extensions (names shown plainly: the stand-in has no game words).
+// Stand-in for the game's prefabs the Items feature clones and costs: materials, donors, armour with its recipes, the Hammer's table, stations and extensions (plain names: the stand-in has no game words).
 using UnityEngine;
 
 namespace RunicHost

@@ -28,6 +28,9 @@ namespace Runic.Tests
             Assert.Contains("[item] Runic_Shard_T8 \"Deep North Rune Shard\" Material", items);
             Assert.Contains("[item] Runic_Shard_Wastes \"Wastes Rune Shard\" Material", items);
             Assert.Equal(36, Regex.Matches(items, @"\[item\] Runic_Armor_(Mage|SpellSword|Paladin)_T[1-4]_(Helmet|Chest|Legs) ").Count);
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect("Runic_SE_Set_SpellSword".GetStableHashCode()));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("Runic_Tablet_Othala"));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("Runic_Shard_Wastes"));
             Assert.Contains("[item] Runic_Armor_Paladin_T2_Chest \"Frostrune Paladin Breastplate\" Chest armour 12 set Runic_Paladin", items);
             string pieces = _host.Run("!pieces");
             Assert.Contains("[piece] Runic_Station \"Runic Station\" at Workbench: Wood 20, Stone 10, HardAntler 2", pieces);

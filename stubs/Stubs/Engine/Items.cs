@@ -31,13 +31,13 @@ namespace UnityEngine.Sprites
 
 namespace UnityEngine
 {
-    public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
+    public enum SpritePackingRotation { None = 0 }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
+    public enum ColorSpace { Gamma = 0, Linear = 1 }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, EmissiveIsBlack = 4 }
 
     public partial class Sprite
     {
@@ -250,7 +250,7 @@ namespace UnityEngine
     {
         public Vector3[] vertices = new Vector3[0];
         public Vector3[] normals = new Vector3[0];
-        public List<int[]> submeshes = new List<int[]>();
+        internal List<int[]> submeshes = new List<int[]>();
         public bool isReadable = true;
         public int vertexCount => vertices.Length;
         public int subMeshCount => submeshes.Count;

@@ -22,7 +22,7 @@ public partial class Inventory
         if (stack <= 0) stack = item.m_stack;
         int room = (m_width * m_height - m_inventory.Count) * item.m_shared.m_maxStackSize;
         foreach (ItemDrop.ItemData i in m_inventory)
-            if (i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality) room += i.m_shared.m_maxStackSize - i.m_stack;
+            if (i.m_shared.m_name == item.m_shared.m_name) room += i.m_shared.m_maxStackSize - i.m_stack;
         return room >= stack;
     }
 
@@ -33,7 +33,7 @@ public partial class Inventory
         foreach (ItemDrop.ItemData i in m_inventory)
         {
             if (item.m_stack == 0) return true;
-            if (i.m_shared.m_name != item.m_shared.m_name || i.m_quality != item.m_quality) continue;
+            if (i.m_shared.m_name != item.m_shared.m_name) continue;
             int n = Mathf.Min(item.m_stack, i.m_shared.m_maxStackSize - i.m_stack);
             i.m_stack += n;
             item.m_stack -= n;
@@ -49,16 +49,13 @@ public partial class Inventory
     }
 
     // A new item made from its ObjectDB prefab (given or crafted); null when unknown or there is no room.
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, long crafterID, string crafterName)
+    public ItemDrop.ItemData AddItem(string name, int stack)
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
         if (prefab == null) return null;
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize * m_width * m_height);
-        item.m_quality = quality;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
         return AddItem(item) ? m_inventory.LastOrDefault(i => i.m_shared.m_name == item.m_shared.m_name) : null;
     }
 
@@ -86,14 +83,10 @@ public partial class ItemDrop
     public partial class ItemData
     {
         public int m_stack = 1;
-        public int m_quality = 1;
-        public int m_variant;
         public float m_durability = 100f;
         public byte m_worldLevel;
-        public long m_crafterID;
-        public string m_crafterName = "";
 
-        public enum HelmetHairType { Default, Hidden, HiddenHat, HiddenHood, HiddenNeck, HiddenScarf }
+        public enum HelmetHairType { Default, Hidden }
 
         public partial class SharedData
         {
@@ -135,8 +128,6 @@ public partial class ItemDrop
 
         public bool IsEquipable() => m_shared.m_itemType == ItemType.Helmet || m_shared.m_itemType == ItemType.Chest
             || m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Trinket;
-
-        public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
     }
 
     // A stack dropped into the world: a networked copy of its prefab.
@@ -152,18 +143,8 @@ public partial class ItemDrop
 
 public partial class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
-
-    public partial struct DamageModPair
-    {
-        public DamageTypes.DamageType m_type;
-        public DamageModifier m_modifier;
-    }
-
-    public partial struct DamageTypes
-    {
-        public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024 }
-    }
+    // An armour's resistance to one damage type (only carried over here).
+    public partial struct DamageModPair { }
 }
 
 public partial class Humanoid
@@ -256,10 +237,10 @@ public partial class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+    public enum PieceCategory { Misc, Crafting }
 
     [System.Flags]
-    public enum UsageTagFlags { None = 0, Furniture = 1, Crafting = 2 }
+    public enum UsageTagFlags { None = 0, Furniture = 1 }
 
     [System.Serializable]
     public partial class Requirement
@@ -358,7 +339,7 @@ public partial class InventoryGui : MonoBehaviour
         if (m_craftRecipe == null) return;
         if (!player.HaveRequirements(m_craftRecipe, false, 1)) { player.Message(MessageHud.MessageType.Center, "Missing requirements"); return; }
         string name = m_craftRecipe.m_item.gameObject.name;
-        if (player.GetInventory().AddItem(name, m_craftRecipe.m_amount, 1, player.GetPlayerID(), player.GetPlayerName()) == null)
+        if (player.GetInventory().AddItem(name, m_craftRecipe.m_amount) == null)
         {
             player.Message(MessageHud.MessageType.Center, "Inventory full");
             return;
