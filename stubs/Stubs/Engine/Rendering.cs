@@ -48,9 +48,12 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
+        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
+        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => values.TryGetValue("_MainTex_ST.scale", out var v) ? (Vector2)v : Vector2.one; set => values["_MainTex_ST.scale"] = value; }
         public Vector2 mainTextureOffset { get => values.TryGetValue("_MainTex_ST.offset", out var v) ? (Vector2)v : Vector2.zero; set => values["_MainTex_ST.offset"] = value; }
@@ -83,6 +86,7 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
         }
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 

@@ -14,6 +14,12 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null) return;
+            _parent.children.Remove(this);
+            _parent.children.Insert(Mathf.Clamp(index, 0, _parent.children.Count), this);
+        }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == (object)parent) return true; return false; }
 
         public void SetParent(Transform parent) => SetParent(parent, true);
