@@ -1,5 +1,6 @@
 // Stand-in for the game's prefabs the inscription jobs use: a sword, a shield and a bow with their held models (mesh,
-// swing trail, upgrade glow), the bow's arrow, a troll to take many hits, the player's bare hands and visual equipment, and their workbench recipes.
+// swing trail, upgrade glow), the bow's arrow, their workbench recipes and the workbench's extension on the Hammer, a
+// troll to take many hits, and the player's bare hands and visual equipment.
 using UnityEngine;
 
 namespace RunicHost
@@ -30,6 +31,8 @@ namespace RunicHost
             bow.m_attack.m_attackType = Attack.AttackType.Projectile;
             bow.m_attack.m_attackProjectile = arrow;
 
+            // The Hammer builds the workbench's first extension too, so an item can be upgraded to quality 2 there.
+            db.m_items.Find(i => i.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(scene.m_prefabs.Find(p => p.name == "piece_workbench_ext1"));
             scene.m_prefabs.Add(Character<Humanoid>("Troll", "Troll", global::Character.Faction.ForestMonsters, 600f));
             GameObject player = scene.m_prefabs.Find(p => p.name == "Player");
             player.AddComponent<VisEquipment>().m_isPlayer = true;

@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
 
     public partial class Object
     {
@@ -110,29 +109,11 @@ namespace UnityEngine
     public static partial class Mathf
     {
         public static float Ceil(float v) => (float)Math.Ceiling(v);
-        public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public static partial class Time
     {
         public static float unscaledTime => time;
-    }
-
-    public static partial class Random
-    {
-        // A point inside the unit ball, drawn until one falls inside.
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (p.sqrMagnitude <= 1f) return p;
-                }
-            }
-        }
     }
 
     public partial class Transform
@@ -169,20 +150,9 @@ namespace UnityEngine
 
     public partial struct Vector2
     {
-        public float sqrMagnitude => x * x + y * y;
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a - b).sqrMagnitude);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    }
-
-    [Serializable]
-    public partial struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
     public partial struct Color
@@ -215,22 +185,12 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public partial class Shader
-    {
-        static readonly List<string> ids = new List<string>();
-        public static int PropertyToID(string name) { int i = ids.IndexOf(name); if (i < 0) { ids.Add(name); i = ids.Count - 1; } return i; }
-        internal static string NameOf(int id) => ids[id];
-    }
-
     public partial class Material
     {
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public Color GetColor(int nameID) => values.TryGetValue(Shader.NameOf(nameID), out var v) && v is Color c ? c : Color.white;
-        public void SetVector(int nameID, Vector4 value) => values[Shader.NameOf(nameID)] = value;
-        public Vector4 GetVector(int nameID) => values.TryGetValue(Shader.NameOf(nameID), out var v) ? v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : (Vector4)v : default(Vector4);
+        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
+        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
     }
 
     public partial class Texture2D
@@ -241,15 +201,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
     }
 
-    public partial class Sprite
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
-    }
 }
 
 namespace UnityEngine.UI

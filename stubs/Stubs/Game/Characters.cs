@@ -143,6 +143,7 @@ public partial class Humanoid : Character
     // What others see worn: the item prefab hashes on the character's ZDO.
     void SetupEquipment()
     {
+        UpdateEquipmentStatusEffects();
         UpdateHeldAndWorn();
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();

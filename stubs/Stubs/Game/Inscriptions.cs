@@ -22,6 +22,7 @@ public partial class ItemDrop
     {
         public Vector2i m_gridPos;
         public bool m_equipped;
+        public int m_quality = 1;
 
         public partial class SharedData
         {
@@ -42,6 +43,7 @@ public partial class ItemDrop
         }
 
         public float GetBaseBlockPower() => m_shared.m_blockPower + Mathf.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
+        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
 
         // The text shown over an item in the inventory: its name, quality and what it does.
@@ -475,13 +477,14 @@ public partial class InventoryGui
         ItemDrop.ItemData old = m_craftUpgradeItem;
         int quality = old.m_quality + 1;
         if (quality > old.m_shared.m_maxQuality) { player.Message(MessageHud.MessageType.Center, "Already at its best"); return; }
-        if (!player.HaveRequirementItems(m_craftRecipe, false, quality)) { player.Message(MessageHud.MessageType.Center, "Missing requirements"); return; }
+        if (!player.HaveRequirements(m_craftRecipe, false, quality)) { player.Message(MessageHud.MessageType.Center, "Missing requirements"); return; }
         Vector2i slot = old.m_gridPos;
         bool equipped = old.m_equipped;
         if (equipped) player.UnequipItem(old);
         player.GetInventory().RemoveItem(old);
-        ItemDrop.ItemData made = player.GetInventory().AddItem(old.m_dropPrefab.name, 1, quality, player.GetPlayerID(), player.GetPlayerName());
+        ItemDrop.ItemData made = player.GetInventory().AddItem(old.m_dropPrefab.name, 1);
         made.m_gridPos = slot;
+        made.m_quality = quality;
         player.ConsumeResources(m_craftRecipe.m_resources, quality);
         if (equipped) player.EquipItem(made);
         m_craftUpgradeItem = made;
