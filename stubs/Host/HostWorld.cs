@@ -137,7 +137,8 @@ namespace RunicHost
         {
             if (_main == null) return;
             ZNet.instance.Save(true);
-            if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            // The world's objects (the player, what was spawned and built) go with it.
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(view.gameObject);
             UnityEngine.Object.Destroy(_main);
             _main = null;
             EngineLoop.Step();

@@ -154,7 +154,7 @@ public partial class Humanoid
     }
 
     // A raised guard facing the attacker takes the hit: the guard's block power (more on a parry) is taken off the
-    // damage, the blocked part costs stamina and adds stagger.
+    // damage, the blocked part costs stamina, and the whole blow weighs on the guard as stagger.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool BlockAttack(HitData hit, Character attacker)
     {
@@ -168,7 +168,7 @@ public partial class Humanoid
         hit.ApplyModifier(total > 0f ? (total - blocked) / total : 0f);
         HostLog.Print("[hit] " + GetHoverName() + (parry ? " parries " : " blocks ") + blocked.ToString("0.#", CultureInfo.InvariantCulture)
             + (attacker != null ? " from " + attacker.GetHoverName() : ""));
-        AddStaggerDamage(blocked, hit.m_dir);
+        AddStaggerDamage(total, hit.m_dir);
         return true;
     }
 
