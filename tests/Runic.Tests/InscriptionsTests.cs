@@ -68,7 +68,7 @@ namespace Runic.Tests
         {
             AtStation(-130, "!give Runic_Shard_T1 3", "!give Resin 3", "!open Runic_Station", "!click Bronze sword", "!click Tiwaz", "!click Inscribe",
                 "!goto -130 -130");
-            Assert.Contains("[center] ", _host.Run("!click Inscribe permanently", "!tick 5"));
+            Assert.Contains("[center] You need to stand at a Runic station", _host.Run("!click Inscribe permanently", "!tick 5"));
             Assert.DoesNotContain("Inscribed", _host.Run("!tooltip SwordBronze"));
             Assert.Contains("Runic_Shard_T1", _host.Run("!inv"));
         }

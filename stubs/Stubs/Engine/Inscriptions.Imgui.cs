@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public partial class Event
     {
@@ -48,9 +47,8 @@ namespace UnityEngine
         public RectOffset padding = new RectOffset(), margin = new RectOffset();
         public TextAnchor alignment;
         public bool richText, wordWrap;
-        public float fixedHeight, fixedWidth;
+        public float fixedHeight;
         public int fontSize;
-        public FontStyle fontStyle;
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -58,7 +56,7 @@ namespace UnityEngine
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active);
             padding = Copy(other.padding); margin = Copy(other.margin);
             alignment = other.alignment; richText = other.richText; wordWrap = other.wordWrap;
-            fixedHeight = other.fixedHeight; fixedWidth = other.fixedWidth; fontSize = other.fontSize; fontStyle = other.fontStyle;
+            fixedHeight = other.fixedHeight; fontSize = other.fontSize;
         }
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
@@ -74,7 +72,7 @@ namespace UnityEngine
             string[] lines = Plain(content.text).Split('\n');
             int longest = 0;
             foreach (string l in lines) longest = Math.Max(longest, l.Length);
-            return new Vector2(fixedWidth > 0f ? fixedWidth : longest * Size * 0.5f + padding.horizontal,
+            return new Vector2(longest * Size * 0.5f + padding.horizontal,
                 fixedHeight > 0f ? fixedHeight : lines.Length * LineHeight + padding.vertical);
         }
 
@@ -213,8 +211,8 @@ namespace UnityEngine
         {
             Group g = Top;
             RectOffset m = style.margin;
-            float w = Option(options, false) ?? (style.fixedWidth > 0f ? style.fixedWidth
-                : g.horizontal ? Mathf.Min(style.CalcSize(content).x, Mathf.Max(0f, g.area.xMax - g.cursor - m.horizontal)) : g.area.width - m.horizontal);
+            float w = Option(options, false) ?? (g.horizontal ? Mathf.Min(style.CalcSize(content).x, Mathf.Max(0f, g.area.xMax - g.cursor - m.horizontal))
+                : g.area.width - m.horizontal);
             float h = Option(options, true) ?? style.CalcHeight(content, w);
             return Advance(g, w + m.horizontal, h + m.vertical, m.left, m.top, w, h);
         }
@@ -291,10 +289,10 @@ namespace UnityEngine
 
     public partial struct Rect
     {
-        public float xMin { get => x; set { width += x - value; x = value; } }
-        public float yMin { get => y; set { height += y - value; y = value; } }
-        public float xMax { get => x + width; set => width = value - x; }
-        public float yMax { get => y + height; set => height = value - y; }
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
         public Vector2 size => new Vector2(width, height);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);

@@ -7,9 +7,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum FindObjectsSortMode { None }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
 
     public partial class Object
     {
@@ -100,10 +100,9 @@ namespace UnityEngine
 
     public partial class CanvasRenderer : Component
     {
-        float _alpha = 1f;
         public bool cull;
-        public void SetAlpha(float alpha) => _alpha = alpha;
-        public float GetInheritedAlpha() => _alpha;
+        // No canvas group fades anything here: what is drawn keeps its own alpha.
+        public float GetInheritedAlpha() => 1f;
     }
 
     public static partial class Mathf

@@ -93,7 +93,6 @@ public partial class HitData
 
 public partial class Character
 {
-    public float m_staggerDamageFactor = 0.4f;
     public bool m_blocking;
     float m_staggerDamage;
 
@@ -102,7 +101,7 @@ public partial class Character
     public virtual bool IsBlocking() => false;
     public virtual bool BlockAttack(HitData hit, Character attacker) => false;
     public float GetStaggerPercentage() => Mathf.Clamp01(m_staggerDamage / StaggerLimit);
-    float StaggerLimit => Mathf.Max(1f, GetMaxHealth() * m_staggerDamageFactor);
+    float StaggerLimit => Mathf.Max(1f, GetMaxHealth() * 0.4f);
 
     // Stagger damage builds up and drains away; reaching the limit staggers the character and empties it.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -201,15 +200,15 @@ public partial class Player
 {
     public ItemDrop m_unarmedWeapon;
     public float m_stamina = 100f, m_maxStamina = 100f;
-    public bool m_pvp, m_teleporting, m_dodgeInvincible;
 
     public override bool IsPlayer() => true;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
-    public bool IsPVPEnabled() => m_pvp;
-    public bool IsTeleporting() => m_teleporting;
+    // The stand-in's player keeps PvP off and has no dodge roll.
+    public bool IsPVPEnabled() => false;
+    public bool IsDodgeInvincible() => false;
+    public bool IsTeleporting() => false;
     public bool InCutscene() => false;
-    public bool IsDodgeInvincible() => m_dodgeInvincible;
 
     // Stamina comes back while the guard is down.
     void UpdatePlayerCombat(float dt)
@@ -224,7 +223,7 @@ public partial class Player
 [Serializable]
 public partial class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
+    public enum AttackType { Horizontal, Projectile, None, Area }
     public AttackType m_attackType;
     public float m_attackRange = 1.5f, m_attackAngle = 90f, m_attackHitTime = 0.3f, m_attackRayWidth = 0.5f;
     public float m_projectileVel = 30f;

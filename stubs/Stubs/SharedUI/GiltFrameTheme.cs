@@ -35,7 +35,7 @@ namespace SharedUI
             Button.normal.background = Swatch(Metal(0.35f));
             Button.hover.background = Swatch(Metal(0.45f));
             Button.active.background = Swatch(Metal(0.25f));
-            Primary = new GUIStyle(Button) { fontStyle = FontStyle.Bold, fontSize = Mathf.RoundToInt(S(15f)) };
+            Primary = new GUIStyle(Button) { fontSize = Mathf.RoundToInt(S(15f)) };
             Primary.normal.textColor = GoldBright;
         }
 
