@@ -179,7 +179,7 @@ internal static class ChestLoot
                 // gives 2 to 5.
                 var count = UnityEngine.Random.Range(min, max + 1);
                 var id = ash ? "Runic_Shard_Wastes" : RunicIds.Shard(tier);
-                var drop = WorldTiers.MakeItem(WorldTiers.ItemPrefab(id));
+                var drop = WorldTiers.MakeItem(WorldTiers.ItemPrefab(id), 1);
                 if (drop is not null)
                 {
                     // The stack is capped at the item's max stack: 8 rolled with a max of 5 gives

@@ -54,10 +54,10 @@ namespace UnityEngine
         {
             return Clone(original, parent, false, t => { t.position = position; t.rotation = rotation; });
         }
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var src = original is Component oc ? oc.transform : (original as GameObject)?.transform;
-            return Clone(original, parent, instantiateInWorldSpace, src == null ? null : t => { if (instantiateInWorldSpace) { t.position = src.position; t.rotation = src.rotation; } });
+            return Clone(original, parent, worldPositionStays, src == null ? null : t => { if (worldPositionStays) { t.position = src.position; t.rotation = src.rotation; } });
         }
 
         static T Clone<T>(T original, Transform parent, bool worldStays, Action<Transform> place) where T : Object

@@ -94,6 +94,7 @@ public partial class Character : MonoBehaviour
     {
         m_dead = true;
         HostLog.Print("[hit] " + GetHoverName() + " dies");
+        m_onDeath?.Invoke();
         if (this is Player) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true); }
         else if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);

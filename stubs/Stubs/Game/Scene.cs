@@ -49,7 +49,8 @@ public partial class ZNetView : MonoBehaviour
     public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_initZDO = null;
         if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
     }
 

@@ -44,10 +44,10 @@ public partial class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
 
-    public void Set(int hash, int value, bool okForNotOwner = false) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
+    public void Set(int hash, int value, bool okForNotOwner = false) { m_values[hash] = value; DataRevision++; }
+    public void Set(int hash, bool value) { m_values[hash] = value ? 1 : 0; DataRevision++; }
+    public void Set(int hash, long value) { m_values[hash] = value; DataRevision++; }
+    public void Set(int hash, string value) { m_values[hash] = value; DataRevision++; }
 }
 
 public partial class ZDOMan
