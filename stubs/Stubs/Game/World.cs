@@ -373,7 +373,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public bool IsInUse() => m_inUse;
     public Inventory GetInventory() => m_inventory;
     public string GetHoverName() => m_name;
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -456,7 +456,8 @@ public partial class CharacterDrop : MonoBehaviour
         public bool m_levelMultiplier = true;
     }
 
-    public void Start()
+    // At Awake (the game waits for Start), so a creature killed in the frame it spawned still drops.
+    public void Awake()
     {
         m_character = GetComponent<Character>();
         if (m_character != null) m_character.m_onDeath += OnDeath;
