@@ -23,8 +23,10 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            bounds = vertices.Length > 0 ? new Bounds(vertices[0], Vector3.zero) : default;
-            foreach (Vector3 v in vertices) bounds.Encapsulate(v);
+            if (vertices.Length == 0) { bounds = default; return; }
+            var lo = new Vector3(vertices.Min(v => v.x), vertices.Min(v => v.y), vertices.Min(v => v.z));
+            var hi = new Vector3(vertices.Max(v => v.x), vertices.Max(v => v.y), vertices.Max(v => v.z));
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
     }
 
@@ -78,6 +80,8 @@ namespace UnityEngine
     public partial class Material
     {
         public MaterialGlobalIlluminationFlags globalIlluminationFlags;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public Vector2 GetTextureScale(string name) => values.TryGetValue(name + "_ST.scale", out var v) ? (Vector2)v : Vector2.one;
         public Vector2 GetTextureOffset(string name) => values.TryGetValue(name + "_ST.offset", out var v) ? (Vector2)v : Vector2.zero;
         public void SetTextureScale(string name, Vector2 value) => values[name + "_ST.scale"] = value;
@@ -111,6 +115,29 @@ namespace UnityEngine
                 return s_white;
             }
         }
+    }
+
+    public static partial class Mathf
+    {
+        public static float Sin(float f) => (float)Math.Sin(f);
+    }
+
+    public partial struct Color
+    {
+        public static Color black => new Color(0, 0, 0, 1);
+    }
+
+    public partial struct Vector2
+    {
+        public static bool operator ==(Vector2 a, Vector2 b) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) < 9.99999944E-11f;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
+        public override int GetHashCode() => HashCode.Combine(x, y);
+    }
+
+    public static partial class Random
+    {
+        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
     }
 
     public partial struct Vector3
