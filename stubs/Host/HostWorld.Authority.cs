@@ -23,7 +23,7 @@ namespace RunicHost
         {
             Player old = Player;
             Vector3 at = old.transform.position;
-            UnityEngine.Object.Destroy(old.gameObject);
+            ZNetScene.instance.Destroy(old.gameObject);
             Tick(1);
             var p = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
             p.SetLocalPlayer();
