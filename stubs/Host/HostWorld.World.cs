@@ -1,5 +1,5 @@
 // Stand-in for the world's part: locations (camps, dungeons with their rooms) placed as the world generates them,
-// chests, biomes, a creature's level, the player using an object, and what lies around the player.
+// chests, biomes, a creature's level, the player interacting with an object, and what lies around the player.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -15,7 +15,7 @@ namespace RunicHost
             AddCommand("chest", a => PlaceChest(a[1], At(a, 2), a.Contains("built"), a.Contains("old")));
             AddCommand("biome", a => SetBiome((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), a[1], true), At(a, 2), a.Length > 4 ? F(a[4]) : 64f));
             AddCommand("level", a => { FindCharacter(a[1]).SetLevel(int.Parse(a[2], CultureInfo.InvariantCulture)); HostLog.Print("[spawn] " + Describe(FindCharacter(a[1])) + " level " + a[2]); });
-            AddCommand("use", a => Use(a.Length > 1 ? a[1] : ""));
+            AddCommand("interact", a => Interact(a.Length > 1 ? a[1] : ""));
             Localization.instance.AddWord("KEY_Use", "E");
             AddCommand("objects", a => { foreach (string line in Objects(a.Length > 1 ? F(a[1]) : 40f)) HostLog.Print(line); });
         }
@@ -63,7 +63,7 @@ namespace RunicHost
         }
 
         /// <summary>The player looks at the nearest object whose name starts so (any reach) and presses Use.</summary>
-        public void Use(string name)
+        public void Interact(string name)
         {
             Vector3 me = Player.transform.position;
             MonoBehaviour target = Live().Where(v => v.GetComponent<Interactable>() != null && v.name.StartsWith(name, StringComparison.OrdinalIgnoreCase))

@@ -34,13 +34,14 @@ namespace RunicHost
             generator.m_rooms.Add(Room("forestcrypt_room", new Vector3(8f, 5f, 8f), false));
             scene.m_prefabs.Add(crypt);
 
-            GameObject coins = Item("Coins", "Coins", ItemDrop.ItemData.ItemType.None);
+            GameObject coins = Item("Coins", "Coins", ItemDrop.ItemData.ItemType.Material);
             coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 999;
-            GameObject amber = Item("Amber", "Amber", ItemDrop.ItemData.ItemType.None);
+            GameObject amber = Item("Amber", "Amber", ItemDrop.ItemData.ItemType.Material);
             amber.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 20;
-            GameObject leather = Item("LeatherScraps", "Leather scraps", ItemDrop.ItemData.ItemType.None);
-            leather.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
-            foreach (GameObject item in new[] { coins, amber, leather }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
+            db.m_items.Add(coins);
+            db.m_items.Add(amber);
+            GameObject leather = db.m_items.Find(i => i.name == "LeatherScraps");
+            foreach (GameObject item in new[] { coins, amber, leather }) scene.m_prefabs.Add(item);
 
             GameObject chest = Object("TreasureChest_meadows");
             chest.AddComponent<ZNetView>();

@@ -56,8 +56,8 @@ namespace Runic.Tests
         {
             _host.Run("runic_revoke me all", "!location Crypt2 2000 0");
             var stone = StonesAround(2020, 0).Single();
-            Assert.Contains("[center] You are too far from the stone", _host.Run(Line("!goto {0} 30", stone.at.x), "!use Runic_RuneStone"));
-            string read = _host.Run(Line("!goto {0} 3", stone.at.x), "!use Runic_RuneStone");
+            Assert.Contains("[center] You are too far from the stone", _host.Run(Line("!goto {0} 30", stone.at.x), "!interact Runic_RuneStone"));
+            string read = _host.Run(Line("!goto {0} 3", stone.at.x), "!interact Runic_RuneStone");
             Assert.Contains("[center] You learned the rune: " + RuneCatalog.Get(stone.rune).Label, read);
             Assert.Contains("learned 1 [" + stone.rune + "]", _host.Run("runic_who Ymir"));
             Assert.Empty(StonesAround(2020, 0));
@@ -65,9 +65,9 @@ namespace Runic.Tests
             _host.Run("!location Crypt2 2200 0");
             stone = StonesAround(2220, 0).Single();
             _host.Run("runic_grant me " + stone.rune, Line("!goto {0} 3", stone.at.x));
-            Assert.Contains("[center] You already know this rune: " + RuneCatalog.Get(stone.rune).Label, _host.Run("!use Runic_RuneStone", "!wait 6"));
-            Assert.Contains("[center] You already know this rune", _host.Run("!use Runic_RuneStone"));
-            Assert.Contains("[center] The stone breaks into Rune Shards", _host.Run("!use Runic_RuneStone"));
+            Assert.Contains("[center] You already know this rune: " + RuneCatalog.Get(stone.rune).Label, _host.Run("!interact Runic_RuneStone", "!wait 6"));
+            Assert.Contains("[center] You already know this rune", _host.Run("!interact Runic_RuneStone"));
+            Assert.Contains("[center] The stone breaks into Rune Shards", _host.Run("!interact Runic_RuneStone"));
             Assert.Empty(StonesAround(2220, 0));
         }
     }

@@ -32,7 +32,7 @@ public partial class Inventory
         if (!CanAddItem(item)) return false;
         foreach (ItemDrop.ItemData i in m_inventory)
         {
-            if (item.m_stack == 0) return true;
+            if (item.m_stack == 0) break;
             if (i.m_shared.m_name != item.m_shared.m_name) continue;
             int n = Mathf.Min(item.m_stack, i.m_shared.m_maxStackSize - i.m_stack);
             i.m_stack += n;
@@ -45,6 +45,7 @@ public partial class Inventory
             item.m_stack -= part.m_stack;
             m_inventory.Add(part);
         }
+        m_onChanged?.Invoke();
         return true;
     }
 

@@ -217,50 +217,14 @@ public partial class DropTable
     }
 }
 
-// Item slots (width x height); a stack fills the same items' stacks first. Saved into a ZPackage by prefab name.
+// An inventory's free slots, its change callback, and its items saved into a ZPackage by prefab name.
 public partial class Inventory
 {
-    readonly string m_name;
-    readonly int m_width, m_height;
-    readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-
-    int FreeStackSpace(ItemDrop.ItemData item) =>
-        m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_worldLevel == item.m_worldLevel).Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
-
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
-    {
-        if (GetEmptySlots() > 0) return true;
-        return FreeStackSpace(item) >= (stack <= 0 ? item.m_stack : stack);
-    }
-
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        bool added = true;
-        int left = item.m_stack;
-        foreach (ItemDrop.ItemData i in m_inventory)
-        {
-            if (left == 0) break;
-            if (i == item || i.m_shared.m_name != item.m_shared.m_name || i.m_worldLevel != item.m_worldLevel) continue;
-            int move = Math.Min(left, Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
-            i.m_stack += move;
-            left -= move;
-        }
-        if (left > 0)
-        {
-            if (GetEmptySlots() > 0) { item.m_stack = left; m_inventory.Add(item); }
-            else added = false;
-        }
-        m_onChanged?.Invoke();
-        return added;
-    }
 
     public void Save(ZPackage pkg)
     {
@@ -398,15 +362,6 @@ public partial class ItemDrop
         else SaveToZDO(m_itemData, m_nview.GetZDO());
     }
 
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        ItemDrop drop = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        drop.m_itemData = item.Clone();
-        if (amount > 0) drop.m_itemData.m_stack = amount;
-        if (drop.m_nview != null && drop.m_nview.IsValid()) SaveToZDO(drop.m_itemData, drop.m_nview.GetZDO());
-        return drop;
-    }
-
     public static void SaveToZDO(ItemData itemData, ZDO zdo)
     {
         zdo.Set(ZDOVars.s_stack, itemData.m_stack);
@@ -423,21 +378,7 @@ public partial class ItemDrop
 
     public partial class ItemData
     {
-        public int m_stack = 1;
-        public byte m_worldLevel;
         public bool m_cheated;
-
-        public ItemData Clone()
-        {
-            var copy = (ItemData)MemberwiseClone();
-            copy.m_customData = new Dictionary<string, string>(m_customData);
-            return copy;
-        }
-
-        public partial class SharedData
-        {
-            public int m_maxStackSize = 1;
-        }
     }
 }
 
@@ -520,22 +461,11 @@ public partial class Character
     public void SetLevel(int level) => m_level = Math.Max(1, level);
 }
 
-public partial class Humanoid
-{
-    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    public Inventory GetInventory() => m_inventory;
-}
-
 public partial class Player
 {
     public bool m_teleporting;
     public bool IsTeleporting() => m_teleporting;
     public static List<Player> GetAllPlayers() => GetAllCharacters().OfType<Player>().ToList();
-}
-
-public partial class Game
-{
-    public static int m_worldLevel;
 }
 
 public partial class PlayerProfile
