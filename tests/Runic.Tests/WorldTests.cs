@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CalneVio.Core;
+using CalneVio.Features.World;
 using UnityEngine;
 using Xunit;
 
@@ -69,6 +70,65 @@ namespace Runic.Tests
             Assert.Contains("[center] You already know this rune", _host.Run("!interact Runic_RuneStone"));
             Assert.Contains("[center] The stone breaks into Rune Shards", _host.Run("!interact Runic_RuneStone"));
             Assert.Empty(StonesAround(2220, 0));
+            Assert.Contains("[object] " + RunicIds.ShardFor(RuneCatalog.Get(stone.rune)) + " x2 at", _host.Run(Line("!goto {0} 0", stone.at.x), "!tick", "!objects 2"));
+        }
+
+        [Fact]
+        public void ChestRollsGetTabletsAndShardsOldChestsOneTopUpAndPlayerBuiltChestsNothing()
+        {
+            float tablets = WorldConfig.ChestTabletChance.Value, shards = WorldConfig.ChestShardChance.Value;
+            WorldConfig.ChestTabletChance.Value = WorldConfig.ChestShardChance.Value = 1f;
+            try
+            {
+                _host.Run("!biome Mountain 4000 0 300", "!goto 4000 0");
+                Container chest = _host.World.PlaceChest("TreasureChest_meadows", new Vector3(4000f, 0f, 5f), false, false);
+                var roll = chest.m_defaultItems.GetDropListItems().Select(i => i.m_dropPrefab.name).ToList();
+                Assert.Contains(roll, n => n.StartsWith("Runic_Tablet_") && RuneCatalog.Get(n.Substring(13)).Tier <= 4);
+                Assert.Contains("Runic_Shard_T4", roll);
+                Assert.Matches(@"\[container\] Treasure chest: .*Runic_Tablet_\w+ x1, Runic_Shard_T4 x[12]\n", _host.Run("!wait 2", "!interact TreasureChest"));
+
+                _host.World.PlaceChest("TreasureChest_meadows", new Vector3(4000f, 0f, -40f), false, true);
+                string opened = _host.Run("!goto 4000 -38", "!wait 2", "!interact TreasureChest");
+                Assert.Matches(@"\[container\] Treasure chest: Runic_Tablet_\w+ x1, Runic_Shard_T4 x[12]\n", opened);
+                Assert.Equal(opened, _host.Run("!wait 3", "!interact TreasureChest"));
+
+                Container built = _host.World.PlaceChest("TreasureChest_meadows", new Vector3(4000f, 0f, 40f), true, false);
+                Assert.DoesNotContain(built.m_defaultItems.GetDropListItems(), i => i.m_dropPrefab.name.StartsWith("Runic_"));
+                Assert.DoesNotContain("Runic_", _host.Run("!goto 4000 38", "!wait 2", "!interact TreasureChest"));
+            }
+            finally { WorldConfig.ChestTabletChance.Value = tablets; WorldConfig.ChestShardChance.Value = shards; }
+        }
+
+        [Fact]
+        public void AKilledBossDropsItsTiersTabletsOneSetPerNearbyPlayerWhenAsked()
+        {
+            string killed = _host.Run("!goto 5000 0", "!spawn Eikthyr 5000 4", "!kill Eikthyr", "!objects 8");
+            foreach (RuneDef rune in RuneCatalog.All.Where(r => r.Tier == 1 && !r.WastesOnly))
+                Assert.Single(Regex.Matches(killed, "\\[object\\] Runic_Tablet_" + rune.Id + " x1"));
+            Assert.DoesNotContain("Runic_Tablet_Kenaz", killed);
+
+            WorldConfig.BossOnePerPlayer.Value = true;
+            try
+            {
+                killed = _host.Run("!goto 5100 0", "!join Hild", "!spawn gd_king 5100 4", "!kill gd_king", "!objects 8");
+                foreach (RuneDef rune in RuneCatalog.All.Where(r => r.Tier == 2 && !r.WastesOnly))
+                    Assert.Equal(2, Regex.Matches(killed, "\\[object\\] Runic_Tablet_" + rune.Id + " x1").Count);
+            }
+            finally { WorldConfig.BossOnePerPlayer.Value = false; }
+        }
+
+        [Fact]
+        public void StarredWildCreaturesMayDropAShardOfTheAreasTier()
+        {
+            float one = WorldConfig.ShardChanceOneStar.Value;
+            WorldConfig.ShardChanceOneStar.Value = 1f;
+            try
+            {
+                string seen = _host.Run("!biome Plains 6000 0 100", "!goto 6000 0", "!spawn Boar 6000 3", "!level Boar 2", "!kill Boar", "!objects 6");
+                Assert.Contains("[object] Runic_Shard_T5 x1", seen);
+                Assert.DoesNotContain("Runic_Shard", _host.Run("!goto 6050 0", "!spawn Boar 6050 3", "!kill Boar", "!objects 6"));
+            }
+            finally { WorldConfig.ShardChanceOneStar.Value = one; }
         }
     }
 }

@@ -436,6 +436,7 @@ public partial class CharacterDrop : MonoBehaviour
                 item.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
                 item.m_itemData.m_cheated = cheated;
                 if (item.m_nview != null && item.m_nview.IsValid()) ItemDrop.SaveToZDO(item.m_itemData, item.m_nview.GetZDO());
+                HostLog.Print("[drop] " + Localization.instance.Localize(item.m_itemData.m_shared.m_name) + " x" + item.m_itemData.m_stack);
             }
     }
 }
