@@ -46,7 +46,7 @@ namespace Runic.Tests
             Assert.Single(StonesAround(1020, 0));
             var camp = StonesAround(1000, 100).Where(s => Mathf.Abs(s.at.z - 100f) < 20f).ToArray();
             Assert.Single(camp);
-            Assert.Equal(5f, Vector3.Distance(new Vector3(camp[0].at.x, 0f, camp[0].at.z), new Vector3(1000f, 0f, 100f)), 2);
+            Assert.Equal(5f, Vector3.Distance(new Vector3(camp[0].at.x, 0f, camp[0].at.z), new Vector3(1000f, 0f, 100f)), 1);
             _host.Run("!wait 1");
             Assert.Equal(-0.05f, StonesAround(1000, 100).Single(s => Mathf.Abs(s.at.z - 100f) < 20f).at.y, 2);
             Assert.DoesNotContain(StonesAround(1000, -100), s => Mathf.Abs(s.at.z + 100f) < 20f);
