@@ -37,12 +37,13 @@ namespace Runic.Tests
         [Fact]
         public void NewDungeonsAndCampsGetStonesOfTheAreasTierAndATestSpawnNone()
         {
-            _host.Run("!biome Swamp 1000 0 200", "!location Crypt2 1000 0", "!location Greydwarf_camp1 1000 100", "!location Greydwarf_camp1 1000 -100 test");
+            _host.Run("!biome Swamp 1000 0 200", "!location Crypt2 1000 0", "!location Greydwarf_camp1 1000 100", "!location Greydwarf_camp1 1000 -100 test",
+                "!location Crypt2 1000 -200 test");
             var dungeon = StonesAround(1020, 0);
             Assert.Single(dungeon);
             Assert.InRange(dungeon[0].tier, 1, 3);
             Assert.Equal(0f, dungeon[0].at.y, 2);
-            Resources.FindObjectsOfTypeAll<DungeonGenerator>().Single(d => d.transform.position.x == 1000f).Save();
+            Resources.FindObjectsOfTypeAll<DungeonGenerator>().Single(d => d.transform.position == new Vector3(1000f, 0f, 0f)).Save();
             Assert.Single(StonesAround(1020, 0));
             var camp = StonesAround(1000, 100).Where(s => Mathf.Abs(s.at.z - 100f) < 20f).ToArray();
             Assert.Single(camp);
@@ -50,6 +51,7 @@ namespace Runic.Tests
             _host.Run("!wait 1");
             Assert.Equal(-0.05f, StonesAround(1000, 100).Single(s => Mathf.Abs(s.at.z - 100f) < 20f).at.y, 2);
             Assert.DoesNotContain(StonesAround(1000, -100), s => Mathf.Abs(s.at.z + 100f) < 20f);
+            Assert.Empty(StonesAround(1020, -200));
         }
 
         [Fact]

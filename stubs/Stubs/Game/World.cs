@@ -120,12 +120,12 @@ public partial class ZoneSystem
         return go;
     }
 
-    // The dev console's location test: the location placed at once, marked cheated.
+    // The dev console's location test: the location placed at once where asked.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TestSpawnLocation(string name, Vector3 pos, bool disableSave = true)
     {
         ZoneLocation location = GetLocation(name);
-        if (location != null) SpawnLocation(location, UnityEngine.Random.Range(0, int.MaxValue), pos, Quaternion.identity, SpawnMode.Full, null, true);
+        if (location != null) SpawnLocation(location, UnityEngine.Random.Range(0, int.MaxValue), pos, Quaternion.identity, SpawnMode.Full, null, false);
     }
 }
 
