@@ -1,5 +1,5 @@
-// Stand-in for the player's part in the inscription jobs: seeing and clicking what the IMGUI drew, using a station,
-// upgrading an item, attacking with the held item, raising the guard, being hit, and looking at items and gear.
+// Stand-in for the player's part in the inscription jobs: seeing and clicking what the IMGUI drew, closing the inventory,
+// upgrading an item at the open station, attacking with the held item, raising the guard, being hit, looking at items and gear.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -16,7 +16,6 @@ namespace RunicHost
                     HostLog.Print("[gui] " + c.Kind + " \"" + c.Text + "\"" + (c.Enabled ? "" : " (off)") + (c.Visible ? "" : " (scrolled away)"));
             });
             AddCommand("click", a => Click(string.Join(" ", a, 1, a.Length - 1)));
-            AddCommand("open", a => OpenStation(a.Length > 1 ? a[1] : ""));
             AddCommand("close", a => { InventoryGui.instance.Hide(); Tick(1); });
             AddCommand("upgrade", a => Upgrade(a[1]));
             AddCommand("attack", a => Attack(a[1]));
@@ -42,18 +41,6 @@ namespace RunicHost
         }
 
         static readonly string ChargeKey = "calnevio_charge", ArmorChargeKey = "calnevio_armor_charge";
-
-        /// <summary>The player uses the nearest station in reach (whose prefab name starts so): the inventory opens at it.</summary>
-        public void OpenStation(string name)
-        {
-            CraftingStation station = CraftingStation.GetAllStations().Where(s => Vector3.Distance(s.transform.position, Player.transform.position) < 5f
-                    && s.name.StartsWith(name, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(s => Vector3.Distance(s.transform.position, Player.transform.position)).FirstOrDefault();
-            if (station == null) { HostLog.Print("[host] no crafting station in reach"); return; }
-            station.Interact(Player, false, false);
-            HostLog.Print("[host] at " + Localization.instance.Localize(station.m_name) + " level " + station.GetLevel(true));
-            Tick(1);
-        }
 
         /// <summary>In the open station's upgrade list: the item, then the craft button.</summary>
         public void Upgrade(string item)

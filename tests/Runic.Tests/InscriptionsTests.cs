@@ -23,13 +23,13 @@ namespace Runic.Tests
 
         // The tier-1 cost in hand, the station opened, the item and rune chosen and confirmed.
         private string Inscribe(string item, string rune) =>
-            _host.Run("!give Runic_Shard_T1 3", "!give Resin 3", "!open Runic_Station", "!click " + item, "!click " + rune, "!click Inscribe",
+            _host.Run("!give Runic_Shard_T1 3", "!give Resin 3", "!interact Runic_Station", "!click " + item, "!click " + rune, "!click Inscribe",
                 "!click Inscribe permanently", "!tick 5");
 
         [Fact]
         public void TheStationsPanelShowsItsLevelTheItemsTheFittingRunesAndTheMarkedCost()
         {
-            AtStation(-100, "!give Runic_Shard_T1 3", "!open Runic_Station");
+            AtStation(-100, "!give Runic_Shard_T1 3", "!interact Runic_Station");
             string gui = _host.Run("!gui");
             Assert.Contains("Runic Station · station is level 1", gui);
             Assert.Contains("[gui] button \"Bronze sword  ★1 · equipped\"\n[gui] button \"Wood shield  ★1\"", gui);
@@ -55,7 +55,7 @@ namespace Runic.Tests
         [Fact]
         public void TheButtonStaysOffBelowTheRunesTierAndCancelKeepsTheItemUncut()
         {
-            AtStation(-120, "!give Runic_Shard_T2 3", "!give GreydwarfEye 3", "!open Runic_Station", "!click Wood shield", "!click Berkano");
+            AtStation(-120, "!give Runic_Shard_T2 3", "!give GreydwarfEye 3", "!interact Runic_Station", "!click Wood shield", "!click Berkano");
             Assert.Contains("[gui] button \"Inscribe\" (off)", _host.Run("!gui"));
             string gui = _host.Run("!give Runic_Shard_T1 3", "!give Resin 3", "!click Tiwaz", "!click Inscribe", "!click Cancel", "!gui");
             Assert.Contains("[gui] button \"Inscribe\"\n", gui);
@@ -66,7 +66,7 @@ namespace Runic.Tests
         [Fact]
         public void TheServerRefusesAnInscriptionFarFromTheStationAndNothingIsPaid()
         {
-            AtStation(-130, "!give Runic_Shard_T1 3", "!give Resin 3", "!open Runic_Station", "!click Bronze sword", "!click Tiwaz", "!click Inscribe",
+            AtStation(-130, "!give Runic_Shard_T1 3", "!give Resin 3", "!interact Runic_Station", "!click Bronze sword", "!click Tiwaz", "!click Inscribe",
                 "!goto -130 -130");
             Assert.Contains("[center] You need to stand at a Runic station", _host.Run("!click Inscribe permanently", "!tick 5"));
             Assert.DoesNotContain("Inscribed", _host.Run("!tooltip SwordBronze"));
@@ -106,7 +106,7 @@ namespace Runic.Tests
         public void HitsTakenInInscribedArmourBurstItsRuneAtTheAttacker()
         {
             AtStation(-160, "!give FineWood 10", "!give Bronze 3", "!give GreydwarfEye 13", "!place Runic_Station_Ext2 -159 -97", "!give HelmetBronze",
-                "!equip HelmetBronze", "!give Runic_Shard_T2 3", "!open Runic_Station", "!click HelmetBronze", "!click Berkano", "!click Inscribe",
+                "!equip HelmetBronze", "!give Runic_Shard_T2 3", "!interact Runic_Station", "!click HelmetBronze", "!click Berkano", "!click Inscribe",
                 "!click Inscribe permanently", "!tick 5", "!close", "!spawn Troll");
             Assert.Contains("armour charge 4", _host.Run("!hitme Troll", "!hitme Troll", "!hitme Troll", "!hitme Troll", "!gear"));
             string burst = _host.Run("!hitme Troll", "!gear");
@@ -129,7 +129,7 @@ namespace Runic.Tests
         {
             AtStation(-180);
             Inscribe("Bronze sword", "Tiwaz");
-            string up = _host.Run("!close", "!give Wood 5", "!place piece_workbench_ext1 -176 -101", "!open piece_workbench", "!upgrade SwordBronze", "!tooltip SwordBronze");
+            string up = _host.Run("!close", "!give Wood 5", "!place piece_workbench_ext1 -176 -101", "!interact piece_workbench", "!upgrade SwordBronze", "!tooltip SwordBronze");
             Assert.Contains("[topleft] Upgraded Bronze sword to quality 2", up);
             Assert.Contains("Quality: 2", up);
             Assert.Contains("Inscribed: Tiwaz", up);

@@ -194,8 +194,6 @@ namespace UnityEngine
 
     public partial class Texture2D
     {
-        static Texture2D _white;
-        public static Texture2D whiteTexture => _white ? _white : _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "white" };
         public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
     }

@@ -63,7 +63,6 @@ public partial class ItemDrop
 
 public partial class Inventory
 {
-    public int GetWidth() => m_width;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
@@ -96,7 +95,6 @@ public partial class Character
     public bool m_blocking;
     float m_staggerDamage;
 
-    public virtual bool IsPlayer() => false;
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual bool IsBlocking() => false;
     public virtual bool BlockAttack(HitData hit, Character attacker) => false;
@@ -201,13 +199,11 @@ public partial class Player
     public ItemDrop m_unarmedWeapon;
     public float m_stamina = 100f, m_maxStamina = 100f;
 
-    public override bool IsPlayer() => true;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     // The stand-in's player keeps PvP off and has no dodge roll.
     public bool IsPVPEnabled() => false;
     public bool IsDodgeInvincible() => false;
-    public bool IsTeleporting() => false;
     public bool InCutscene() => false;
 
     // Stamina comes back while the guard is down.
@@ -590,7 +586,7 @@ public partial class HotkeyBar : MonoBehaviour
     }
 }
 
-public partial class CraftingStation
+public partial class CraftingStation : Interactable
 {
     public bool m_upgrader;
 
@@ -602,6 +598,8 @@ public partial class CraftingStation
         InventoryGui.instance.Show();
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public int GetLevel(bool checkExtensions) => checkExtensions ? GetLevel() : 1;
 }
