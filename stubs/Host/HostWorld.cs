@@ -76,6 +76,8 @@ namespace RunicHost
             Prefabs.Build(prefabs.transform, db, scene);
             _main.AddComponent<ZoneSystem>();
             _main.AddComponent<MessageHud>();
+            _main.AddComponent<Game>();
+            _main.AddComponent<GameCamera>();
             _main.SetActive(true);
             prefabs.transform.SetParent(_main.transform, false);
 

@@ -47,6 +47,10 @@ namespace RunicHost
             c.m_name = displayName;
             c.m_faction = faction;
             c.m_health = health;
+            Transform eye = Object("Eye").transform;
+            eye.SetParent(go.transform, false);
+            eye.localPosition = new Vector3(0f, 1.6f, 0f);
+            c.m_eye = eye;
             return go;
         }
 

@@ -255,7 +255,7 @@ namespace CalneVio.Features.AettTyr
                 SpellHits.Stagger(caster, foe, Aett.Tyr, at);
                 // Players are still staggered but never blinded.
                 if (!(foe is Player))
-                    SpellStatus.Apply(foe, blind, seconds);
+                    SpellStatus.Apply(foe, blind, seconds, 1f);
             }
 
             SpellFx.PlayTinted(caster.GetCenterPoint(), Aett.Tyr,
@@ -272,7 +272,7 @@ namespace CalneVio.Features.AettTyr
         public override void Burst(BurstContext ctx)
         {
             // The burst only looks for a target within 5m.
-            Character target = SpellTargets.BurstTarget(ctx, range: 5f);
+            Character target = SpellTargets.BurstTarget(ctx, fallbackRange: 5f);
             if (target == null || !Allowed(target))
             {
                 // With no allowed target, an armor proc still plays on its owner and a weapon proc

@@ -113,10 +113,10 @@ namespace CalneVio.Features.AettTyr
                 float amount = (Mathf.Max(0f, _flat.Value) + Mathf.Max(0f, _percent.Value) * ally.GetMaxHealth()) * power;
                 ally.Heal(amount, true);
                 // The purge first, then the shield.
-                SpellStatus.ApplyBaseDuration(ally, purge, 1f, showHud: true);
+                SpellStatus.ApplyBaseDuration(ally, purge, 1f);
                 // After the purge, because the cleanse list is user-set and could name this
                 // shield; the purge skips only its own hash.
-                SpellStatus.ApplyBaseDuration(ally, shield, 1f, showHud: true);
+                SpellStatus.ApplyBaseDuration(ally, shield, 1f);
                 SpellFx.Play(ally.GetCenterPoint(), Quaternion.identity, "fx_DvergerMage_Support_hit", "vfx_HealthUpgrade");
                 // A field for as long as the blessing lasts.
                 SpellRunes.Aura(ally, RuneId, seconds, 1f);
@@ -149,7 +149,7 @@ namespace CalneVio.Features.AettTyr
                 }
 
             // The reduction goes to the wearer alone, not to the allies who shared the heal.
-            SpellStatus.ApplyBaseDuration(owner, SpellEffects.Hash(BurstName), 1f, showHud: true);
+            SpellStatus.ApplyBaseDuration(owner, SpellEffects.Hash(BurstName), 1f);
             SpellRunes.Proc(ctx, RuneId, owner);
         }
     }

@@ -30,6 +30,7 @@ public partial class Character : MonoBehaviour
     public void Update()
     {
         if (!m_dead) m_seman.Update(Time.deltaTime);
+        UpdateMotion(Time.deltaTime);
     }
 
     public void OnDestroy()
@@ -86,6 +87,7 @@ public partial class Character : MonoBehaviour
         m_hp = Mathf.Max(0f, m_hp - damage);
         HostLog.Print("[hit] " + GetHoverName() + " takes " + F(damage) + (attacker != null ? " from " + attacker.GetHoverName() : "")
             + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
+        OnHit(hit, damage);
         if (m_hp <= 0f) OnDeath();
     }
 
@@ -154,7 +156,7 @@ public partial class Player : Humanoid
     Skills m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Update() => base.Update();
+    public new void Update() { base.Update(); UpdateHotbarInput(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }

@@ -56,7 +56,7 @@ public partial class Game : MonoBehaviour
     public static float m_skillReductionRate = 1f;
 }
 
-public enum GlobalKeys { DeathSkillsReset = 22 }
+public enum GlobalKeys { DeathSkillsReset = 22, NoPortals }
 
 public partial class Heightmap : MonoBehaviour
 {
