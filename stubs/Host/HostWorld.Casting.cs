@@ -20,6 +20,13 @@ namespace RunicHost
             // !aim NAME|X Z: the player turns to look at a character's centre or at a point on the ground.
             AddCommand("aim", a => Aim(a.Length > 2 ? Ground(F(a[1]), F(a[2])) : FindCharacter(a[1]).GetCenterPoint()));
             AddCommand("status", a => PrintStatus(FindCharacter(a[1]), a[1]));
+            // !skills: the player's skill list as the skills window shows it.
+            AddCommand("skills", a =>
+            {
+                foreach (Skills.SkillDef def in Player.GetSkills().m_skills)
+                    HostLog.Print("[skills] " + Localization.instance.Localize("$skill_" + def.m_skill.ToString().ToLower()) + " "
+                        + (int)Player.GetSkills().GetSkill(def.m_skill).m_level + (def.m_icon != null ? " (icon " + def.m_icon.name + ")" : ""));
+            });
             AddCommand("fx", a =>
             {
                 foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))

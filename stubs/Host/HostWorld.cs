@@ -87,6 +87,7 @@ namespace RunicHost
             var p = player.GetComponent<Player>();
             p.SetLocalPlayer();
             p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
+            Game.instance.GetPlayerProfile().LoadPlayerData(p);
             p.OnSpawned(false);
             if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
             Tick(1);

@@ -1,5 +1,5 @@
 // Stand-in for the game's own code as the aett spells read it: bodies that are pushed, leap and land, stagger; hits that
-// carry a status effect; the monster AI; beds, the player profile's spawn point and teleporting home.
+// carry a status effect; the monster AI; beds, the profile's spawn point and teleporting home.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -41,7 +41,7 @@ public partial class Character
     // Falls under gravity, lands on the ground and slides to a stop there.
     void UpdateMotion(float dt)
     {
-        if (m_velocity == Vector3.zero) return;
+        if (m_velocity == Vector3.zero && IsOnGround()) return;
         Vector3 p = transform.position + m_velocity * dt;
         float ground = Ground(p);
         m_velocity.y -= Gravity * dt;
@@ -155,16 +155,6 @@ public partial class Bed : MonoBehaviour
     }
 }
 
-public partial class Game
-{
-    public static Game instance;
-    PlayerProfile m_playerProfile = new PlayerProfile();
-
-    public void Awake() => instance = this;
-    public void OnDestroy() { if (instance == this) instance = null; }
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
-}
-
 public partial class PlayerProfile
 {
     Vector3? m_customSpawnPoint;
@@ -189,7 +179,7 @@ public partial class Player
         if (IsTeleporting()) return false;
         transform.position = pos;
         transform.rotation = rot;
-        HostLog.Print("[teleport] " + GetHoverName() + " arrives at " + pos);
+        HostLog.Print(string.Format(System.Globalization.CultureInfo.InvariantCulture, "[teleport] {0} arrives at ({1:0.#}, {2:0.#})", GetHoverName(), pos.x, pos.z));
         return true;
     }
 }
