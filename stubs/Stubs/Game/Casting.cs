@@ -7,15 +7,20 @@ using UnityEngine;
 
 public partial class Player
 {
-    // Alpha1..8 use the hotbar item of that number (the first inventory row).
+    // Alpha1..8 use the hotbar item of that number.
     void UpdateHotbarInput()
     {
         for (int i = 1; i <= 8; i++)
             if (Input.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
     }
 
+    // The hotbar is the inventory's first row; the stand-in's inventory fills its slots in order, so slot N holds its Nth item.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UseHotbarItem(int index) => HostLog.Print("[hotbar] " + GetPlayerName() + " uses hotbar slot " + index);
+    public void UseHotbarItem(int index)
+    {
+        List<ItemDrop.ItemData> items = m_inventory.GetAllItems();
+        if (index >= 1 && index <= m_inventory.m_width && index <= items.Count) UseItem(m_inventory, items[index - 1], false);
+    }
 
     public void Save(ZPackage pkg)
     {
