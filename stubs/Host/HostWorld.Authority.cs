@@ -15,7 +15,7 @@ namespace RunicHost
             AddCommand("respawn", a => Respawn());
             AddCommand("globalkey", a => { ZoneSystem.instance.m_globalKeysEnums.Add((GlobalKeys)Enum.Parse(typeof(GlobalKeys), a[1])); Tick(1); });
             AddCommand("join", a => Join(a[1], a.Length > 2 && a[2] == "admin"));
-            AddCommand("as", a => { _peers[a[1]].m_rpc.Invoke("RemoteCommand", string.Join(" ", a, 2, a.Length - 2)); Tick(1); });
+            AddCommand("as", a => { _peers[a[1]].m_rpc.m_remote.Invoke("RemoteCommand", string.Join(" ", a, 2, a.Length - 2)); Tick(1); });
         }
 
         /// <summary>The dead player is taken away and a new one spawns, as at the bed.</summary>
@@ -42,6 +42,11 @@ namespace RunicHost
             character.Set(ZDOVars.s_playerID, (long)(1000 + _peers.Count));
             character.Set(ZDOVars.s_playerName, name);
             peer.m_characterID = character.m_uid;
+            // The joining player's own end of the connection: what the server sends to the peer arrives there.
+            var client = new ZRpc { m_remote = peer.m_rpc };
+            peer.m_rpc.m_remote = client;
+            client.Register<string>("RemotePrint", (rpc, text) => HostLog.Print("[console " + name + "] " + text));
+            WatchSpellFx(name, client);
             if (admin) ZNet.instance.m_adminList.Add(socket.GetHostName());
             ZNet.instance.OnNewConnection(peer);
             _peers[name] = peer;

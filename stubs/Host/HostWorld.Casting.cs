@@ -1,5 +1,6 @@
 // Stand-in for the player's hands and eyes when casting: pressing a key combo, aiming, reading status effects and the spell visuals around.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -27,12 +28,32 @@ namespace RunicHost
                     HostLog.Print("[skills] " + Localization.instance.Localize("$skill_" + def.m_skill.ToString().ToLower()) + " "
                         + (int)Player.GetSkills().GetSkill(def.m_skill).m_level + (def.m_icon != null ? " (icon " + def.m_icon.name + ")" : ""));
             });
+            // !peerfx NAME [X Z]: the joined player's machine sends out, as its own, the spell visuals it received (standing at X Z).
+            AddCommand("peerfx", a =>
+            {
+                ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_playerName == a[1]);
+                if (a.Length > 3) ZDOMan.instance.GetZDO(peer.m_characterID).SetPosition(Ground(F(a[2]), F(a[3])));
+                HostLog.Print("[peer] " + a[1] + " sends " + _fxReceived[a[1]].Count + " spell visuals");
+                foreach ((string rpc, byte[] bytes) in _fxReceived[a[1]].ToList()) peer.m_rpc.m_remote.Invoke(rpc, new ZPackage(bytes));
+                _fxReceived[a[1]].Clear();
+                Tick(1);
+            });
             AddCommand("fx", a =>
             {
                 foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
                     if (t.name.StartsWith("Runic_") && t.GetComponent<ZNetView>() == null)
                         HostLog.Print(string.Format(CultureInfo.InvariantCulture, "[fx] {0} at ({1:0.#}, {2:0.#})", t.name, t.position.x, t.position.z));
             });
+        }
+
+        private readonly Dictionary<string, List<(string, byte[])>> _fxReceived = new Dictionary<string, List<(string, byte[])>>();
+
+        /// <summary>A joined player's machine keeps the spell visuals the server relays to it.</summary>
+        private void WatchSpellFx(string name, ZRpc client)
+        {
+            _fxReceived[name] = new List<(string, byte[])>();
+            foreach (string rpc in new[] { "Runic_Spell_Fx", "Runic_RuneFx" })
+                client.Register<ZPackage>(rpc, (r, pkg) => _fxReceived[name].Add((rpc, pkg.GetArray())));
         }
 
         public static Vector3 Ground(float x, float z) => new Vector3(x, Physics.groundHeight != null ? Physics.groundHeight(x, z) : 0f, z);

@@ -1,6 +1,5 @@
-// Stand-in for the world's part in the aett spells: claiming a bed, and a spell's cast or burst called directly as the
-// program calls it (aimed as the last !aim left the player).
-using System.Globalization;
+// Stand-in for the world's part in the aett spells: claiming a bed, a blow landing on a character, and a rune's burst
+// called as the program calls it.
 using CalneVio.Core;
 using UnityEngine;
 
@@ -17,19 +16,15 @@ namespace RunicHost
                 bed.GetComponent<Bed>().Interact(Player, false, false);
                 Tick(1);
             });
-            // !cast RUNE: the rune's spell cast on the player's aim at the player's aett skill, past the book and the server.
-            AddCommand("cast", a =>
+            // !hit NAME|me DAMAGE [ATTACKER|-] [STATUS]: a blunt blow lands on the character (from the attacker, carrying the status effect).
+            AddCommand("hit", a =>
             {
-                ISpell spell = SpellRegistry.Get(a[1]);
-                RuneDef rune = RuneCatalog.Get(a[1]);
-                Vector3 eye = Player.GetEyePoint(), dir = Player.m_eye.forward;
-                global::Character target = AimedCharacter(eye, dir, out Vector3 point);
-                var ctx = new SpellContext
-                {
-                    Caster = Player, Rune = rune, AimPoint = point, AimDirection = (point - eye).normalized, AimTarget = target,
-                    SkillFactor = AettSkills.Factor(Player, rune.Aett),
-                };
-                HostLog.Print("[cast] " + rune.Id + (spell.Cast(ctx) ? " fired" : " did not fire"));
+                global::Character c = FindCharacter(a[1]);
+                var hit = new HitData { m_point = c.GetCenterPoint(), m_dir = -c.transform.forward };
+                hit.m_damage.m_blunt = F(a[2]);
+                if (a.Length > 3 && a[3] != "-") hit.SetAttacker(FindCharacter(a[3]));
+                if (a.Length > 4) hit.m_statusEffectHash = a[4].GetStableHashCode();
+                c.Damage(hit);
                 Tick(1);
             });
             // !burst RUNE NAME|me POWER [armor]: the rune's burst from an item of that power, on that character.
@@ -44,25 +39,6 @@ namespace RunicHost
                 });
                 Tick(1);
             });
-        }
-
-        /// <summary>The nearest character (not the player) or the ground along the eye's ray, within 40 m.</summary>
-        global::Character AimedCharacter(Vector3 eye, Vector3 dir, out Vector3 point)
-        {
-            RaycastHit[] hits = new RaycastHit[32];
-            int n = Physics.RaycastNonAlloc(eye, dir, hits, 40f, ~0, QueryTriggerInteraction.Ignore);
-            point = eye + dir * 40f;
-            float nearest = float.MaxValue;
-            global::Character found = null;
-            for (int i = 0; i < n; i++)
-            {
-                global::Character c = hits[i].collider != null ? hits[i].collider.GetComponentInParent<global::Character>() : null;
-                if (c == Player || hits[i].distance >= nearest) continue;
-                nearest = hits[i].distance;
-                point = hits[i].point;
-                found = c;
-            }
-            return found;
         }
     }
 }

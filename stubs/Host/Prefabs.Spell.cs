@@ -1,5 +1,6 @@
 // Stand-in for the game's prefabs the aett spells look up: the effect prefabs they play, the donors of their status
-// effect icons, the bed Othala carries the player home to, and the creatures' AI (art is blank).
+// effect icons, the bed Othala carries the player home to, a creature strong enough to take them, and the creatures' AI
+// (art is blank).
 using UnityEngine;
 
 namespace RunicHost
@@ -44,6 +45,7 @@ namespace RunicHost
             bed.AddComponent<Bed>().m_spawnPoint = spawn.transform;
             scene.m_prefabs.Add(bed);
 
+            scene.m_prefabs.Add(Character<Humanoid>("Troll", "Troll", global::Character.Faction.ForestMonsters, 600f));
             foreach (GameObject prefab in scene.m_prefabs)
                 if (prefab.GetComponent<global::Character>() != null && !(prefab.GetComponent<global::Character>() is Player)) prefab.AddComponent<MonsterAI>();
         }
