@@ -27,14 +27,14 @@ public partial class Character
         HostLog.Print("[hit] " + GetHoverName() + " staggers");
     }
 
-    // What a hit does besides its damage: the push, the stagger (damage plus one, times the multiplier, against half the
-    // health) and the status effect it carries.
+    // What a hit does besides its damage: the push, the stagger (damage times the multiplier against half the health; a
+    // multiplier of ten or more staggers whatever the damage) and the status effect it carries.
     void OnHit(HitData hit, float damage)
     {
         Vector3 dir = hit.m_dir;
         dir.y = 0f;
         if (hit.m_pushForce > 0f) m_velocity += dir.normalized * (hit.m_pushForce / Mass);
-        if (!m_dead && (damage + 1f) * hit.m_staggerMultiplier >= GetMaxHealth() * 0.5f) Stagger(dir);
+        if (!m_dead && (damage * hit.m_staggerMultiplier >= GetMaxHealth() * 0.5f || hit.m_staggerMultiplier >= 10f)) Stagger(dir);
         if (!m_dead && hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
     }
 
