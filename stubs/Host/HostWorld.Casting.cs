@@ -1,4 +1,5 @@
-// Stand-in for the player's hands and eyes when casting: pressing a key combo, aiming, reading status effects and the spell visuals around.
+// Stand-in for the player's hands and eyes when casting: pressing a key combo, aiming, reading status effects, the skill
+// list and the spell visuals around; and a joined player's machine sending spell visuals of its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,6 +21,7 @@ namespace RunicHost
             });
             // !aim NAME|X Z: the player turns to look at a character's centre or at a point on the ground.
             AddCommand("aim", a => Aim(a.Length > 2 ? Ground(F(a[1]), F(a[2])) : FindCharacter(a[1]).GetCenterPoint()));
+            // !status NAME|me: the character's status effects.
             AddCommand("status", a => PrintStatus(FindCharacter(a[1]), a[1]));
             // !skills: the player's skill list as the skills window shows it.
             AddCommand("skills", a =>
@@ -38,6 +40,7 @@ namespace RunicHost
                 _fxReceived[a[1]].Clear();
                 Tick(1);
             });
+            // !fx: the spell visuals drawn here.
             AddCommand("fx", a =>
             {
                 foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))

@@ -70,6 +70,16 @@ namespace Runic.Tests
         }
 
         [Fact]
+        public void TheCasterWearingAMageSetGetsTheShorterCooldown()
+        {
+            Ready(_host, true, 0, "Tiwaz");
+            foreach (string piece in new[] { "Helmet", "Chest", "Legs" }) _host.Run("!give Runic_Armor_Mage_T1_" + piece, "!equip Runic_Armor_Mage_T1_" + piece);
+            string cast = _host.Run("!spawn Greyling 0 5", "!aim Greyling", "!press LeftAlt+Alpha1", "!tick 5", "runic_status");
+            float left = float.Parse(Regex.Match(cast, @"cooldowns: Tiwaz ([\d.]+)s").Groups[1].Value, CultureInfo.InvariantCulture);
+            Assert.InRange(left, 8f * RunicConfig.CooldownMultiplier.Value - 0.3f, 8f * RunicConfig.CooldownMultiplier.Value);
+        }
+
+        [Fact]
         public void ASpellWithoutATargetVoidsTheCastAndGivesTheCooldownBackWithoutXp()
         {
             Ready(_host, true, 70, "Tiwaz");

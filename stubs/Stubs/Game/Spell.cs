@@ -1,6 +1,5 @@
 // Stand-in for the game's own code as the aett spells read it: bodies that are pushed, leap and land, stagger; hits that
 // carry a status effect; the monster AI; beds, the profile's spawn point and teleporting home.
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Character
@@ -15,6 +14,7 @@ public partial class Character
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : GetCenterPoint();
     public bool IsStaggering() => Time.time < m_staggerUntil;
+    // Nothing attacks in the stand-in but through the host's blows.
     public bool InAttack() => false;
     // The stand-in world has no ships.
     public Component GetStandingOnShip() => null;
@@ -83,7 +83,6 @@ public partial class BaseAI
 {
     public bool m_alerted;
     public void SetAlerted(bool alert) => m_alerted = alert;
-    public bool IsAlerted() => m_alerted;
 }
 
 public static partial class ZDOVars
@@ -136,7 +135,7 @@ public partial class Bed : MonoBehaviour
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
     public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position;
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
+    long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
     bool IsMine() => Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
 
     public bool IsCurrent()
@@ -171,8 +170,8 @@ public partial class ZNetScene
 
 public partial class Player
 {
-    // Nothing the player carries in the stand-in is barred from teleporting.
-    public bool IsTeleportable() => true;
+    // Every item carried may be teleported.
+    public bool IsTeleportable() => m_inventory.GetAllItems().TrueForAll(i => i.m_shared.m_teleportable);
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
