@@ -120,7 +120,7 @@ namespace Runic.Tests
         public void TheAettSkillsAreInTheSkillListAndRaiseskillAndResetskillGoToTheServer()
         {
             Ready(_host, false, 0);
-            string skills = _host.Run("!skills");
+            string skills = _host.Run("runic_setskill me all 0", "!skills");
             Assert.Contains("[skills] Freyr's Aett 0 (icon StaffLightning)", skills);
             Assert.Contains("[skills] Heimdall's Aett 0 (icon StaffIceShards)", skills);
             Assert.Contains("[skills] Tyr's Aett 0 (icon StaffShield)", skills);

@@ -452,11 +452,9 @@ public partial class ItemStand : MonoBehaviour { }
 public partial class Character
 {
     public Action m_onDeath;
-    public bool m_boss;
     public int m_level = 1;
 
     public bool IsPlayer() => this is Player;
-    public bool IsBoss() => m_boss;
     public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = Math.Max(1, level);
@@ -464,8 +462,6 @@ public partial class Character
 
 public partial class Player
 {
-    public bool m_teleporting;
-    public bool IsTeleporting() => m_teleporting;
     public static List<Player> GetAllPlayers() => GetAllCharacters().OfType<Player>().ToList();
 }
 
