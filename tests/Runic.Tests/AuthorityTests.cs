@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using CalneVio;
+using CalneVio.Core;
 using CalneVio.Core.Authority;
 using Xunit;
 
@@ -20,6 +21,17 @@ namespace Runic.Tests
             _host.Run("!tick 3");
             Assert.NotNull(RunicStore.Get(Key));
             Assert.True(RunicMirror.HasState);
+            _host.Run("runic_grant me Isa", "runic_setskill me HeimdallsAett 25", "!tick 3");
+            Assert.Contains("Isa", RunicMirror.Learned);
+            Assert.Equal(25f, _host.World.Player.GetSkills().GetSkill(AettSkills.For(Aett.Heimdall)).m_level);
+        }
+
+        [Fact]
+        public void LearningPaysTheLearnXpThroughTheServerAndALevelUpShowsTheGamesMessage()
+        {
+            _host.Run("runic_revoke me all", "runic_setskill me all 0");
+            Assert.Contains("[topleft] Skill improved Freyr's Aett: 1", _host.Run("runic_grant me Fehu", "!tick 3"));
+            Assert.Equal(1f, RunicStore.Get(Key).Level[(int)Aett.Freyr]);
         }
 
         [Fact]
