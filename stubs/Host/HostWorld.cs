@@ -78,6 +78,8 @@ namespace RunicHost
             _main.AddComponent<MessageHud>();
             _main.AddComponent<Hud>();
             _main.AddComponent<InventoryGui>();
+            _main.AddComponent<Game>();
+            _main.AddComponent<GameCamera>();
             _main.SetActive(true);
             prefabs.transform.SetParent(_main.transform, false);
 
@@ -87,6 +89,7 @@ namespace RunicHost
             var p = player.GetComponent<Player>();
             p.SetLocalPlayer();
             p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
+            Game.instance.GetPlayerProfile().LoadPlayerData(p);
             p.OnSpawned(false);
             if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
             Tick(1);

@@ -81,7 +81,7 @@ namespace Runic.Tests
             _host.Run("!close", "!spawn Troll");
             Assert.Contains("[gear] Ymir charge 4,", _host.Run("!attack Troll", "!attack Troll", "!attack Troll", "!attack Troll", "!gear"));
             string burst = _host.Run("!attack Troll", "!gear");
-            Assert.Contains("burst", burst);
+            Assert.Contains("[status] Troll +Tyr's Mark", burst);
             Assert.Contains("[gear] Ymir charge 0,", burst);
             Assert.Contains("[gear] Runic_GearSpray", burst);
         }
@@ -103,14 +103,14 @@ namespace Runic.Tests
         }
 
         [Fact]
-        public void HitsTakenInInscribedArmourBurstItsRuneAtTheAttacker()
+        public void HitsTakenInInscribedArmourChargeItAndTheFifthBurstsItsRune()
         {
             AtStation(-160, "!give FineWood 10", "!give Bronze 3", "!give GreydwarfEye 13", "!place Runic_Station_Ext2 -159 -97", "!give HelmetBronze",
                 "!equip HelmetBronze", "!give Runic_Shard_T2 3", "!interact Runic_Station", "!click HelmetBronze", "!click Berkano", "!click Inscribe",
                 "!click Inscribe permanently", "!tick 5", "!close", "!spawn Troll");
             Assert.Contains("armour charge 4", _host.Run("!hitme Troll", "!hitme Troll", "!hitme Troll", "!hitme Troll", "!gear"));
             string burst = _host.Run("!hitme Troll", "!gear");
-            Assert.Contains("burst", burst);
+            Assert.Contains("[hit] Ymir heals", burst);
             Assert.Contains("armour charge 0", burst);
         }
 

@@ -7,15 +7,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FindObjectsSortMode { None }
     public enum LightType { Point = 2 }
     public enum LightShadows { None }
-
-    public partial class Object
-    {
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            Live<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
-    }
 
     public partial class GameObject
     {

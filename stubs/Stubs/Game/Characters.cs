@@ -30,6 +30,7 @@ public partial class Character : MonoBehaviour
     public void Update()
     {
         if (!m_dead) m_seman.Update(Time.deltaTime);
+        UpdateMotion(Time.deltaTime);
     }
 
     public void OnDestroy()
@@ -88,6 +89,7 @@ public partial class Character : MonoBehaviour
         m_hp = Mathf.Max(0f, m_hp - damage);
         HostLog.Print("[hit] " + GetHoverName() + " takes " + F(damage) + (attacker != null ? " from " + attacker.GetHoverName() : "")
             + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
+        OnHit(hit, damage);
         if (m_hp <= 0f) OnDeath();
     }
 
@@ -165,7 +167,7 @@ public partial class Player : Humanoid
     Skills m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Update() { base.Update(); UpdatePlayerCombat(Time.deltaTime); }
+    public new void Update() { base.Update(); UpdateHotbarInput(); UpdatePlayerCombat(Time.deltaTime); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }

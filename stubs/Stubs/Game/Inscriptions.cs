@@ -108,7 +108,7 @@ public partial class Character
         m_staggerDamage += damage;
         if (m_staggerDamage < StaggerLimit) return false;
         m_staggerDamage = 0f;
-        HostLog.Print("[hit] " + GetHoverName() + " is staggered");
+        Stagger(forceDirection);
         return true;
     }
 
@@ -204,7 +204,6 @@ public partial class Player
     // The stand-in's player keeps PvP off and has no dodge roll.
     public bool IsPVPEnabled() => false;
     public bool IsDodgeInvincible() => false;
-    public bool InCutscene() => false;
 
     // Stamina comes back while the guard is down.
     void UpdatePlayerCombat(float dt)
