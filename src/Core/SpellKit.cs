@@ -13,7 +13,7 @@ namespace CalneVio.Core
 
         /// <summary>
         /// Duration in tenths (0 = the effect's own). The owner of the target applies it, within
-        /// SpellCore's caps.
+        /// SpellCore's duration cap; the effect caps its own magnitude as it sets its level.
         /// </summary>
         public static void ApplyStatus(Character target, int hash, int durationTenths, float magnitude, bool resetTime)
         {
@@ -52,7 +52,7 @@ namespace CalneVio.Core
         private static void Receive(Character target, int hash, int durationTenths, float magnitude, bool resetTime)
         {
             int tenths = Mathf.Clamp(durationTenths, 0, Mathf.RoundToInt(SpellCore.MaxDuration * 10f));
-            target.GetSEMan().AddStatusEffect(hash, resetTime, tenths, Mathf.Clamp(magnitude, 0f, SpellCore.MaxMagnitude));
+            target.GetSEMan().AddStatusEffect(hash, resetTime, tenths, Mathf.Max(0f, magnitude));
         }
 
         /// <summary>An enemy of the caster; never null or the caster itself.</summary>

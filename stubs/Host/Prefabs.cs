@@ -21,13 +21,14 @@ namespace RunicHost
             db.m_StatusEffects.Add(Effect<StatusEffect>("Wet"));
             db.m_items.Add(Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket));
             // Each feature's donors live in a Prefabs.<Feature>.cs part of their own.
-            AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene);
+            AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene); AddHeimdallPrefabs(db, scene);
             AddInscriptionsPrefabs(db, scene); AddWorldPrefabs(db, scene);
         }
 
         static partial void AddItemsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddCastingPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddSpellPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddHeimdallPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddInscriptionsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddWorldPrefabs(ObjectDB db, ZNetScene scene);
 
@@ -41,6 +42,7 @@ namespace RunicHost
         public static GameObject Character<T>(string name, string displayName, global::Character.Faction faction, float health) where T : global::Character
         {
             GameObject go = Object(name);
+            go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<ZNetView>();
             go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             T c = go.AddComponent<T>();

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections;
 using BepInEx.Configuration;
 using CalneVio.Core;
-using CalneVio.Core.Data;
 using CalneVio.Core.Spells;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using CalneVio.Core;
-using CalneVio.Core.Data;
 using CalneVio.Core.Spells;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using CalneVio.Core;
-using CalneVio.Core.Data;
 using CalneVio.Core.Spells;
 using CalneVio.Core.Vfx;
 using UnityEngine;

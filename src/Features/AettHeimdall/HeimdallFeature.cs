@@ -139,7 +139,7 @@ namespace CalneVio.Features.AettHeimdall
             Configure(BurstName, "$runic_se_algizburst", "$runic_se_algizburst_tt", _burstSeconds.Value, MaxAbsorb);
         }
 
-        private static void Configure(string assetName, string nameTok, string ttTok, float seconds,
+        internal static void Configure(string assetName, string nameTok, string ttTok, float seconds,
             float maxAbsorb)
         {
             SpellEffects.Ensure<AlgizShield>(assetName, se =>

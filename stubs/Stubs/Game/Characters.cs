@@ -86,6 +86,7 @@ public partial class Character : MonoBehaviour
         m_hp = Mathf.Max(0f, m_hp - damage);
         HostLog.Print("[hit] " + GetHoverName() + " takes " + F(damage) + (attacker != null ? " from " + attacker.GetHoverName() : "")
             + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel)?.SetAttacker(attacker);
         if (m_hp <= 0f) OnDeath();
     }
 

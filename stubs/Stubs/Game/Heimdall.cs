@@ -1,0 +1,232 @@
+// Stand-in for the game's own code as Heimdall's aett reads it: absorb shields, status effects a hit carries,
+// bosses and tamed creatures, the monster AI's target, projectiles.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class StatusEffect
+{
+    public virtual void SetAttacker(Character attacker) { }
+    public float GetRemaningTime() => m_ttl - m_time;
+}
+
+public partial class SE_Stats
+{
+    public float m_staggerModifier;
+}
+
+// An absorb shield: takes the damage of hits until its total is spent, then breaks.
+public partial class SE_Shield : StatusEffect
+{
+    public float m_absorbDamage = 100f;
+    public float m_absorbDamagePerSkillLevel;
+    public float m_absorbDamageWorldLevel;
+    public float m_ttlPerItemLevel;
+    public Skills.SkillType m_levelUpSkillOnBreak;
+    public EffectList m_breakEffects = new EffectList();
+    public EffectList m_hitEffects = new EffectList();
+    float m_totalAbsorbDamage;
+    float m_damage;
+
+    public override void SetLevel(int itemLevel, float skillLevel)
+    {
+        m_totalAbsorbDamage = m_absorbDamage + m_absorbDamagePerSkillLevel * skillLevel;
+        m_ttl += m_ttlPerItemLevel * itemLevel;
+        m_damage = 0f;
+    }
+
+    public override void OnDamaged(HitData hit, Character attacker)
+    {
+        float total = hit.GetTotalDamage();
+        if (total <= 0f) return;
+        float absorbed = Mathf.Min(total, m_totalAbsorbDamage - m_damage);
+        m_damage += absorbed;
+        hit.ApplyModifier((total - absorbed) / total);
+        m_hitEffects.Create(hit.m_point, Quaternion.identity);
+        HostLog.Print("[status] " + m_character.GetHoverName() + " shield absorbs " + absorbed.ToString("0.#") + " (" + (m_totalAbsorbDamage - m_damage).ToString("0.#") + " left)");
+    }
+
+    public override bool IsDone()
+    {
+        if (m_damage < m_totalAbsorbDamage) return base.IsDone();
+        m_breakEffects.Create(m_character.GetCenterPoint(), Quaternion.identity);
+        return true;
+    }
+}
+
+public partial class Character
+{
+    public bool m_boss;
+    BaseAI m_baseAI;
+
+    public bool IsBoss() => m_boss;
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
+    public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
+    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
+    public Vector3 GetEyePoint() => GetCenterPoint() + Vector3.up * 0.6f;
+    public Vector3 GetHeadPoint() => GetEyePoint();
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+}
+
+public partial class HitData
+{
+    public int m_statusEffectHash;
+    public short m_itemLevel;
+    public float m_skillLevel;
+    public float m_skillRaiseAmount = 1f;
+
+    public HitData Clone() => (HitData)MemberwiseClone();
+}
+
+public partial class StaticTarget : MonoBehaviour { }
+
+public partial class BaseAI
+{
+    public float m_viewRange = 30f;
+    public bool m_sleeping;
+    bool m_alerted;
+
+    public bool IsSleeping() => m_sleeping;
+
+    public void SetAlerted(bool alert)
+    {
+        if (m_alerted == alert) return;
+        m_alerted = alert;
+        HostLog.Print("[ai] " + GetComponent<Character>().GetHoverName() + (alert ? " is alerted" : " calms down"));
+    }
+}
+
+// Every few seconds the monster picks the nearest enemy in view as its target; a target change is printed.
+public partial class MonsterAI : BaseAI
+{
+    public Character m_targetCreature;
+    public StaticTarget m_targetStatic;
+    public bool m_beenAtLastPos;
+    public float m_updateTargetTimer;
+    Character m_shownTarget;
+
+    public void Update()
+    {
+        Character self = GetComponent<Character>();
+        if (self == null || self.IsDead()) return;
+        if ((m_updateTargetTimer -= Time.deltaTime) <= 0f)
+        {
+            m_updateTargetTimer = 2f;
+            m_targetCreature = null;
+            float best = m_viewRange;
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                float d = Vector3.Distance(c.transform.position, transform.position);
+                if (!c.IsDead() && d < best && IsEnemy(self, c)) { best = d; m_targetCreature = c; }
+            }
+        }
+        if (m_targetCreature == m_shownTarget) return;
+        m_shownTarget = m_targetCreature;
+        HostLog.Print("[ai] " + self.GetHoverName() + (m_targetCreature != null ? " targets " + m_targetCreature.GetHoverName() : " loses its target"));
+    }
+}
+
+public interface IProjectile
+{
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+}
+
+// Flies at its velocity; the first thing in its path ends it: the character struck and (with a splash) every character
+// near the point take the hit; past its ttl it is gone.
+public partial class Projectile : IProjectile
+{
+    public float m_aoe;
+    public bool m_hitOwner;
+    public bool m_hitFriendly = true;
+    public bool m_doOwnerRaytest;
+    public float m_adrenaline;
+    public float m_ttl = 4f;
+    public string m_statusEffect = "";
+    public GameObject m_spawnOnHit;
+    public bool m_spawnOnTtl;
+    public bool m_respawnItemOnHit;
+    public ItemDrop.ItemData m_spawnItem;
+    public bool m_onlySpawnedProjectilesDealDamage;
+    public bool m_divideDamageBetweenProjectiles;
+    public bool m_projectilesInheritHitData;
+    public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
+    public EffectList m_spawnOnHitEffects = new EffectList();
+    Character m_owner;
+    Vector3 m_vel;
+    HitData m_hitData;
+    float m_time;
+    readonly RaycastHit[] m_hits = new RaycastHit[16];
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_hitData = hitData;
+        if (!string.IsNullOrEmpty(m_statusEffect)) m_hitData.m_statusEffectHash = m_statusEffect.GetStableHashCode();
+    }
+
+    public void Update()
+    {
+        if (m_hitData == null) return;
+        if ((m_time += Time.deltaTime) > m_ttl) { Remove(); return; }
+        Vector3 step = m_vel * Time.deltaTime;
+        int n = Physics.RaycastNonAlloc(transform.position, step, m_hits, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        System.Array.Sort(m_hits, 0, n, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
+        for (int i = 0; i < n; i++)
+        {
+            Character c = m_hits[i].collider != null ? m_hits[i].collider.GetComponentInParent<Character>() : null;
+            if (c != null && !CanHit(c)) continue;
+            OnHit(c, m_hits[i].point);
+            return;
+        }
+        transform.position += step;
+    }
+
+    bool CanHit(Character c) => !c.IsDead() && (c != m_owner || m_hitOwner) && (m_hitFriendly || BaseAI.IsEnemy(m_owner, c));
+
+    void OnHit(Character struck, Vector3 point)
+    {
+        var victims = new List<Character>();
+        if (struck != null) victims.Add(struck);
+        if (m_aoe > 0f)
+        {
+            var near = new List<Character>();
+            Character.GetCharactersInRange(point, m_aoe, near);
+            foreach (Character c in near) if (!victims.Contains(c) && CanHit(c)) victims.Add(c);
+        }
+        foreach (Character c in victims)
+        {
+            HitData hit = m_hitData.Clone();
+            hit.m_point = c.GetCenterPoint();
+            hit.m_dir = m_vel.normalized;
+            c.Damage(hit);
+        }
+        m_spawnOnHitEffects.Create(point, Quaternion.identity);
+        if (m_spawnOnHit != null) Instantiate(m_spawnOnHit, point, Quaternion.identity);
+        Remove();
+    }
+
+    void Remove()
+    {
+        m_hitData = null;
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}
+
+// The weather: the environment now running.
+public partial class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public EnvSetup m_currentEnv;
+
+    public void Awake() => instance = this;
+    public bool IsEnvironment(string name) => m_currentEnv != null && m_currentEnv.m_name == name;
+}
+
+public partial class EnvSetup
+{
+    public string m_name = "";
+}
