@@ -13,7 +13,7 @@ namespace CalneVio.Core
 
         /// <summary>
         /// Duration in tenths (0 = the effect's own). The owner of the target applies it, within
-        /// SpellCore's duration cap; the effect caps its own magnitude as it sets its level.
+        /// SpellCore's duration cap; the effect caps the magnitude itself (SpellStatus.MagnitudeOf).
         /// </summary>
         public static void ApplyStatus(Character target, int hash, int durationTenths, float magnitude, bool resetTime)
         {

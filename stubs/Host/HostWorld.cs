@@ -48,7 +48,7 @@ namespace RunicHost
             _commands["goto"] = a => Player.transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
             _commands["kill"] = a => { FindCharacter(a[1]).SetHealth(0f); Tick(1); };
             // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
-            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands(); AddHeimdallCommands();
+            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands();
             AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
         }
 
@@ -56,7 +56,6 @@ namespace RunicHost
         partial void AddItemsCommands();
         partial void AddCastingCommands();
         partial void AddSpellCommands();
-        partial void AddHeimdallCommands();
         partial void AddInscriptionsCommands();
         partial void AddUiCommands();
         partial void AddWorldCommands();
@@ -77,6 +76,8 @@ namespace RunicHost
             Prefabs.Build(prefabs.transform, db, scene);
             _main.AddComponent<ZoneSystem>();
             _main.AddComponent<MessageHud>();
+            _main.AddComponent<Game>();
+            _main.AddComponent<GameCamera>();
             _main.SetActive(true);
             prefabs.transform.SetParent(_main.transform, false);
 
@@ -86,6 +87,7 @@ namespace RunicHost
             var p = player.GetComponent<Player>();
             p.SetLocalPlayer();
             p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
+            Game.instance.GetPlayerProfile().LoadPlayerData(p);
             p.OnSpawned(false);
             if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
             Tick(1);

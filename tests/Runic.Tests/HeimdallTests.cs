@@ -1,195 +1,101 @@
+using System.Text.RegularExpressions;
 using CalneVio.Core;
 using UnityEngine;
 using Xunit;
 
 namespace Runic.Tests
 {
-    /// <summary>Heimdall's spells cast (and burst) on characters the host spawned, each test at its own spot.</summary>
     [Collection("host")]
     public sealed class HeimdallTests
     {
         private readonly HostFixture _host;
         public HeimdallTests(HostFixture host) { _host = host; }
 
-        private Player Me => _host.World.Player;
+        private string Lines(string lines) => lines.Length == 0 ? "" : _host.Run(lines.Split('|'));
 
-        /// <summary>A fresh player (full health, no effects) at x, facing +z.</summary>
-        private void Fresh(float x) => _host.Run("!goto " + x + " 0", "!respawn");
-
-        private Character Spawn(string prefab, float x, float z) => _host.World.Spawn(prefab, new Vector3(x, 0f, z));
-
-        /// <summary>Casts as the cast pipeline does: the registered spell, aimed at a character or a point.</summary>
-        private bool Cast(string rune, Character aim = null, Vector3? point = null)
+        private static void Expect(string output, params string[] expected)
         {
-            Vector3 at = point ?? (aim != null ? aim.GetCenterPoint() : Me.GetEyePoint() + Vector3.forward * 10f);
-            return SpellRegistry.Get(rune).Cast(new SpellContext
-            {
-                Caster = Me, Rune = RuneCatalog.Get(rune), AimPoint = at, AimDirection = (at - Me.GetEyePoint()).normalized, AimTarget = aim
-            });
+            foreach (string e in expected) Assert.Matches(new Regex(e, RegexOptions.Singleline), output);
         }
 
-        private void Burst(string rune, Character target) => SpellRegistry.Get(rune).Burst(new BurstContext
+        /// <summary>Only these runes learned and slotted, Heimdall's Aett at 70 (every spell in reach, power 1.7), no stagger left.</summary>
+        private void Ready(params string[] runes)
         {
-            Owner = Me, Target = target, Rune = RuneCatalog.Get(rune), ItemPower = 100f
-        });
+            CastingTests.Ready(_host, true, 0, runes);
+            _host.Run("runic_setskill me HeimdallsAett 70", "!wait 1");
+        }
 
-        private string Run(System.Action act, params string[] lines)
+        [Theory]
+        [InlineData("Isa", "!spawn Greyling 0 5|!aim Greyling", "!tick 5|!status Greyling", @"\[status\] Greyling \+Ice Lock", @"Ice Lock 6\.7s")]
+        [InlineData("Isa", "!spawn Eikthyr 0 5|!aim Eikthyr", "!tick 5|!status Eikthyr", @"Ice Lock 1\.9s")]
+        [InlineData("Isa", "!spawn Greyling 0 40|!aim Greyling", "!tick 5", @"\[center\] No target for that spell")]
+        [InlineData("Eihwaz", "", "!tick 5|!hit me 40", @"\[status\] Ymir \+Yew Bark", @"\[hit\] Ymir takes 23 ")]
+        [InlineData("Nauthiz", "", "!tick 5", @"\[center\] You are already at full health")]
+        [InlineData("Nauthiz", "!hit me 75|!wait 1.1", "!tick 5", @"\[hit\] Ymir heals 75 \(100/100\)")]
+        [InlineData("Hagalaz", "!spawn Greyling 0 40|!spawn Greyling 2.5 40|!spawn Greyling -2.5 40|!spawn Greyling 0 42.5|!spawn Greyling 0 37.5|!aim 0 40",
+            "!wait 4", @"\[hit\] Greyling takes 30\.6 from Ymir", @"^(?!.*(\[hit\] Ymir|Greyling \+Frost))")]
+        [InlineData("Jera", "", "!tick 5", @"\[center\] No foes in range")]
+        [InlineData("Jera", "!hit me 40|!spawn Greyling 2 0|!spawn Greyling -2 0", "!tick 5",
+            @"\[hit\] Greyling takes 34 from Ymir.*\[hit\] Greyling takes 34 from Ymir", @"\[hit\] Ymir heals 34")]
+        [InlineData("Perthro", "", "!tick 5", @"\[center\] Lot of", @"\[status\] Ymir \+Lot of")]
+        [InlineData("Algiz", "", "!tick 5|!hit me 100|!hit me 100", @"\[status\] Ymir \+Elk-Ward", @"shield absorbs 100 \(36 left\)",
+            @"shield absorbs 36 \(0 left\)\n\[hit\] Ymir takes 64 ", @"\[status\] Ymir -Elk-Ward")]
+        [InlineData("Sowilo", "", "!tick 5", @"\[center\] No foes in range")]
+        [InlineData("Sowilo", "!spawn Troll 3 0|!spawn Skeleton -3 0", "!tick 5", @"\[hit\] Troll takes 102 from Ymir", @"\[hit\] Skeleton takes 204 from Ymir")]
+        [InlineData("GjallarCall", "!spawn Skeleton 10 0|!spawn Greyling 11 0|!wait 1", "!tick 5|!status Skeleton|!wait 3|!chars",
+            @"\[status\] Skeleton \+Taunted", @"Taunted 10\.1s", @"\[status\] Ymir \+Gjallar Call", @"Skeleton hp 60/60 at \(1\.5, 0\)")]
+        [InlineData("FrostLance", "!spawn Troll 0 5|!spawn Troll 0 8|!spawn Troll 0 11|!aim Troll", "!wait 1",
+            @"\[hit\] Troll takes 81\.6 from Ymir.*\[hit\] Troll takes 61\.2 from Ymir", @"(Troll \+Lance-Chilled.*){2}", @"^(?!.*(Troll \+Lance-Chilled.*){3})")]
+        [InlineData("WardensAegis", "", "!tick 5|!hit me 100", @"\[status\] Ymir \+Warden's Aegis", @"shield absorbs 68 \(0 left\)\n\[hit\] Ymir takes 32 ",
+            @"\[status\] Ymir -Warden's Aegis")]
+        public void EachSpellCastsFromTheBookAsItsFileSays(string rune, string before, string after, params string[] expected)
+        {
+            Ready(rune);
+            Lines(before);
+            Expect(_host.Run("!press LeftAlt+Alpha1") + Lines(after), expected);
+        }
+
+        // Sirocco belongs to the Wastes, which are not loaded: its Cast runs as the cast pipeline would call it.
+        [Fact]
+        public void SiroccoScorchesTheConeAheadAndTheCreaturesThereLoseTheirTarget()
+        {
+            Ready();
+            Player me = _host.World.Player;
+            ISpell sirocco = SpellRegistry.Get("Sirocco");
+            var ctx = new SpellContext { Caster = me, Rune = RuneCatalog.Get("Sirocco"), AimDirection = Vector3.forward };
+            _host.Run("!spawn Skeleton 0 -5");
+            Assert.Contains("[center] No foes in range", Capture(() => Assert.False(sirocco.Cast(ctx))));
+            _host.Run("!spawn Skeleton 0 6");
+            string cast = Capture(() => Assert.True(sirocco.Cast(ctx))) + _host.Run("!wait 1.5", "!chars");
+            Expect(cast, @"\[hit\] Skeleton takes 36 from Ymir", @"\[status\] Skeleton \+Sand-Blind", @"Skeleton hp 24/60 at \(0, 6\)");
+            Expect(_host.Run("!wait 2", "!chars"), @"\[status\] Skeleton -Sand-Blind", @"Skeleton hp [\d.]+/60 at \(0, [1-3]");
+        }
+
+        private string Capture(System.Action act)
         {
             int from = _host.Output.Length;
             act();
-            _host.Run(lines);
             return _host.Output.Substring(from);
         }
 
-        private static float Ttl(Character c, string effect) => c.GetSEMan().GetStatusEffect(effect.GetStableHashCode()).m_ttl;
-
-        [Fact]
-        public void IsaRootsTheAimedFoeShorterOnABossRefusesWithoutOneAndItsBurstSlows()
+        [Theory]
+        [InlineData("!burst Isa Troll 100", @"\[status\] Troll \+Rime")]
+        [InlineData("!burst Eihwaz me 100", @"\[status\] Ymir \+Barkskin")]
+        [InlineData("!hit me 60|!burst Nauthiz me 100", @"\[hit\] Ymir heals 20\.4")]
+        [InlineData("!burst Hagalaz Troll 100", @"\[hit\] Troll takes 42\.5 from Ymir")]
+        [InlineData("!hit me 50|!burst Jera Troll 100", @"\[hit\] Troll takes 20\.4 from Ymir", @"\[hit\] Ymir heals 20\.4")]
+        [InlineData("!burst Perthro me 100", @"\[status\] Ymir \+Lesser Lot of")]
+        [InlineData("!burst Algiz me 100|!status me", @"\[status\] Ymir \+Elk-Horn")]
+        [InlineData("!burst Sowilo Troll 100", @"\[hit\] Troll takes 51 from Ymir")]
+        [InlineData("!burst GjallarCall me 100", @"\[status\] Ymir \+Horn-Note")]
+        [InlineData("!burst FrostLance Troll 100", @"\[hit\] Troll takes 42\.5 from Ymir")]
+        [InlineData("!burst WardensAegis me 100|!hit me 60", @"\[status\] Ymir \+Warden's Guard", @"shield absorbs 51 \(0 left\)")]
+        [InlineData("!burst Sirocco Troll 100", @"\[hit\] Troll takes 42\.5 from Ymir")]
+        public void EachBurstRunsWhenCalledWithABurstContext(string lines, params string[] expected)
         {
-            Fresh(1000);
-            Character grey = Spawn("Greyling", 1000, 5), boss = Spawn("Eikthyr", 1003, 5);
-            Assert.Contains("[status] Greyling +Ice Lock", Run(() => Assert.True(Cast("Isa", grey)), "!tick"));
-            Assert.Equal(4f, Ttl(grey, "Runic_SE_Isa"), 2);
-            Assert.True(Cast("Isa", boss));
-            Assert.Equal(1.2f, Ttl(boss, "Runic_SE_Isa"), 2);
-            Assert.Contains("[center] No target for that spell", Run(() => Assert.False(Cast("Isa"))));
-            Assert.Contains("[status] Greyling +Rime", Run(() => Burst("Isa", grey)));
-        }
-
-        [Fact]
-        public void EihwazTakesAQuarterOffEveryBlowAndItsBurstAddsBark()
-        {
-            Fresh(1200);
-            string printed = Run(() => Assert.True(Cast("Eihwaz")), "!hit me 40");
-            Assert.Contains("[status] Ymir +Yew Bark", printed);
-            Assert.Contains("[hit] Ymir takes 30", printed);
-            Assert.Contains("[status] Ymir +Barkskin", Run(() => Burst("Eihwaz", null)));
-        }
-
-        [Fact]
-        public void NauthizIsRefusedAtFullHealthAndHealsMoreTheLowerHealthIs()
-        {
-            Fresh(1400);
-            Assert.Contains("[center] You are already at full health", Run(() => Assert.False(Cast("Nauthiz"))));
-            _host.Run("!hit me 75");
-            // 25% health: 30 x (1 + 2 x 0.75) = 75.
-            Assert.Contains("[hit] Ymir heals 75 (100/100)", Run(() => Assert.True(Cast("Nauthiz"))));
-            _host.Run("!hit me 60");
-            Assert.Contains("[hit] Ymir heals 12", Run(() => Burst("Nauthiz", null)));
-        }
-
-        [Fact]
-        public void HagalazDropsItsHailOnTheFoesAroundTheAimPointAndNotOnTheCaster()
-        {
-            Fresh(1600);
-            for (int i = -1; i <= 1; i++)
-                for (int j = -1; j <= 1; j++)
-                    Spawn("Greyling", 1600 + i * 2.5f, 12 + j * 2.5f);
-            string printed = Run(() => Assert.True(Cast("Hagalaz", null, new Vector3(1600, 0, 12))), "!wait 4");
-            Assert.Contains("[hit] Greyling takes 18 from Ymir", printed);
-            Assert.DoesNotContain("[hit] Ymir", printed);
-        }
-
-        [Fact]
-        public void JeraDrainsTheFoesNearAndHealsAShareAndIsRefusedWithNone()
-        {
-            Assert.Contains("[center] No foes in range", Run(() => { Fresh(1800); Assert.False(Cast("Jera")); }));
-            _host.Run("!hit me 50");
-            Spawn("Greyling", 1802, 0); Spawn("Greyling", 1798, 0);
-            string printed = Run(() => Assert.True(Cast("Jera")));
-            Assert.Contains("[hit] Greyling takes 20 from Ymir", printed);
-            Assert.Contains("[hit] Ymir heals 20", printed);
-        }
-
-        [Fact]
-        public void PerthroGrantsARandomBoonAndItsBurstALesserOneOfAnotherKind()
-        {
-            Fresh(2000);
-            Assert.Matches(@"\[status\] Ymir \+Lot of", Run(() => Assert.True(Cast("Perthro"))));
-            Assert.Matches(@"\[status\] Ymir \+Lesser Lot of", Run(() => Burst("Perthro", null)));
-        }
-
-        [Fact]
-        public void AlgizWardsTheCasterAndTheWardBreaksWhenItsAbsorbIsSpent()
-        {
-            Fresh(2200);
-            string printed = Run(() => Assert.True(Cast("Algiz")), "!hit me 50", "!hit me 50");
-            Assert.Contains("[status] Ymir +Elk-Ward", printed);
-            Assert.Contains("[status] Ymir shield absorbs 50 (30 left)", printed);
-            Assert.Contains("[hit] Ymir takes 20", printed);
-            Assert.Contains("[status] Ymir -Elk-Ward", printed);
-            Assert.Contains("[status] Ymir +Elk-Horn", Run(() => Burst("Algiz", null)));
-        }
-
-        [Fact]
-        public void SowiloBurnsEveryFoeAroundWithSpiritAndTheUndeadDouble()
-        {
-            Fresh(2400);
-            Assert.Contains("[center] No foes in range", Run(() => Assert.False(Cast("Sowilo"))));
-            Character boss = Spawn("Eikthyr", 2403, 0);
-            Spawn("Skeleton", 2397, 0);
-            string printed = Run(() => Assert.True(Cast("Sowilo")));
-            Assert.Contains("[hit] Eikthyr takes 60 from Ymir", printed);
-            Assert.Contains("[hit] Skeleton takes 120 from Ymir (0/60)", printed);
-            Assert.Contains("[hit] Eikthyr takes 30 from Ymir", Run(() => Burst("Sowilo", boss)));
-        }
-
-        [Fact]
-        public void GjallarCallTurnsTheCreaturesNearOnTheCasterAndSteelsHim()
-        {
-            Fresh(2600);
-            var brain = (MonsterAI)Spawn("Skeleton", 2610, 0).GetBaseAI();
-            Spawn("Greyling", 2611, 0);
-            Assert.Contains("[ai] Skeleton targets Greyling", _host.Run("!tick 2"));
-            string printed = Run(() => Assert.True(Cast("GjallarCall")), "!tick 2");
-            Assert.Contains("[status] Skeleton +Taunted", printed);
-            Assert.Contains("[ai] Skeleton targets Ymir", printed);
-            Assert.Contains("[status] Ymir +Gjallar Call", printed);
-            _host.Run("!wait 5");
-            Assert.Same(Me, brain.m_targetCreature);
-            Assert.Contains("[status] Ymir +Horn-Note", Run(() => Burst("GjallarCall", null)));
-        }
-
-        [Fact]
-        public void FrostLancePiercesTwoFoesInLineWeakerTheSecondAndSlowsThem()
-        {
-            Fresh(2800);
-            Spawn("Greyling", 2800, 5);
-            Character second = Spawn("Greyling", 2800, 8);
-            Spawn("Greyling", 2800, 11);
-            string printed = Run(() => Assert.True(Cast("FrostLance", null, new Vector3(2800, 1.35f, 20))), "!wait 1");
-            Assert.Contains("[hit] Greyling takes 48 from Ymir", printed);
-            Assert.Contains("[hit] Greyling takes 36 from Ymir", printed);
-            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(printed, @"\+Lance-Chilled").Count);
-            Assert.Contains("[hit] Greyling takes 25 from Ymir", Run(() => Burst("FrostLance", second)));
-        }
-
-        [Fact]
-        public void WardensAegisWardsEveryoneInRangeWithTheSmallerWard()
-        {
-            Fresh(3000);
-            string printed = Run(() => Assert.True(Cast("WardensAegis")), "!hit me 50");
-            Assert.Contains("[status] Ymir +Warden's Aegis", printed);
-            Assert.Contains("[status] Ymir shield absorbs 40 (0 left)", printed);
-            Assert.Contains("[status] Ymir -Warden's Aegis", printed);
-            Assert.Contains("[status] Ymir +Warden's Guard", Run(() => Burst("WardensAegis", null)));
-        }
-
-        [Fact]
-        public void SiroccoScorchesTheConeInFrontAndTheCreaturesThereLoseTheirTarget()
-        {
-            Fresh(3200);
-            Spawn("Skeleton", 3200, -5);
-            Assert.Contains("[center] No foes in range", Run(() => Assert.False(Cast("Sirocco"))));
-            Character skel = Spawn("Skeleton", 3200, 5);
-            Spawn("Greyling", 3201, 6);
-            _host.Run("!tick 2");
-            string printed = Run(() => Assert.True(Cast("Sirocco")), "!tick 2");
-            Assert.Contains("[hit] Skeleton takes 36 from Ymir", printed);
-            Assert.Contains("[status] Skeleton +Sand-Blind", printed);
-            Assert.Contains("[ai] Skeleton loses its target", printed);
-            Assert.Contains("[ai] Skeleton targets", _host.Run("!wait 3"));
-            Assert.Contains("[hit] Skeleton takes 25 from Ymir", Run(() => Burst("Sirocco", skel)));
+            Ready();
+            _host.Run("!spawn Troll 0 3");
+            Expect(Lines(lines), expected);
         }
     }
 }

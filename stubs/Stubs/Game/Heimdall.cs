@@ -1,12 +1,12 @@
-// Stand-in for the game's own code as Heimdall's aett reads it: absorb shields, status effects a hit carries,
-// bosses and tamed creatures, the monster AI's target, projectiles.
+// Stand-in for the game's own code as Heimdall's aett reads it: absorb shields, the level and attacker of the status
+// effect a hit carries, projectiles, the weather.
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public partial class StatusEffect
 {
     public virtual void SetAttacker(Character attacker) { }
-    public float GetRemaningTime() => m_ttl - m_time;
 }
 
 public partial class SE_Stats
@@ -42,7 +42,7 @@ public partial class SE_Shield : StatusEffect
         m_damage += absorbed;
         hit.ApplyModifier((total - absorbed) / total);
         m_hitEffects.Create(hit.m_point, Quaternion.identity);
-        HostLog.Print("[status] " + m_character.GetHoverName() + " shield absorbs " + absorbed.ToString("0.#") + " (" + (m_totalAbsorbDamage - m_damage).ToString("0.#") + " left)");
+        HostLog.Print("[status] " + m_character.GetHoverName() + " shield absorbs " + absorbed.ToString("0.#", CultureInfo.InvariantCulture) + " (" + (m_totalAbsorbDamage - m_damage).ToString("0.#", CultureInfo.InvariantCulture) + " left)");
     }
 
     public override bool IsDone()
@@ -55,25 +55,12 @@ public partial class SE_Shield : StatusEffect
 
 public partial class Character
 {
-    public bool m_boss;
-    BaseAI m_baseAI;
-
-    public bool IsBoss() => m_boss;
-    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
-    public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
-    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
-    public Vector3 GetEyePoint() => GetCenterPoint() + Vector3.up * 0.6f;
     public Vector3 GetHeadPoint() => GetEyePoint();
-}
-
-public static partial class ZDOVars
-{
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
 }
 
 public partial class HitData
 {
-    public int m_statusEffectHash;
     public short m_itemLevel;
     public float m_skillLevel;
     public float m_skillRaiseAmount = 1f;
@@ -81,52 +68,10 @@ public partial class HitData
     public HitData Clone() => (HitData)MemberwiseClone();
 }
 
-public partial class StaticTarget : MonoBehaviour { }
-
 public partial class BaseAI
 {
-    public float m_viewRange = 30f;
-    public bool m_sleeping;
-    bool m_alerted;
-
-    public bool IsSleeping() => m_sleeping;
-
-    public void SetAlerted(bool alert)
-    {
-        if (m_alerted == alert) return;
-        m_alerted = alert;
-        HostLog.Print("[ai] " + GetComponent<Character>().GetHoverName() + (alert ? " is alerted" : " calms down"));
-    }
-}
-
-// Every few seconds the monster picks the nearest enemy in view as its target; a target change is printed.
-public partial class MonsterAI : BaseAI
-{
-    public Character m_targetCreature;
-    public StaticTarget m_targetStatic;
-    public bool m_beenAtLastPos;
-    public float m_updateTargetTimer;
-    Character m_shownTarget;
-
-    public void Update()
-    {
-        Character self = GetComponent<Character>();
-        if (self == null || self.IsDead()) return;
-        if ((m_updateTargetTimer -= Time.deltaTime) <= 0f)
-        {
-            m_updateTargetTimer = 2f;
-            m_targetCreature = null;
-            float best = m_viewRange;
-            foreach (Character c in Character.GetAllCharacters())
-            {
-                float d = Vector3.Distance(c.transform.position, transform.position);
-                if (!c.IsDead() && d < best && IsEnemy(self, c)) { best = d; m_targetCreature = c; }
-            }
-        }
-        if (m_targetCreature == m_shownTarget) return;
-        m_shownTarget = m_targetCreature;
-        HostLog.Print("[ai] " + self.GetHoverName() + (m_targetCreature != null ? " targets " + m_targetCreature.GetHoverName() : " loses its target"));
-    }
+    // The stand-in's creatures never sleep.
+    public bool IsSleeping() => false;
 }
 
 public interface IProjectile
