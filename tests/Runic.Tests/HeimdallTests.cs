@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using CalneVio.Core;
-using UnityEngine;
 using Xunit;
 
 namespace Runic.Tests
@@ -48,34 +46,15 @@ namespace Runic.Tests
             @"\[hit\] Troll takes 81\.6 from Ymir.*\[hit\] Troll takes 61\.2 from Ymir", @"(Troll \+Lance-Chilled.*){2}", @"^(?!.*(Troll \+Lance-Chilled.*){3})")]
         [InlineData("WardensAegis", "", "!tick 5|!hit me 100", @"\[status\] Ymir \+Warden's Aegis", @"shield absorbs 68 \(0 left\)\n\[hit\] Ymir takes 32 ",
             @"\[status\] Ymir -Warden's Aegis")]
+        // Sirocco belongs to the Wastes, which are not loaded here; an admin's grant still teaches it.
+        [InlineData("Sirocco", "!spawn Troll 0 -5", "!tick 5", @"\[center\] No foes in range")]
+        [InlineData("Sirocco", "!spawn Troll 0 6|!aim Troll", "!wait 1.5|!chars|!wait 2|!chars", @"\[hit\] Troll takes 61\.2 from Ymir",
+            @"\[status\] Troll \+Sand-Blind", @"Troll hp 538\.8/600 at \(0, 5\.\d\).*-Sand-Blind.*Troll hp 538\.8/600 at \(0, 1\.5\)")]
         public void EachSpellCastsFromTheBookAsItsFileSays(string rune, string before, string after, params string[] expected)
         {
             Ready(rune);
             Lines(before);
             Expect(_host.Run("!press LeftAlt+Alpha1") + Lines(after), expected);
-        }
-
-        // Sirocco belongs to the Wastes, which are not loaded: its Cast runs as the cast pipeline would call it.
-        [Fact]
-        public void SiroccoScorchesTheConeAheadAndTheCreaturesThereLoseTheirTarget()
-        {
-            Ready();
-            Player me = _host.World.Player;
-            ISpell sirocco = SpellRegistry.Get("Sirocco");
-            var ctx = new SpellContext { Caster = me, Rune = RuneCatalog.Get("Sirocco"), AimDirection = Vector3.forward };
-            _host.Run("!spawn Skeleton 0 -5");
-            Assert.Contains("[center] No foes in range", Capture(() => Assert.False(sirocco.Cast(ctx))));
-            _host.Run("!spawn Skeleton 0 6");
-            string cast = Capture(() => Assert.True(sirocco.Cast(ctx))) + _host.Run("!wait 1.5", "!chars");
-            Expect(cast, @"\[hit\] Skeleton takes 36 from Ymir", @"\[status\] Skeleton \+Sand-Blind", @"Skeleton hp 24/60 at \(0, 6\)");
-            Expect(_host.Run("!wait 2", "!chars"), @"\[status\] Skeleton -Sand-Blind", @"Skeleton hp [\d.]+/60 at \(0, [1-3]");
-        }
-
-        private string Capture(System.Action act)
-        {
-            int from = _host.Output.Length;
-            act();
-            return _host.Output.Substring(from);
         }
 
         [Theory]
