@@ -87,6 +87,14 @@ namespace Runic.Tests
         }
 
         [Fact]
+        public void AnArrowFromAnInscribedBowChargesItOnce()
+        {
+            AtStation(-190, "!give Bow", "!equip Bow");
+            Inscribe("Crude bow", "Tiwaz");
+            Assert.Contains("[gear] Ymir charge 1,", _host.Run("!close", "!spawn Troll -190 -92", "!attack Troll", "!gear"));
+        }
+
+        [Fact]
         public void AHeldBlockAddsOneAParryMoreAndABrokenGuardNothing()
         {
             AtStation(-150);

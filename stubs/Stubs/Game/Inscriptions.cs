@@ -297,58 +297,9 @@ public partial class Attack
         if (m_attackProjectile == null) return;
         Transform t = m_character.transform;
         Vector3 from = m_character.GetCenterPoint() + t.forward * 0.5f;
-        var p = UnityEngine.Object.Instantiate(m_attackProjectile, from, t.rotation).GetComponent<Projectile>();
-        p.m_owner = m_character;
-        p.m_weapon = m_weapon;
-        p.m_damage = m_weapon.GetDamage();
-        p.m_vel = t.forward * m_projectileVel;
-    }
-}
-
-// A shot in flight: it moves with its velocity each frame and hits the first character it passes through.
-public partial class Projectile
-{
-    public Character m_owner;
-    public ItemDrop.ItemData m_weapon;
-    public HitData.DamageTypes m_damage;
-    public Vector3 m_vel;
-    public float m_ttl = 4f;
-    bool m_didHit;
-
-    public void Update()
-    {
-        if (m_didHit) return;
-        Vector3 from = transform.position, to = from + m_vel * Time.deltaTime;
-        foreach (Character c in Character.GetAllCharacters().ToList())
-        {
-            var col = c.GetComponent<Collider>();
-            if (c == m_owner || c.IsDead() || col == null) continue;
-            for (float s = 0f; s <= 1f; s += 0.125f)
-            {
-                Vector3 p = Vector3.Lerp(from, to, s);
-                if (col.Distance(p) > 0f) continue;
-                OnHit(col, p, false, -m_vel.normalized);
-                return;
-            }
-        }
-        transform.position = to;
-        m_ttl -= Time.deltaTime;
-        if (m_ttl <= 0f) { m_didHit = true; ZNetScene.instance.Destroy(gameObject); }
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
-    {
-        m_didHit = true;
-        Character c = collider != null ? collider.GetComponent<Character>() : null;
-        if (c != null)
-        {
-            var hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_dir = m_vel.normalized, m_blockable = true, m_dodgeable = true,
-                m_hitType = HitData.HitType.PlayerHit };
-            hit.SetAttacker(m_owner);
-            c.Damage(hit);
-        }
-        ZNetScene.instance.Destroy(gameObject);
+        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_blockable = true, m_dodgeable = true, m_hitType = HitData.HitType.PlayerHit };
+        hit.SetAttacker(m_character);
+        UnityEngine.Object.Instantiate(m_attackProjectile, from, t.rotation).GetComponent<Projectile>().Setup(m_character, t.forward * m_projectileVel, 0f, hit, m_weapon, null);
     }
 }
 
