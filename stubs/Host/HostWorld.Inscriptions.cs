@@ -1,5 +1,5 @@
 // Stand-in for the player's part in the inscription jobs: seeing and clicking what the IMGUI drew, closing the inventory,
-// upgrading an item at the open station, attacking with the held item, raising the guard, being hit, looking at items and gear.
+// upgrading an item at the open station, attacking with the held item, raising the guard, looking at items and gear.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -20,7 +20,6 @@ namespace RunicHost
             AddCommand("upgrade", a => Upgrade(a[1]));
             AddCommand("attack", a => Attack(a[1]));
             AddCommand("block", a => { Player.m_blocking = a.Length < 2 || a[1] != "off"; Tick(1); });
-            AddCommand("hitme", a => HitMe(a[1], a.Length > 2 ? F(a[2]) : 10f));
             AddCommand("tooltip", a =>
             {
                 ItemDrop.ItemData i = Held(a[1]);
@@ -70,20 +69,6 @@ namespace RunicHost
                 Player.transform.position = target.transform.position - to.normalized * weapon.m_shared.m_attack.m_attackRange * 0.8f;
             if (!Player.StartAttack(target, false)) { HostLog.Print("[host] cannot attack now"); return; }
             Tick(60);
-        }
-
-        /// <summary>The character turns to the player and strikes (blunt damage).</summary>
-        public void HitMe(string name, float damage)
-        {
-            global::Character c = FindCharacter(name);
-            if (c == null) { HostLog.Print("[host] no " + name); return; }
-            Vector3 to = Player.transform.position - c.transform.position;
-            if (to.sqrMagnitude > 0.01f) c.transform.rotation = Quaternion.LookRotation(to.normalized);
-            var hit = new HitData { m_damage = new HitData.DamageTypes { m_blunt = damage }, m_point = Player.GetCenterPoint(), m_dir = to.normalized,
-                m_blockable = true, m_dodgeable = true, m_hitType = HitData.HitType.EnemyHit };
-            hit.SetAttacker(c);
-            Player.Damage(hit);
-            Tick(1);
         }
 
         /// <summary>The inventory grid (while open) and the hotbar: each filled slot, with the badge on it.</summary>

@@ -20,7 +20,7 @@ namespace RunicHost
             AddCommand("hit", a =>
             {
                 global::Character c = FindCharacter(a[1]);
-                var hit = new HitData { m_point = c.GetCenterPoint(), m_dir = -c.transform.forward };
+                var hit = new HitData { m_point = c.GetCenterPoint(), m_dir = -c.transform.forward, m_blockable = true, m_dodgeable = true };
                 hit.m_damage.m_blunt = F(a[2]);
                 if (a.Length > 3 && a[3] != "-") hit.SetAttacker(FindCharacter(a[3]));
                 if (a.Length > 4) hit.m_statusEffectHash = a[4].GetStableHashCode();

@@ -87,7 +87,7 @@ namespace Runic.Tests
         }
 
         [Fact]
-        public void AnArrowFromAnInscribedBowChargesItOnce()
+        public void AnArrowFromAnInscribedBowChargesIt()
         {
             AtStation(-190, "!give Bow", "!equip Bow");
             Inscribe("Crude bow", "Tiwaz");
@@ -101,11 +101,11 @@ namespace Runic.Tests
             Inscribe("Wood shield", "Tiwaz");
             InscriptionsFeature.ParryChargeHits.Value = 2;
             _host.Run("!close", "!equip ShieldWood", "!spawn Troll", "!block");
-            Assert.Contains("parries", _host.Run("!hitme Troll 5"));
+            Assert.Contains("parries", _host.Run("!hit me 5 Troll"));
             Assert.Contains("[gear] Ymir charge 2,", _host.Run("!gear"));
-            _host.Run("!wait 1", "!hitme Troll 5");
+            _host.Run("!wait 1", "!hit me 5 Troll");
             Assert.Contains("[gear] Ymir charge 3,", _host.Run("!gear"));
-            _host.Run("!hitme Troll 40");
+            _host.Run("!hit me 40 Troll");
             Assert.Contains("[gear] Ymir charge 3,", _host.Run("!gear"));
             InscriptionsFeature.ParryChargeHits.Value = 1;
         }
@@ -116,8 +116,8 @@ namespace Runic.Tests
             AtStation(-160, "!give FineWood 10", "!give Bronze 3", "!give GreydwarfEye 13", "!place Runic_Station_Ext2 -159 -97", "!give HelmetBronze",
                 "!equip HelmetBronze", "!give Runic_Shard_T2 3", "!interact Runic_Station", "!click HelmetBronze", "!click Berkano", "!click Inscribe",
                 "!click Inscribe permanently", "!tick 5", "!close", "!spawn Troll");
-            Assert.Contains("armour charge 4", _host.Run("!hitme Troll", "!hitme Troll", "!hitme Troll", "!hitme Troll", "!gear"));
-            string burst = _host.Run("!hitme Troll", "!gear");
+            Assert.Contains("armour charge 4", _host.Run("!hit me 10 Troll", "!hit me 10 Troll", "!hit me 10 Troll", "!hit me 10 Troll", "!gear"));
+            string burst = _host.Run("!hit me 10 Troll", "!gear");
             Assert.Contains("[hit] Ymir heals", burst);
             Assert.Contains("armour charge 0", burst);
         }
