@@ -53,6 +53,7 @@ namespace RunicHost
             InventoryGui.instance.m_craftRecipe = recipe;
             InventoryGui.instance.m_craftUpgradeItem = held;
             InventoryGui.instance.DoCrafting(Player);
+            InventoryGui.instance.m_craftUpgradeItem = null;
             Tick(1);
         }
 

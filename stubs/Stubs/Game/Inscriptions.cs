@@ -432,7 +432,6 @@ public partial class InventoryGui
         made.m_quality = quality;
         player.ConsumeResources(m_craftRecipe.m_resources, quality);
         if (equipped) player.EquipItem(made);
-        m_craftUpgradeItem = made;
         player.Message(MessageHud.MessageType.TopLeft, "Upgraded " + Localization.instance.Localize(made.m_shared.m_name) + " to quality " + quality);
     }
 }
