@@ -37,7 +37,7 @@ namespace RunicHost
         {
             var socket = new PeerSocket("Steam_7656119" + (_peers.Count + 2).ToString("0000000000"));
             var peer = new ZNetPeer(socket) { m_uid = Utils.GenerateUID(), m_playerName = name };
-            ZDO character = ZDOMan.instance.CreateNewZDO(Player.transform.position + Vector3.right * 2f, "Player".GetStableHashCode());
+            ZDO character = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Player.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<ZNetView>().GetZDO();
             character.SetOwner(peer.m_uid);
             character.Set(ZDOVars.s_playerID, (long)(1000 + _peers.Count));
             character.Set(ZDOVars.s_playerName, name);

@@ -48,7 +48,7 @@ namespace RunicHost
             _commands["goto"] = a => Player.transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
             _commands["kill"] = a => { FindCharacter(a[1]).SetHealth(0f); Tick(1); };
             // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
-            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands();
+            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands(); AddFreyrCommands();
             AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
         }
 
@@ -56,6 +56,7 @@ namespace RunicHost
         partial void AddItemsCommands();
         partial void AddCastingCommands();
         partial void AddSpellCommands();
+        partial void AddFreyrCommands();
         partial void AddInscriptionsCommands();
         partial void AddUiCommands();
         partial void AddWorldCommands();

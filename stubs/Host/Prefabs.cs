@@ -21,13 +21,14 @@ namespace RunicHost
             db.m_StatusEffects.Add(Effect<StatusEffect>("Wet"));
             db.m_items.Add(Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket));
             // Each feature's donors live in a Prefabs.<Feature>.cs part of their own.
-            AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene);
+            AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene); AddFreyrPrefabs(db, scene);
             AddInscriptionsPrefabs(db, scene); AddWorldPrefabs(db, scene);
         }
 
         static partial void AddItemsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddCastingPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddSpellPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddFreyrPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddInscriptionsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddWorldPrefabs(ObjectDB db, ZNetScene scene);
 

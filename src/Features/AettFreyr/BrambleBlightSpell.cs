@@ -46,7 +46,7 @@ namespace CalneVio.Features.AettFreyr
         /// is not enough to be snared, same rule as Cold Snap.</summary>
         public override void ItemStage()
         {
-            SpellEffects.Ensure(SlowName, se =>
+            SpellEffects.Ensure<ScaledStats>(SlowName, se =>
             {
                 // The slow lasts 2.5 s, longer than the 1 s pulse, so it never lapses between
                 // pulses while a foe stays inside. It also lingers up to 2.5 s after the foe steps

@@ -38,7 +38,7 @@ namespace CalneVio.Features.AettFreyr
 
         public override void ItemStage()
         {
-            _se = SpellEffects.Ensure(EffectName, se =>
+            _se = SpellEffects.Ensure<ScaledStats>(EffectName, se =>
             {
                 se.m_name = Tok + "_se";
                 se.m_tooltip = Tok + "_se_tip";
@@ -55,7 +55,7 @@ namespace CalneVio.Features.AettFreyr
                 se.MaxMagnitude = 3f;
                 SpellEffects.BorrowIcon(se, "MeadHealthMinor", "Raspberry");
             });
-            _burstSe = SpellEffects.Ensure(BurstEffectName, se =>
+            _burstSe = SpellEffects.Ensure<ScaledStats>(BurstEffectName, se =>
             {
                 se.m_name = Tok + "_burst_se";
                 se.m_tooltip = Tok + "_burst_se_tip";

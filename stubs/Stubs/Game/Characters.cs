@@ -29,7 +29,7 @@ public partial class Character : MonoBehaviour
 
     public void Update()
     {
-        if (!m_dead) m_seman.Update(Time.deltaTime);
+        if (!m_dead) { m_seman.Update(Time.deltaTime); UpdateMotion(Time.deltaTime); }
     }
 
     public void OnDestroy()
@@ -86,6 +86,7 @@ public partial class Character : MonoBehaviour
         m_hp = Mathf.Max(0f, m_hp - damage);
         HostLog.Print("[hit] " + GetHoverName() + " takes " + F(damage) + (attacker != null ? " from " + attacker.GetHoverName() : "")
             + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
+        OnHitTaken(hit, attacker, damage);
         if (m_hp <= 0f) OnDeath();
     }
 

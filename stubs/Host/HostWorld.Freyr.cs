@@ -1,0 +1,33 @@
+// Stand-in for the world's part in Freyr's jobs: a character is hurt or catches an affliction, and another player's
+// machine sends the server a Runic message.
+using System.Globalization;
+
+namespace RunicHost
+{
+    public sealed partial class HostWorld
+    {
+        partial void AddFreyrCommands()
+        {
+            AddCommand("hit", a =>
+            {
+                global::Character target = FindCharacter(a[1]);
+                target.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = F(a[2]) }, m_point = target.GetCenterPoint() });
+                Tick(1);
+            });
+            AddCommand("effect", a => { FindCharacter(a[1]).GetSEMan().AddStatusEffect(a[2].GetStableHashCode(), true); Tick(1); });
+            // !send NAME MESSAGE ARG...: a number goes as an int, @NAME as that character's id, anything else as a string.
+            AddCommand("send", a =>
+            {
+                var pkg = new ZPackage();
+                for (int i = 3; i < a.Length; i++)
+                {
+                    if (a[i].StartsWith("@")) pkg.Write(FindCharacter(a[i].Substring(1)).GetZDOID());
+                    else if (int.TryParse(a[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) pkg.Write(n);
+                    else pkg.Write(a[i]);
+                }
+                _peers[a[1]].m_rpc.Invoke(a[2], pkg);
+                Tick(2);
+            });
+        }
+    }
+}
