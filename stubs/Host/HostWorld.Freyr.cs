@@ -1,5 +1,5 @@
 // Stand-in for the world's part in Freyr's jobs: a character is hurt or catches an affliction, and another player's
-// machine sends the server a Runic message.
+// machine puts on an item or sends the server a Runic message.
 using System.Globalization;
 
 namespace RunicHost
@@ -15,6 +15,12 @@ namespace RunicHost
                 Tick(1);
             });
             AddCommand("effect", a => { FindCharacter(a[1]).GetSEMan().AddStatusEffect(a[2].GetStableHashCode(), true); Tick(1); });
+            AddCommand("wear", a =>
+            {
+                var other = (Humanoid)FindCharacter(a[1]);
+                if (other.EquipItem(ObjectDB.instance.GetItemPrefab(a[2]).GetComponent<ItemDrop>().m_itemData.Clone())) HostLog.Print("[inv] " + other.GetHoverName() + " wears " + a[2]);
+                Tick(1);
+            });
             // !send NAME MESSAGE ARG...: a number goes as an int, @NAME as that character's id, anything else as a string.
             AddCommand("send", a =>
             {

@@ -194,8 +194,7 @@ namespace Runic.Tests
         public void WunjosCleanseCrossesTheNetworkOnlyAfterARecentCastAndInRange()
         {
             At(5000);
-            _host.Run("!join Sigrun", "runic_grant Sigrun Wunjo", "runic_setskill Sigrun all 60", "!effect me Poison");
-            _host.World.FindCharacter("Sigrun").m_nview.GetZDO().Set(ZDOVars.s_trinketItem, RunicHash.Of("Runic_Spellbook"));
+            _host.Run("!join Sigrun", "!wear Sigrun Runic_Spellbook", "runic_grant Sigrun Wunjo", "runic_setskill Sigrun all 60", "!effect me Poison");
             Assert.DoesNotContain("-Poison", _host.Run("!send Sigrun Runic_AettFreyr_WunjoCleanse 1 @me"));
             string cleansed = _host.Run("!send Sigrun Runic_Auth_Cast 1 Wunjo", "!send Sigrun Runic_AettFreyr_WunjoCleanse 1 @me");
             Assert.Contains("[status] Ymir -Poison", cleansed);
