@@ -1,5 +1,5 @@
-// Stand-in for the world's part in Freyr's jobs: a character is hurt or catches an affliction, and another player's
-// machine puts on an item or sends the server a Runic message.
+// Stand-in for the world's part in Freyr's jobs: another player's machine puts on an item or sends the server a Runic
+// message.
 using System.Globalization;
 
 namespace RunicHost
@@ -8,13 +8,7 @@ namespace RunicHost
     {
         partial void AddFreyrCommands()
         {
-            AddCommand("hit", a =>
-            {
-                global::Character target = FindCharacter(a[1]);
-                target.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = F(a[2]) }, m_point = target.GetCenterPoint() });
-                Tick(1);
-            });
-            AddCommand("effect", a => { FindCharacter(a[1]).GetSEMan().AddStatusEffect(a[2].GetStableHashCode(), true); Tick(1); });
+            // !wear NAME ITEM: that player puts the item on (what the others see on their character).
             AddCommand("wear", a =>
             {
                 var other = (Humanoid)FindCharacter(a[1]);
@@ -31,7 +25,7 @@ namespace RunicHost
                     else if (int.TryParse(a[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) pkg.Write(n);
                     else pkg.Write(a[i]);
                 }
-                _peers[a[1]].m_rpc.Invoke(a[2], pkg);
+                _peers[a[1]].m_rpc.m_remote.Invoke(a[2], pkg);
                 Tick(2);
             });
         }

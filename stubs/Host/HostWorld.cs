@@ -77,6 +77,8 @@ namespace RunicHost
             Prefabs.Build(prefabs.transform, db, scene);
             _main.AddComponent<ZoneSystem>();
             _main.AddComponent<MessageHud>();
+            _main.AddComponent<Game>();
+            _main.AddComponent<GameCamera>();
             _main.SetActive(true);
             prefabs.transform.SetParent(_main.transform, false);
 
@@ -86,6 +88,7 @@ namespace RunicHost
             var p = player.GetComponent<Player>();
             p.SetLocalPlayer();
             p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
+            Game.instance.GetPlayerProfile().LoadPlayerData(p);
             p.OnSpawned(false);
             if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
             Tick(1);

@@ -1,6 +1,6 @@
-// Stand-in for the game's prefabs Freyr's aett reads: a greydwarf that hunts with a monster AI, the lightning strike
-// with its rings of area hits, the fire staff's bolt (Kenaz's donor) with its cinders, the afflictions Wunjo and
-// Mending Light clear, the meads and effects whose icons the spells' effects borrow, and the spells' effects (blank).
+// Stand-in for the game's prefabs Freyr's aett reads: the lightning strike's rings of area hits, the fire staff's bolt
+// (Kenaz's donor) with its cinders, the afflictions Wunjo and Mending Light clear, the meads whose icons the spells'
+// effects borrow, and the effects the spells play (blank; the potions' are networked, as status start effects).
 using UnityEngine;
 
 namespace RunicHost
@@ -9,26 +9,23 @@ namespace RunicHost
     {
         static partial void AddFreyrPrefabs(ObjectDB db, ZNetScene scene)
         {
-            GameObject greydwarf = Character<Humanoid>("Greydwarf", "Greydwarf", global::Character.Faction.ForestMonsters, 40f);
-            greydwarf.AddComponent<MonsterAI>();
-            GameObject strike = Object("lightningAOE");
-            strike.AddComponent<ZNetView>();
-            foreach ((string name, float radius, float delay) in new[] { ("aoe_inner", 2f, 0f), ("aoe_outer", 4f, 0.5f) })
-            {
-                var ring = new GameObject(name);
-                ring.transform.SetParent(strike.transform, false);
-                Aoe aoe = ring.AddComponent<Aoe>();
-                aoe.m_radius = radius;
-                aoe.m_activationDelay = delay;
-            }
+            GameObject strike = scene.m_prefabs.Find(p => p.name == "lightningAOE");
+            strike.GetComponentInChildren<Aoe>(true).m_radius = 2f;
+            GameObject outer = Object("AOE_outer");
+            outer.transform.SetParent(strike.transform, false);
+            Aoe ring = outer.AddComponent<Aoe>();
+            ring.m_radius = 4f;
+            ring.m_activationDelay = 0.5f;
+
             GameObject bolt = Object("staff_fireball_projectile");
             bolt.AddComponent<ZNetView>();
             bolt.AddComponent<Projectile>();
-            var cinders = new GameObject("cinders");
+            GameObject cinders = Object("cinders");
             cinders.transform.SetParent(bolt.transform, false);
             cinders.AddComponent<CinderSpawner>();
-            scene.m_prefabs.AddRange(new[] { greydwarf, strike, bolt });
-            foreach (string name in new[] { "Poison", "Burning", "Rested" })
+            scene.m_prefabs.Add(bolt);
+
+            foreach (string name in new[] { "Poison", "Burning" })
             {
                 StatusEffect se = Effect<StatusEffect>(name);
                 se.m_icon = new Sprite { name = name };
@@ -40,16 +37,12 @@ namespace RunicHost
                 go.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { new Sprite { name = mead } };
                 db.m_items.Add(go);
             }
-            foreach (string fx in ("fx_DvergerMage_Support_hit fx_DvergerMage_Support_start fx_Fader_Roar fx_chainlightning_hit fx_chainlightning_spread "
-                + "fx_gdking_rootspawn fx_greenroots_projectile_hit fx_guardstone_activate sfx_Potion_health_medium sfx_dverger_heal_finish "
-                + "sfx_imp_fireball_launch sfx_land_water sfx_lox_shout sfx_staff_elder_root_swing sfx_staff_lightning_fire vfx_FireballHit "
-                + "vfx_HealthUpgrade vfx_HitSparks vfx_MeadSplash vfx_Potion_eitr_minor vfx_Potion_health_medium vfx_Potion_stamina_medium "
-                + "vfx_lox_groundslam vfx_poisonarrow_hit").Split(' '))
-            {
-                GameObject go = Object(fx);
-                go.AddComponent<ZNetView>();
-                scene.m_prefabs.Add(go);
-            }
+            foreach (string fx in ("fx_DvergerMage_Support_start fx_Fader_Roar fx_chainlightning_hit fx_chainlightning_spread fx_greenroots_projectile_hit "
+                + "sfx_dverger_heal_finish sfx_imp_fireball_launch sfx_staff_elder_root_swing vfx_HealthUpgrade vfx_lox_groundslam vfx_poisonarrow_hit").Split(' '))
+                scene.m_prefabs.Add(Object(fx));
+            foreach (string potion in new[] { "vfx_Potion_eitr_minor", "vfx_Potion_stamina_medium" }) scene.m_prefabs.Add(Object(potion));
+            foreach (string potion in new[] { "vfx_Potion_eitr_minor", "vfx_Potion_stamina_medium", "vfx_Potion_health_medium" })
+                scene.m_prefabs.Find(p => p.name == potion).AddComponent<ZNetView>();
         }
     }
 }

@@ -16,208 +16,110 @@ namespace Runic.Tests
 
         private Player Me => _host.World.Player;
 
-        // A fresh place for the test, the player whole, unafflicted and standing there.
-        private void At(float x)
+        private string Lines(string lines) => lines.Length == 0 ? "" : _host.Run(lines.Split('|'));
+
+        // Freyr's Aett at 70: every spell is in reach and casts at power 1.7; the runes slotted in order in a worn book.
+        private void Ready(params string[] runes)
         {
-            if (Me.IsDead()) _host.Run("!respawn");
-            _host.Run("!goto " + x + " 0", "!tick");
-            Me.SetHealth(Me.GetMaxHealth());
-            Me.GetSEMan().RemoveStatusEffect("Poison".GetStableHashCode());
-        }
-
-        // What was printed since the mark.
-        private string Since(int mark) => _host.Output.Substring(mark);
-
-        private Character Spawn(string prefab, float x, float z) => _host.World.Spawn(prefab, new Vector3(x, 0f, z));
-
-        // As the cast pipeline calls a spell: the player aims at the character (or the point) and casts.
-        private bool Cast(string rune, Character target = null, Vector3? point = null)
-        {
-            Vector3 at = point ?? target.GetCenterPoint();
-            return SpellRegistry.Get(rune).Cast(new SpellContext { Caster = Me, Rune = RuneCatalog.Get(rune), AimPoint = at,
-                AimDirection = (at - Me.GetEyePoint()).normalized, AimTarget = target });
-        }
-
-        private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
-
-        [Fact]
-        public void AllyBuffsCarryTheirStatsAndPlentyHealsOverTime()
-        {
-            At(1000);
-            Assert.Matches(@"loaded \(\d+ features: .*AettFreyr", _host.Output);
-            _host.Run("!hit me 30");
-            Assert.True(Cast("Raidho", point: Me.transform.position) && Cast("Fehu", point: Me.transform.position) && Cast("Wunjo", point: Me.transform.position));
-            var se = Me.GetSEMan();
-            var raidho = (SE_Stats)se.GetStatusEffect(SpellEffects.Hash(RaidhoSpell.EffectName));
-            var fehu = (SE_Stats)se.GetStatusEffect(SpellEffects.Hash(FehuSpell.EffectName));
-            var wunjo = (SE_Stats)se.GetStatusEffect(SpellEffects.Hash(WunjoSpell.EffectName));
-            float[] stats = { raidho.m_speedModifier, raidho.m_runStaminaDrainModifier, raidho.m_ttl, fehu.m_healthRegenMultiplier,
-                fehu.m_staminaRegenMultiplier, fehu.m_healthOverTime, wunjo.m_damageModifier, wunjo.m_healthRegenMultiplier, wunjo.m_speedModifier };
-            Assert.Equal(new[] { 0.12f, -0.3f, 45f, 1.5f, 1.5f, 40f, 1.15f, 2f, 0.05f }, stats.Select(v => (float)System.Math.Round(v, 2)));
-            Assert.Contains("[hit] Ymir heals 2.7", _host.Run("!wait 3"));
-        }
-
-        [Fact]
-        public void LightningStrikesInTheStrikesRingsAndTheChainJumpsWeakerEachTime()
-        {
-            At(1200);
-            Spawn("Greyling", 1200, 8);
-            Spawn("Greyling", 1203, 8);
-            int mark = _host.Output.Length;
-            Assert.True(Cast("Thurisaz", point: new Vector3(1200, 0, 8)));
-            Assert.Equal(1, Count(Since(mark), "takes 20 from Ymir"));
-            string outer = _host.Run("!wait 0.6");
-            Assert.Contains("[hit] Greyling takes 20 from Ymir (0/40)", outer);
-            Assert.Contains("[hit] Greyling takes 20 from Ymir (20/40)", outer);
-
-            Character first = Spawn("Greyling", 1200, 30);
-            Spawn("Greyling", 1204, 30);
-            Spawn("Greyling", 1208, 30);
-            mark = _host.Output.Length;
-            Assert.True(Cast("ChainLightning", first));
-            _host.Run("!wait 0.5");
-            string chain = Since(mark);
-            Assert.Contains("takes 42 from Ymir", chain);
-            Assert.Contains("takes 29.4 from Ymir", chain);
-            Assert.Contains("takes 20.6 from Ymir", chain);
-        }
-
-        [Fact]
-        public void KenazFiresItsClonedBoltIntoTheFoe()
-        {
-            At(1400);
-            GameObject bolt = PrefabCloner.Get(KenazSpell.BoltPrefab);
-            Assert.Same(bolt, ZNetScene.instance.GetPrefab(KenazSpell.BoltPrefab));
-            Assert.Empty(bolt.GetComponentsInChildren<CinderSpawner>(true));
-            Character foe = Spawn("Greyling", 1400, 10);
-            Assert.True(Cast("Kenaz", foe));
-            string flight = _host.Run("!wait 1");
-            Assert.Contains("[hit] Greyling takes 45 from Ymir (0/40)", flight);
-            Assert.DoesNotContain("Ymir takes", flight);
-        }
-
-        [Fact]
-        public void BrambleBlightPoisonsAndSlowsWhoStandsInThePatch()
-        {
-            At(1600);
-            Spawn("Greyling", 1600, 8);
-            Spawn("Greyling", 1610, 8);
-            Assert.True(Cast("BrambleBlight", point: new Vector3(1600, 0, 8)));
-            string patch = _host.Run("!wait 3.1");
-            Assert.Equal(3, Count(patch, "takes 10 from Ymir"));
-            Assert.Contains("[status] Greyling +Bramble-Snared", patch);
-        }
-
-        [Fact]
-        public void UruzChargesAlongTheAimAndKnocksTheFoesOnItsWay()
-        {
-            At(1800);
-            Spawn("Greyling", 1800, 5);
-            Assert.True(Cast("Uruz", point: new Vector3(1800, 0, 20)));
-            string charge = _host.Run("!wait 1");
-            Assert.Contains("[hit] Greyling takes 15 from Ymir (25/40)", charge);
-            Assert.InRange(Me.transform.position.z, 9f, 11f);
-        }
-
-        [Fact]
-        public void GeboMendingLightAndOasisBloomHealAllies()
-        {
-            At(2000);
-            _host.Run("!effect me Poison");
-            int mark = _host.Output.Length;
-            Assert.True(Cast("MendingLight", point: Me.transform.position));
-            _host.Run("!tick");
-            Assert.Contains("[status] Ymir -Poison", Since(mark));
-            Assert.Contains("[topleft] Mending Light clears the affliction.", Since(mark));
-
-            _host.Run("!join Astrid", "!hit Astrid 60");
-            Character astrid = _host.World.FindCharacter("Astrid");
-            Assert.True(Cast("Gebo", astrid));
-            Assert.Equal(new[] { 70f, 85f }, new[] { Me.GetHealth(), astrid.GetHealth() });
-            Assert.True(Cast("MendingLight", astrid));
-            Assert.Equal(100f, astrid.GetHealth());
-
-            _host.Run("!hit Astrid 30");
-            mark = _host.Output.Length;
-            Assert.True(Cast("OasisBloom", point: Me.transform.position));
-            _host.Run("!wait 2.1");
-            Assert.Equal(3, Count(Since(mark), "[hit] Astrid heals 6"));
-            Assert.Contains("[status] Ymir +Oasis", Since(mark));
-        }
-
-        [Fact]
-        public void SpellsRefuseWhereTheirRulesSay()
-        {
-            At(2200);
-            int mark = _host.Output.Length;
-            Assert.False(Cast("ChainLightning", point: new Vector3(2200, 0, 10)));
-            Assert.False(Cast("Gebo", point: new Vector3(2200, 0, 10)));
-            Assert.False(Cast("MendingLight", point: Me.transform.position));
-            Assert.True(Cast("Uruz", point: new Vector3(2200, 0, 20)));
-            _host.Run("!tick");
-            Assert.False(Cast("Uruz", point: new Vector3(2200, 0, 20)));
-            _host.Run("!wait 1", "!join Bera", "!hit Bera 50");
-            Me.SetHealth(15.5f);
-            Assert.False(Cast("Gebo", _host.World.FindCharacter("Bera")));
-            foreach (string line in new[] { "No foe for the lightning to find.", "No wounded ally to receive your gift.", "Nobody here needs mending.",
-                "No room to charge.", "You have too little life to give." })
-                Assert.Contains("[center] " + line, Since(mark));
+            CastingTests.Ready(_host, true, 0, runes);
+            _host.Run("runic_setskill me FreyrsAett 70", "!wait 0.3");
         }
 
         [Theory]
-        [InlineData(2400, "Thurisaz", "[hit] Greyling takes 25 from Ymir")]
-        [InlineData(2500, "Uruz", "[hit] Greyling takes 0 from Ymir")]
-        [InlineData(2600, "Kenaz", "[hit] Greyling takes 30 from Ymir")]
-        [InlineData(2700, "BrambleBlight", "[hit] Greyling takes 25 from Ymir")]
-        [InlineData(2800, "ChainLightning", "[hit] Greyling takes 15 from Ymir")]
-        [InlineData(2900, "Ansuz", "[hit] Greyling staggers")]
-        [InlineData(3000, "Fehu", "[status] Ymir +Plenty's Echo")]
-        [InlineData(3100, "Raidho", "[status] Ymir +Swift Step")]
-        [InlineData(3200, "Gebo", "[hit] Ymir heals 20")]
-        [InlineData(3300, "OasisBloom", "[hit] Ymir heals 12")]
-        [InlineData(3400, "Wunjo", "[status] Ymir -Poison")]
-        [InlineData(3500, "MendingLight", "[status] Ymir -Poison")]
-        public void EachBurstRunsOnItsTarget(float x, string rune, string expected)
+        [InlineData("Thurisaz", "!spawn Troll 0 8|!spawn Troll 3 8|!aim 0 8", "!wait 1",
+            @"(Troll takes 34 from Ymir.*){3}", @"Troll takes 34 from Ymir \(532/600\)")]
+        [InlineData("ChainLightning", "!spawn Troll 0 8|!spawn Troll 4 8|!spawn Troll 8 8|!aim Troll", "!wait 1",
+            @"Troll takes 71\.4 from Ymir", @"Troll takes 50 from Ymir", @"Troll takes 35 from Ymir")]
+        [InlineData("ChainLightning", "!aim 0 30", "!tick 5", @"\[center\] No foe for the lightning to find\.")]
+        [InlineData("Kenaz", "!spawn Troll 0 8|!aim Troll", "!wait 1", @"Troll takes 76\.5 from Ymir", @"^(?!.*Ymir takes)")]
+        [InlineData("BrambleBlight", "!spawn Troll 0 5|!aim 0 3", "!wait 3.1", @"(Troll takes 17 from Ymir.*){3}", @"\[status\] Troll \+Bramble-Snared")]
+        [InlineData("Uruz", "!spawn Troll 0 6|!aim 0 20", "!wait 1.5|!chars", @"Troll takes 25\.5 from Ymir", @"Ymir hp 100/100 at \(0, 1\d")]
+        [InlineData("Fehu", "!hit me 30", "!wait 2.5", @"\[status\] Ymir \+Plenty", @"\[hit\] Ymir heals 4\.5")]
+        [InlineData("Wunjo", "!hit me 1 - Poison", "!tick 5|!status me",
+            @"\[status\] Ymir -Poison", @"\[topleft\] Joy washes your afflictions away\.", @"Joy 59\.\ds \(.*Damage dealt: \+2[56]%\)")]
+        [InlineData("Gebo", "!goto 400 0|!join Eydis|!hit Eydis 60|!aim Eydis", "!tick 5|!chars", @"\[hit\] Eydis heals 60", @"Ymir hp 70/100")]
+        [InlineData("Gebo", "", "!tick 5", @"\[center\] No wounded ally to receive your gift\.")]
+        [InlineData("Gebo", "!goto 400 0|!join Bera|!hit Bera 50|!aim Bera|!hit me 42|!hit me 42.5", "!tick 5", @"\[center\] You have too little life to give\.")]
+        [InlineData("MendingLight", "!goto 400 0|!join Gyda|!hit Gyda 60|!aim Gyda", "!tick 5", @"\[hit\] Gyda heals 60")]
+        [InlineData("MendingLight", "!hit me 1 - Poison", "!tick 5", @"\[status\] Ymir -Poison", @"\[topleft\] Mending Light clears the affliction\.")]
+        [InlineData("MendingLight", "", "!tick 5", @"\[center\] Nobody here needs mending\.")]
+        [InlineData("OasisBloom", "!goto 400 0|!join Liv|!hit Liv 50", "!wait 2.1", @"(\[hit\] Liv heals 10\.2.*){3}", @"\[status\] Ymir \+Oasis")]
+        public void EachSpellCastsFromTheBookAsItsFileSays(string rune, string before, string after, params string[] expected)
         {
-            At(x);
-            _host.Run("!hit me 30", "!effect me Poison");
-            Character foe = Spawn("Greyling", Me.transform.position.x, 3);
-            if (rune == "ChainLightning") Spawn("Greyling", Me.transform.position.x + 3, 3);
+            Ready(rune);
+            Lines(before);
+            string output = _host.Run("!press LeftAlt+Alpha1") + Lines(after);
+            foreach (string e in expected) Assert.Matches(new Regex(e, RegexOptions.Singleline), output);
+        }
+
+        [Fact]
+        public void TheGroupBuffsCarryTheirStatsAndUruzWillNotChargeInTheAir()
+        {
+            Assert.Matches(@"loaded \(\d+ features: .*AettFreyr", _host.Output);
+            Ready("Raidho", "Fehu", "Wunjo", "Uruz");
+            _host.Run("!press LeftAlt+Alpha1", "!wait 0.3", "!press LeftAlt+Alpha2", "!wait 0.3", "!press LeftAlt+Alpha3", "!tick 5");
+            SE_Stats Effect(string name) => (SE_Stats)Me.GetSEMan().GetStatusEffect(SpellEffects.Hash(name));
+            SE_Stats raidho = Effect(RaidhoSpell.EffectName), fehu = Effect(FehuSpell.EffectName), wunjo = Effect(WunjoSpell.EffectName);
+            float[] stats = { raidho.m_speedModifier, raidho.m_runStaminaDrainModifier, raidho.m_jumpStaminaUseModifier, fehu.m_healthRegenMultiplier,
+                fehu.m_staminaRegenMultiplier, fehu.m_healthOverTime, wunjo.m_damageModifier, wunjo.m_staminaRegenMultiplier, wunjo.m_speedModifier };
+            Assert.Equal(new[] { 0.204f, -0.51f, -0.34f, 1.85f, 1.85f, 68f, 1.255f, 2.7f, 0.085f }, stats.Select(v => (float)System.Math.Round(v, 3)));
+
+            _host.Run("!wait 0.3", "!press LeftAlt+Alpha4");
+            for (int i = 0; i < 10 && Me.IsOnGround(); i++) _host.Run("!tick");
             int mark = _host.Output.Length;
-            SpellRegistry.Get(rune).Burst(new BurstContext { Owner = Me, Target = foe, Point = foe.GetCenterPoint(), Rune = RuneCatalog.Get(rune),
-                ItemPower = 100f, FromArmor = true });
-            _host.Run("!tick");
-            Assert.Contains(expected, Since(mark));
+            Assert.False(SpellRegistry.Get("Uruz").Cast(new SpellContext { Caster = Me, Rune = RuneCatalog.Get("Uruz"), AimDirection = Vector3.forward }));
+            Assert.Contains("[center] No room to charge.", _host.Output.Substring(mark));
+            _host.Run("!wait 2.5");
+        }
+
+        [Theory]
+        [InlineData("!spawn Troll 0 3|!burst Thurisaz Troll 100", @"Troll takes 42\.5 from Ymir")]
+        [InlineData("!spawn Troll 0 3|!burst Uruz Troll 100|!tick 12|!chars", @"Troll takes 0 from Ymir", @"Troll hp 600/600 at \(0, [4-9]")]
+        [InlineData("!spawn Troll 0 3|!burst Kenaz Troll 100", @"Troll takes 51 from Ymir")]
+        [InlineData("!spawn Troll 0 3|!burst BrambleBlight Troll 100", @"Troll takes 42\.5 from Ymir")]
+        [InlineData("!spawn Troll 0 3|!spawn Troll 3 3|!burst ChainLightning Troll 100", @"Troll takes 42\.5 from Ymir", @"Troll takes 25\.5 from Ymir")]
+        [InlineData("!spawn Troll 0 3|!burst Ansuz Troll 100", @"\[hit\] Troll staggers")]
+        [InlineData("!burst Fehu me 100 armor|!status me", @"Plenty's Echo 6\.0s")]
+        [InlineData("!burst Raidho me 100|!status me", @"Swift Step 5\.0s")]
+        [InlineData("!hit me 40|!burst Gebo me 100 armor", @"\[hit\] Ymir heals 34")]
+        [InlineData("!hit me 40|!burst OasisBloom me 100 armor", @"\[hit\] Ymir heals 20\.4", @"\[status\] Ymir \+Oasis Breeze")]
+        [InlineData("!hit me 1 - Poison|!burst Wunjo me 100", @"\[status\] Ymir -Poison")]
+        [InlineData("!hit me 1 - Poison|!hit me 1 - Burning|!burst MendingLight me 100|!status me", @"\[status\] Ymir -Burning", @"\[status\] Ymir: Poison")]
+        public void EachBurstRuns(string lines, params string[] expected)
+        {
+            Ready();
+            string output = Lines(lines);
+            foreach (string e in expected) Assert.Matches(new Regex(e, RegexOptions.Singleline), output);
         }
 
         [Fact]
         public void WunjosCleanseCrossesTheNetworkOnlyAfterARecentCastAndInRange()
         {
-            At(5000);
-            _host.Run("!join Sigrun", "!wear Sigrun Runic_Spellbook", "runic_grant Sigrun Wunjo", "runic_setskill Sigrun all 60", "!effect me Poison");
+            Ready();
+            _host.Run("!goto 400 0", "!join Sigrun", "!wear Sigrun Runic_Spellbook", "runic_grant Sigrun Wunjo", "runic_setskill Sigrun all 60", "!hit me 1 - Poison");
             Assert.DoesNotContain("-Poison", _host.Run("!send Sigrun Runic_AettFreyr_WunjoCleanse 1 @me"));
             string cleansed = _host.Run("!send Sigrun Runic_Auth_Cast 1 Wunjo", "!send Sigrun Runic_AettFreyr_WunjoCleanse 1 @me");
             Assert.Contains("[status] Ymir -Poison", cleansed);
             Assert.Contains("[topleft] Joy washes your afflictions away.", cleansed);
 
-            _host.Run("!effect me Poison", "runic_resetcd Sigrun", "!goto 5040 0", "!tick");
+            _host.Run("!hit me 1 - Poison", "runic_resetcd Sigrun", "!goto 440 0", "!tick");
             Assert.DoesNotContain("-Poison", _host.Run("!send Sigrun Runic_Auth_Cast 2 Wunjo", "!send Sigrun Runic_AettFreyr_WunjoCleanse 1 @me"));
         }
 
         [Fact]
         public void AFrightenedCreatureRunsFromTheCasterWhileItsFearLasts()
         {
-            At(6000);
-            Character foe = Spawn("Greydwarf", 6000, 8);
-            _host.Run("!wait 0.5");
-            float Distance() => Vector3.Distance(foe.transform.position, Me.transform.position);
+            Ready("Ansuz");
+            _host.Run("!spawn Troll 0 8", "!wait 0.5", "!aim Troll");
+            Character troll = _host.World.FindCharacter("Troll");
+            float Distance() => Vector3.Distance(troll.transform.position, Me.transform.position);
             float near = Distance();
-            Assert.True(near < 6f);
-            Assert.True(Cast("Ansuz", foe));
-            Assert.Contains("[status] Greydwarf +Odin's Dread", _host.Output);
-            _host.Run("!wait 3");
-            Assert.True(Distance() > near + 5f);
-            Assert.Contains("[status] Greydwarf -Odin's Dread", _host.Run("!wait 1.2"));
+            string shout = _host.Run("!press LeftAlt+Alpha1", "!tick 5");
+            Assert.Contains("[hit] Troll staggers", shout);
+            Assert.Contains("[status] Troll +Odin's Dread", shout);
+            _host.Run("!wait 4");
+            Assert.True(Distance() > near + 10f);
+            Assert.Contains("[status] Troll -Odin's Dread", _host.Run("!wait 3"));
             float far = Distance();
             _host.Run("!wait 1");
             Assert.True(Distance() < far - 3f);

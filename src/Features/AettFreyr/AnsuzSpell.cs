@@ -81,7 +81,7 @@ namespace CalneVio.Features.AettFreyr
             ai.m_updateTargetTimer = Mathf.Max(ai.m_updateTargetTimer, fear.GetRemaningTime() + 0.1f);
             Vector3 away = self.transform.position - fear.From.transform.position;
             away.y = 0f;
-            self.SetMoveDir(away.sqrMagnitude > 0.01f ? away.normalized : -self.transform.forward);
+            ai.MoveTowards(away.sqrMagnitude > 0.01f ? away.normalized : -self.transform.forward);
         }
     }
 

@@ -29,7 +29,8 @@ public partial class Character : MonoBehaviour
 
     public void Update()
     {
-        if (!m_dead) { m_seman.Update(Time.deltaTime); UpdateMotion(Time.deltaTime); }
+        if (!m_dead) m_seman.Update(Time.deltaTime);
+        UpdateMotion(Time.deltaTime);
     }
 
     public void OnDestroy()
@@ -86,7 +87,7 @@ public partial class Character : MonoBehaviour
         m_hp = Mathf.Max(0f, m_hp - damage);
         HostLog.Print("[hit] " + GetHoverName() + " takes " + F(damage) + (attacker != null ? " from " + attacker.GetHoverName() : "")
             + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
-        OnHitTaken(hit, attacker, damage);
+        OnHit(hit, damage);
         if (m_hp <= 0f) OnDeath();
     }
 
@@ -95,6 +96,7 @@ public partial class Character : MonoBehaviour
     {
         m_dead = true;
         HostLog.Print("[hit] " + GetHoverName() + " dies");
+        m_onDeath?.Invoke();
         if (this is Player) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true); }
         else if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
@@ -156,7 +158,7 @@ public partial class Player : Humanoid
     Skills m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Update() => base.Update();
+    public new void Update() { base.Update(); UpdateHotbarInput(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }

@@ -49,13 +49,16 @@ public partial class ZNetView : MonoBehaviour
     public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_initZDO = null;
         if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
     }
 
     public void OnDestroy()
     {
-        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
+        // Only its own entry: the world may already have made the object again for the same ZDO.
+        if (m_zdo != null && ZNetScene.instance != null && ZNetScene.instance.m_instances.TryGetValue(m_zdo, out ZNetView view) && view == this)
+            ZNetScene.instance.m_instances.Remove(m_zdo);
     }
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
