@@ -1,6 +1,6 @@
 // Stand-in for the game's prefabs Freyr's aett reads: the lightning strike's rings of area hits, the fire staff's bolt
-// (Kenaz's donor) with its cinders, the afflictions Wunjo and Mending Light clear, the meads whose icons the spells'
-// effects borrow, and the effects the spells play (blank; the potions' are networked, as status start effects).
+// (Kenaz's donor) with its cinders, the afflictions Wunjo and Mending Light clear, the mead whose icon Wunjo's effect
+// borrows, and the effects the spells play (blank; the potions' are networked, as status start effects).
 using UnityEngine;
 
 namespace RunicHost
@@ -31,12 +31,9 @@ namespace RunicHost
                 se.m_icon = new Sprite { name = name };
                 db.m_StatusEffects.Add(se);
             }
-            foreach (string mead in new[] { "MeadHasty", "MeadHealthMinor", "MeadTasty" })
-            {
-                GameObject go = Item(mead, "$item_" + mead.ToLowerInvariant(), ItemDrop.ItemData.ItemType.None);
-                go.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { new Sprite { name = mead } };
-                db.m_items.Add(go);
-            }
+            GameObject mead = Item("MeadTasty", "$item_meadtasty", ItemDrop.ItemData.ItemType.None);
+            mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { new Sprite { name = "MeadTasty" } };
+            db.m_items.Add(mead);
             foreach (string fx in ("fx_DvergerMage_Support_start fx_Fader_Roar fx_chainlightning_hit fx_chainlightning_spread fx_greenroots_projectile_hit "
                 + "sfx_dverger_heal_finish sfx_imp_fireball_launch sfx_staff_elder_root_swing vfx_HealthUpgrade vfx_lox_groundslam vfx_poisonarrow_hit").Split(' '))
                 scene.m_prefabs.Add(Object(fx));

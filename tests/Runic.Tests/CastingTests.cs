@@ -48,7 +48,7 @@ namespace Runic.Tests
             Assert.Matches(@"\[console\] Runic: skills: FreyrsAett \d+  HeimdallsAett \d+  TyrsAett \d+\n", status);
             Assert.Contains("[console] Runic: loadout = 1: Laguz [skill 10]  2: Tiwaz  3: -  4: -", status);
             Assert.Contains("[console] Runic: cooldowns: (none)", status);
-            Assert.Contains("[console] Runic: 24/36 spells implemented.", status);
+            Assert.Contains("[console] Runic: 36/36 spells implemented.", status);
             Assert.Contains("[console] Runic: removed 1 rune(s)", _host.Run("runic_forget Tiwaz"));
             Assert.Contains("[console] Runic: cleared every cooldown", _host.Run("runic_cdreset"));
         }

@@ -37,8 +37,7 @@ public partial class Character
         dir.y = 0f;
         if (hit.m_pushForce > 0f) m_velocity += dir.normalized * (hit.m_pushForce / Mass);
         if (!m_dead && (damage * hit.m_staggerMultiplier >= GetMaxHealth() * 0.5f || hit.m_staggerMultiplier >= 10f)) Stagger(dir);
-        if (!m_dead && hit.m_statusEffectHash != 0)
-            m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel)?.SetAttacker(hit.GetAttacker());
+        if (!m_dead && hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel)?.SetAttacker(hit.GetAttacker());
     }
 
     // Falls under gravity, lands on the ground and slides to a stop there; status effects may drive the walk. The owner
