@@ -80,7 +80,7 @@ public interface IProjectile
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }
 
-// Flies at its velocity; the first thing in its path ends it: the character struck and (with a splash) every character
+// Flies at its velocity, falling by its gravity; the first thing in its path ends it: the character struck and (with a splash) every character
 // near the point take the hit; past its ttl it is gone.
 public partial class Projectile : IProjectile
 {
@@ -120,6 +120,7 @@ public partial class Projectile : IProjectile
     {
         if (m_hitData == null) return;
         if ((m_time += Time.deltaTime) > m_ttl) { Remove(); return; }
+        m_vel += Vector3.down * (m_gravity * Time.deltaTime);
         Vector3 step = m_vel * Time.deltaTime;
         int n = Physics.RaycastNonAlloc(transform.position, step, m_hits, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         System.Array.Sort(m_hits, 0, n, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));

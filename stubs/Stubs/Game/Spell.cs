@@ -1,5 +1,6 @@
 // Stand-in for the game's own code as the aett spells read it: bodies that are pushed, leap and land, stagger; hits that
 // carry a status effect; the monster AI; beds, the profile's spawn point and teleporting home.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class Character
@@ -28,7 +29,8 @@ public partial class Character
     }
 
     // What a hit does besides its damage: the push, the stagger (damage times the multiplier against half the health; a
-    // multiplier of ten or more staggers whatever the damage) and the status effect it carries.
+    // multiplier of ten or more staggers whatever the damage) and the status effect it carries (at the hit's levels, from
+    // its attacker).
     void OnHit(HitData hit, float damage)
     {
         Vector3 dir = hit.m_dir;
@@ -38,9 +40,12 @@ public partial class Character
         if (!m_dead && hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel)?.SetAttacker(hit.GetAttacker());
     }
 
-    // Falls under gravity, lands on the ground and slides to a stop there.
+    // Falls under gravity, lands on the ground and slides to a stop there; status effects may drive the walk. The owner
+    // keeps the character's ZDO where it stands, for the other machines.
     void UpdateMotion(float dt)
     {
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        m_seman.ModifyWalkVelocity(ref m_velocity);
         if (m_velocity == Vector3.zero && IsOnGround()) return;
         Vector3 p = transform.position + m_velocity * dt;
         float ground = Ground(p);
@@ -106,8 +111,14 @@ public partial class MonsterAI : BaseAI
 
     public void Update()
     {
-        if (m_character == null || m_character.IsDead()) return;
-        float dt = Time.deltaTime;
+        if (m_character != null && m_character.m_nview != null && m_character.m_nview.IsOwner()) UpdateAI(Time.deltaTime);
+    }
+
+    // One frame of the AI on the machine that owns the creature; false when it cannot act (dead or staggering).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UpdateAI(float dt)
+    {
+        if (m_character.IsDead()) return false;
         if ((m_updateTargetTimer -= dt) <= 0f)
         {
             m_updateTargetTimer = 2f;
@@ -118,13 +129,20 @@ public partial class MonsterAI : BaseAI
                     best = c;
             if (best != null && best != m_targetCreature) { m_targetCreature = best; SetAlerted(true); m_beenAtLastPos = false; }
         }
-        if (m_targetCreature == null || m_character.IsStaggering()) return;
+        if (m_character.IsStaggering()) return false;
+        if (m_targetCreature == null) return true;
         Vector3 to = m_targetCreature.transform.position - transform.position;
         to.y = 0f;
-        if (to.magnitude <= 1.5f) return;
+        if (to.magnitude > 1.5f) MoveTowards(to.normalized, to.magnitude - 1.5f);
+        return true;
+    }
+
+    // Walks along the direction for this frame at its speed (as status effects change it), no farther than the distance.
+    public void MoveTowards(Vector3 dir, float distance = float.MaxValue)
+    {
         float speed = m_speed;
-        m_character.GetSEMan().ModifySpeed(m_speed, ref speed, m_character, to.normalized);
-        transform.position += to.normalized * Mathf.Min(speed * dt, to.magnitude - 1.5f);
+        m_character.GetSEMan().ModifySpeed(m_speed, ref speed, m_character, dir);
+        transform.position += dir * Mathf.Min(speed * Time.deltaTime, distance);
     }
 }
 
