@@ -79,8 +79,9 @@ namespace RunicHost
             _main.AddComponent<MessageHud>();
             _main.AddComponent<Hud>();
             _main.AddComponent<InventoryGui>();
+            _main.AddComponent<Minimap>();
             _main.AddComponent<Game>();
-            _main.AddComponent<GameCamera>();
+            new GameObject("GameCamera").AddComponent<GameCamera>().transform.SetParent(_main.transform, false);
             _main.SetActive(true);
             prefabs.transform.SetParent(_main.transform, false);
 

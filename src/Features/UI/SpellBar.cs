@@ -147,6 +147,8 @@ internal static class SpellBar
         hintRt.pivot = new Vector2(0.5f, 0f);
         hintRt.offsetMin = new Vector2(-60f, 8f);
         hintRt.offsetMax = new Vector2(60f, 26f);
+        // The new hint holds no text yet, so the cached state of an earlier bar is dropped.
+        _hintState = -1;
         ShowMoveMode(false);
 
         // The bar lives in the Hud canvas, which the vanilla draws put on the top canvas in

@@ -102,7 +102,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    public struct KeyboardShortcut
+    public partial struct KeyboardShortcut
     {
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers { get; }

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public partial class Event
@@ -125,9 +125,12 @@ namespace UnityEngine
             {
                 events.Add(new Event { type = EventType.MouseDown, screenMouse = at });
                 events.Add(new Event { type = EventType.MouseUp, screenMouse = at });
+                Pointer = at;
             }
             clicks.Clear();
-            events.Add(new Event { type = EventType.Repaint });
+            events.AddRange(queued);
+            queued.Clear();
+            events.Add(new Event { type = EventType.Repaint, screenMouse = Pointer });
             foreach (Event e in events)
             {
                 Pass(new Event { type = EventType.Layout, screenMouse = e.screenMouse }, onGui);

@@ -57,7 +57,7 @@ namespace UnityEngine
         // Bottom-left, top-left, top-right, bottom-right, in world space.
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            Place();
+            PlaceChain();
             Rect r = rect;
             fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));

@@ -378,6 +378,7 @@ public partial class InventoryGui
 
     public void Start()
     {
+        m_animator = gameObject.AddComponent<Animator>();
         var root = new GameObject("InventoryGui_Canvas", typeof(RectTransform), typeof(Canvas));
         root.transform.SetParent(transform, false);
         m_playerGrid = Panel(root.transform, "Player", new Vector2(-380f, 120f), new Vector2(640f, 330f)).gameObject.AddComponent<InventoryGrid>();
@@ -399,12 +400,14 @@ public partial class InventoryGui
     public void Show()
     {
         m_visible = true;
+        m_animator.SetBool("visible", true);
         transform.Find("InventoryGui_Canvas").gameObject.SetActive(true);
     }
 
     public void Hide()
     {
         m_visible = false;
+        m_animator.SetBool("visible", false);
         m_craftUpgradeItem = null;
         transform.Find("InventoryGui_Canvas").gameObject.SetActive(false);
         Player.m_localPlayer?.SetCraftingStation(null);
@@ -502,6 +505,7 @@ public partial class Hud : MonoBehaviour
         instance = this;
         var root = new GameObject("hudroot", typeof(RectTransform), typeof(Canvas));
         root.transform.SetParent(transform, false);
+        m_rootObject = root;
         InventoryGui.Panel(root.transform, "HotKeyBar", new Vector2(0f, -480f), new Vector2(600f, 70f)).gameObject.AddComponent<HotkeyBar>();
     }
 

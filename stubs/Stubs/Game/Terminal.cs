@@ -109,6 +109,8 @@ public partial class Localization
     {
         m_translations.Clear();
         m_translations["msg_skillup"] = "Skill improved";
+        foreach (string biome in new[] { "Meadows", "Black Forest", "Swamp", "Mountain", "Plains", "Mistlands", "Ashlands", "Deep North" })
+            m_translations["biome_" + biome.Replace(" ", "").ToLowerInvariant()] = biome;
         return true;
     }
 
