@@ -87,7 +87,7 @@ namespace RunicHost
             Transform bar = Bar();
             if (bar == null || !bar.gameObject.activeInHierarchy) { HostLog.Print("[hud] spell bar hidden"); return; }
             var rt = (RectTransform)bar;
-            HostLog.Print(string.Format(CultureInfo.InvariantCulture, "[hud] spell bar at ({0:0.###}, {1:0.###}) scale {2:0.##}",
+            HostLog.Print(string.Format(CultureInfo.InvariantCulture, "[hud] spell bar at ({0:0.#}, {1:0.#}) scale {2:0.##}",
                 rt.anchoredPosition.x, rt.anchoredPosition.y, rt.localScale.x));
             Transform row = bar.Find("Runic spell slots");
             foreach (Transform slot in Enumerable.Range(0, row.childCount).Select(row.GetChild).Where(s => s.gameObject.activeSelf))

@@ -34,6 +34,16 @@ namespace Runic.Tests
         }
 
         [Fact]
+        public void AnInscribedSwordWithoutABookShowsOnlyItsChargePips()
+        {
+            Fresh(340, "!give Wood 30", "!give Stone 10", "!give HardAntler 2", "!place piece_workbench 343 300", "!place Runic_Station 340 298",
+                "!give SwordBronze", "!equip SwordBronze", "!give Runic_Shard_T1 3", "!give Resin 3", "!interact Runic_Station", "!click Bronze sword",
+                "!click Tyr's Mark", "!click Inscribe", "!click Inscribe permanently", "!tick 5", "!close", "!spawn Troll");
+            Assert.Equal("[hud] spell bar at (0, 244) scale 1\n[hud] charge 0/5 #6E241C\n", _host.Run("!hud"));
+            Assert.Contains("[hud] charge 2/5 #DB4738", _host.Run("!attack Troll", "!attack Troll", "!hud"));
+        }
+
+        [Fact]
         public void ABarDraggedWithTheInventoryOpenStaysOursAndARightClickPutsItBack()
         {
             Fresh(310, "!give Runic_Spellbook", "!equip Runic_Spellbook");
