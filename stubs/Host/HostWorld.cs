@@ -20,8 +20,9 @@ namespace RunicHost
         public bool Running => _main != null;
         public Player Player => Player.m_localPlayer;
 
-        /// <summary>BepInEx loads the mod once per process (its config under the save folder); then the world starts.</summary>
-        public static HostWorld Boot(string saveDir)
+        /// <summary>BepInEx loads the mod once per process (its config under the save folder), after the partner mods asked
+        /// for; then the world starts.</summary>
+        public static HostWorld Boot(string saveDir, params string[] with)
         {
             Directory.CreateDirectory(saveDir);
             Utils.SetSaveDataPath(saveDir);
@@ -30,6 +31,7 @@ namespace RunicHost
             {
                 Paths.ConfigPath = Path.Combine(saveDir, "BepInEx", "config");
                 _manager = new GameObject("BepInEx_Manager");
+                foreach (string partner in with) Chainloader.LoadPlugin(Partners[partner], _manager);
                 Chainloader.LoadPlugin(typeof(CalneVio.Plugin), _manager);
             }
             var world = new HostWorld();

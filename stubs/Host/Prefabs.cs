@@ -22,7 +22,7 @@ namespace RunicHost
             db.m_items.Add(Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket));
             // Each feature's donors live in a Prefabs.<Feature>.cs part of their own.
             AddItemsPrefabs(db, scene); AddCastingPrefabs(db, scene); AddSpellPrefabs(db, scene);
-            AddInscriptionsPrefabs(db, scene); AddWorldPrefabs(db, scene);
+            AddInscriptionsPrefabs(db, scene); AddWorldPrefabs(db, scene); AddPartnerPrefabs(db, scene);
         }
 
         static partial void AddItemsPrefabs(ObjectDB db, ZNetScene scene);
@@ -30,6 +30,7 @@ namespace RunicHost
         static partial void AddSpellPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddInscriptionsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddWorldPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddPartnerPrefabs(ObjectDB db, ZNetScene scene);
 
         public static GameObject Object(string name)
         {

@@ -18,7 +18,8 @@ namespace Runic.Tests
         public HostFixture()
         {
             System.Console.SetOut(new StringWriter(_out));
-            World = HostWorld.Boot(SaveDir);
+            // The partner mods load before Runic, as their plugins would; their tests switch each link off for the "without".
+            World = HostWorld.Boot(SaveDir, "ninefall", "hearthshare", "wastes");
         }
 
         /// <summary>Everything printed since the host started.</summary>
@@ -36,7 +37,8 @@ namespace Runic.Tests
         public void Restart()
         {
             World.Quit();
-            World = HostWorld.Boot(SaveDir);
+            // The partner mods load before Runic, as their plugins would; their tests switch each link off for the "without".
+            World = HostWorld.Boot(SaveDir, "ninefall", "hearthshare", "wastes");
         }
     }
 

@@ -340,6 +340,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !m_nview.IsValid()) return false;
