@@ -46,7 +46,7 @@ namespace Runic.Tests
             @"\[hit\] Troll takes 81\.6 from Ymir.*\[hit\] Troll takes 61\.2 from Ymir", @"(Troll \+Lance-Chilled.*){2}", @"^(?!.*(Troll \+Lance-Chilled.*){3})")]
         [InlineData("WardensAegis", "", "!tick 5|!hit me 100", @"\[status\] Ymir \+Warden's Aegis", @"shield absorbs 68 \(0 left\)\n\[hit\] Ymir takes 32 ",
             @"\[status\] Ymir -Warden's Aegis")]
-        // Sirocco belongs to the Wastes, which are not loaded here; an admin's grant still teaches it.
+        // Sirocco belongs to the Wastes (loaded here as a partner); an admin's grant teaches it either way.
         [InlineData("Sirocco", "!spawn Troll 0 -5", "!tick 5", @"\[center\] No foes in range")]
         [InlineData("Sirocco", "!spawn Troll 0 6|!aim Troll", "!wait 1.5|!chars|!wait 2|!chars", @"\[hit\] Troll takes 61\.2 from Ymir",
             @"\[status\] Troll \+Sand-Blind", @"Troll hp 538\.8/600 at \(0, 5\.\d\).*-Sand-Blind.*Troll hp 538\.8/600 at \(0, 1\.5\)")]
