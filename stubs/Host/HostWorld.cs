@@ -50,7 +50,7 @@ namespace RunicHost
             _commands["goto"] = a => Player.transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
             _commands["kill"] = a => { FindCharacter(a[1]).SetHealth(0f); Tick(1); };
             // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
-            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands();
+            AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands(); AddFreyrCommands();
             AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
         }
 
@@ -58,6 +58,7 @@ namespace RunicHost
         partial void AddItemsCommands();
         partial void AddCastingCommands();
         partial void AddSpellCommands();
+        partial void AddFreyrCommands();
         partial void AddInscriptionsCommands();
         partial void AddUiCommands();
         partial void AddWorldCommands();
@@ -78,6 +79,8 @@ namespace RunicHost
             Prefabs.Build(prefabs.transform, db, scene);
             _main.AddComponent<ZoneSystem>();
             _main.AddComponent<MessageHud>();
+            _main.AddComponent<Hud>();
+            _main.AddComponent<InventoryGui>();
             _main.AddComponent<Game>();
             _main.AddComponent<GameCamera>();
             _main.SetActive(true);
@@ -140,7 +143,8 @@ namespace RunicHost
         {
             if (_main == null) return;
             ZNet.instance.Save(true);
-            if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            // The world's objects (the player, what was spawned and built) go with it.
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(view.gameObject);
             UnityEngine.Object.Destroy(_main);
             _main = null;
             EngineLoop.Step();

@@ -14,12 +14,12 @@ public partial class Player
             if (Input.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
     }
 
-    // The hotbar is the inventory's first row; the stand-in's inventory fills its slots in order, so slot N holds its Nth item.
+    // The hotbar is the inventory's first row: slot N holds the item at column N - 1.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)
     {
-        List<ItemDrop.ItemData> items = m_inventory.GetAllItems();
-        if (index >= 1 && index <= m_inventory.m_width && index <= items.Count) UseItem(m_inventory, items[index - 1], false);
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(m_inventory, item, false);
     }
 
     public void Save(ZPackage pkg)

@@ -72,6 +72,7 @@ public partial class Character : MonoBehaviour
         if (m_hp > before) HostLog.Print("[hit] " + GetHoverName() + " heals " + F(m_hp - before) + " (" + F(m_hp) + "/" + F(GetMaxHealth()) + ")");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) RPC_Damage(ZNet.GetUID(), hit);
@@ -82,6 +83,7 @@ public partial class Character : MonoBehaviour
     {
         if (m_dead || m_hp <= 0f) return;
         Character attacker = hit.GetAttacker();
+        if (hit.m_blockable && IsBlocking()) BlockAttack(hit, attacker);
         m_seman.OnDamaged(hit, attacker);
         float damage = Mathf.Max(0f, hit.GetTotalDamage());
         m_hp = Mathf.Max(0f, m_hp - damage);
@@ -120,6 +122,10 @@ public partial class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; break;
             case ItemDrop.ItemData.ItemType.Legs: m_legItem = item; break;
             case ItemDrop.ItemData.ItemType.Trinket: m_trinketItem = item; break;
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon: m_rightItem = item; break;
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon: m_rightItem = item; m_leftItem = null; break;
+            case ItemDrop.ItemData.ItemType.Shield: m_leftItem = item; if (m_rightItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) m_rightItem = null; break;
+            case ItemDrop.ItemData.ItemType.Bow: case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: m_leftItem = item; m_rightItem = null; break;
             default: return false;
         }
         SetupEquipment();
@@ -132,6 +138,8 @@ public partial class Humanoid : Character
         if (m_chestItem == item) m_chestItem = null;
         if (m_legItem == item) m_legItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
         SetupEquipment();
     }
 
@@ -139,6 +147,7 @@ public partial class Humanoid : Character
     void SetupEquipment()
     {
         UpdateEquipmentStatusEffects();
+        UpdateHeldAndWorn();
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_helmetItem, Hash(m_helmetItem));
@@ -158,7 +167,7 @@ public partial class Player : Humanoid
     Skills m_skills;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void Update() { base.Update(); UpdateHotbarInput(); }
+    public new void Update() { base.Update(); UpdateHotbarInput(); UpdatePlayerCombat(Time.deltaTime); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) { }

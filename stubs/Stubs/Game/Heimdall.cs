@@ -2,6 +2,7 @@
 // effect a hit carries, projectiles, the weather.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class StatusEffect
@@ -79,7 +80,7 @@ public interface IProjectile
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }
 
-// Flies at its velocity; the first thing in its path ends it: the character struck and (with a splash) every character
+// Flies at its velocity, falling by its gravity; the first thing in its path ends it: the character struck and (with a splash) every character
 // near the point take the hit; past its ttl it is gone.
 public partial class Projectile : IProjectile
 {
@@ -99,7 +100,8 @@ public partial class Projectile : IProjectile
     public bool m_projectilesInheritHitData;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public EffectList m_spawnOnHitEffects = new EffectList();
-    Character m_owner;
+    public Character m_owner;
+    public ItemDrop.ItemData m_weapon;
     Vector3 m_vel;
     HitData m_hitData;
     float m_time;
@@ -108,6 +110,7 @@ public partial class Projectile : IProjectile
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
+        m_weapon = item;
         m_vel = velocity;
         m_hitData = hitData;
         if (!string.IsNullOrEmpty(m_statusEffect)) m_hitData.m_statusEffectHash = m_statusEffect.GetStableHashCode();
@@ -117,6 +120,7 @@ public partial class Projectile : IProjectile
     {
         if (m_hitData == null) return;
         if ((m_time += Time.deltaTime) > m_ttl) { Remove(); return; }
+        m_vel += Vector3.down * (m_gravity * Time.deltaTime);
         Vector3 step = m_vel * Time.deltaTime;
         int n = Physics.RaycastNonAlloc(transform.position, step, m_hits, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         System.Array.Sort(m_hits, 0, n, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
@@ -132,7 +136,8 @@ public partial class Projectile : IProjectile
 
     bool CanHit(Character c) => !c.IsDead() && (c != m_owner || m_hitOwner) && (m_hitFriendly || BaseAI.IsEnemy(m_owner, c));
 
-    void OnHit(Character struck, Vector3 point)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHit(Character struck, Vector3 point)
     {
         var victims = new List<Character>();
         if (struck != null) victims.Add(struck);

@@ -43,6 +43,7 @@ public partial class Inventory
             ItemDrop.ItemData part = item.Clone();
             part.m_stack = Mathf.Min(item.m_stack, item.m_shared.m_maxStackSize);
             item.m_stack -= part.m_stack;
+            part.m_gridPos = FreeSlot();
             m_inventory.Add(part);
         }
         m_onChanged?.Invoke();
@@ -155,7 +156,7 @@ public partial class Humanoid
     public Inventory GetInventory() => m_inventory;
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
-        item != null && (m_helmetItem == item || m_chestItem == item || m_legItem == item || m_trinketItem == item);
+        item != null && (m_helmetItem == item || m_chestItem == item || m_legItem == item || m_trinketItem == item || m_rightItem == item || m_leftItem == item);
 
     // Using an item from the inventory: equipment is put on or taken off; anything else has no use of its own.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -338,6 +339,7 @@ public partial class InventoryGui : MonoBehaviour
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) return;
+        if (m_craftUpgradeItem != null) { Upgrade(player); return; }
         if (!player.HaveRequirements(m_craftRecipe, false, 1)) { player.Message(MessageHud.MessageType.Center, "Missing requirements"); return; }
         string name = m_craftRecipe.m_item.gameObject.name;
         if (player.GetInventory().AddItem(name, m_craftRecipe.m_amount) == null)
