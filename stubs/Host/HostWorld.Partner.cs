@@ -1,5 +1,5 @@
 // Stand-in for the partner mods' part in the world: which of them the start loads (`--with`), their lands (a Ninefall
-// realm, the Wastes) and the world's clock that makes the Wastes' day.
+// realm, the Wastes), the player's heat meter and the world's clock that makes the Wastes' day.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,6 +30,12 @@ namespace RunicHost
                 float radius = a.Length > 4 ? F(a[4]) : 64f;
                 WorldGenerator.instance.SetBiome(at, radius, biome);
                 HostLog.Print(string.Format(CultureInfo.InvariantCulture, "[biome] {0} within {1:0.#} m of ({2:0.#}, {3:0.#})", a[1], radius, at.x, at.z));
+            });
+            // !heat [LEVEL]: the player's heat meter (0 to 1, as lava heats it) is set to the level; prints it.
+            AddCommand("heat", a =>
+            {
+                if (a.Length > 1) Player.m_lavaHeatLevel = F(a[1]);
+                HostLog.Print(string.Format(CultureInfo.InvariantCulture, "[heat] {0} {1:0.00}", Player.GetPlayerName(), Player.m_lavaHeatLevel));
             });
             // !time FRACTION: the world's clock moves on to that time of the day (0.5 is noon; a day is 1800 s).
             AddCommand("time", a =>

@@ -84,6 +84,22 @@ namespace Runic.Tests
             finally { WorldConfig.ShardChanceOneStar.Value = one; }
         }
 
+        [Fact]
+        public void OasisBloomCoolsThePlayerInTheWastesAndLeavesHeatResistanceAsItEnds()
+        {
+            CastingTests.Ready(_host, true, 70, "OasisBloom");
+            _host.Run("runic_setskill me FreyrsAett 70", "!realm Wastes 9700 0 100", "!goto 9700 0", "!heat 0.8", "!press LeftAlt+Alpha1");
+            Assert.Contains("[heat] Ymir 0.50", _host.Run("!wait 2", "!heat"));
+            string ended = _host.Run("!wait 12", "!heat", "!status me");
+            Assert.Contains("[heat] Ymir 0.00", ended);
+            Assert.Matches(@"\[status\] Ymir \+Heat Resistance.*Heat Resistance 17\d\.\ds", ended.Replace("\n", " "));
+
+            _host.Run("runic_cdreset", "!goto 9600 -150", "!heat 0.8", "!press LeftAlt+Alpha1");
+            string outside = _host.Run("!wait 2", "!heat");
+            Assert.Contains("[status] Ymir +Oasis", outside);
+            Assert.Contains("[heat] Ymir 0.80", outside);
+        }
+
         [Theory]
         [InlineData(0.5f, @"\[hit\] Troll takes 229\.5 from Ymir")]
         [InlineData(0f, @"\[hit\] Troll takes 153 from Ymir")]
