@@ -12,7 +12,7 @@ namespace RunicHost
     public sealed partial class HostWorld
     {
         /// <summary>The partner plugins `--with` can load, by the name it takes.</summary>
-        public static readonly Dictionary<string, Type> Partners = new Dictionary<string, Type>
+        static readonly Dictionary<string, Type> Partners = new Dictionary<string, Type>
         {
             ["ninefall"] = typeof(Ninefall.Core.NinefallPlugin), ["hearthshare"] = typeof(HearthShare.Plugin), ["wastes"] = typeof(Wastes.WastesPlugin),
         };

@@ -18,7 +18,8 @@ namespace Runic.Tests
         public HostFixture()
         {
             System.Console.SetOut(new StringWriter(_out));
-            // The partner mods load before Runic, as their plugins would; their tests switch each link off for the "without".
+            // The partner mods load before Runic, as the loader would; their tests get the "without" from the Ninefall Link
+            // setting, the loader's table or a player-built chest.
             World = HostWorld.Boot(SaveDir, "ninefall", "hearthshare", "wastes");
         }
 
@@ -37,8 +38,7 @@ namespace Runic.Tests
         public void Restart()
         {
             World.Quit();
-            // The partner mods load before Runic, as their plugins would; their tests switch each link off for the "without".
-            World = HostWorld.Boot(SaveDir, "ninefall", "hearthshare", "wastes");
+            World = HostWorld.Boot(SaveDir);
         }
     }
 
