@@ -1,5 +1,5 @@
 // Stand-in for the partner mods' prefabs, built only when the mod is loaded: each Ninefall realm's boss, and the
-// Wastes' heat resistance status effect.
+// Wastes' heat resistance status effect and its boss.
 using UnityEngine;
 
 namespace RunicHost
@@ -20,6 +20,9 @@ namespace RunicHost
                 StatusEffect resist = Effect<StatusEffect>(Wastes.WastesApi.HeatResist);
                 resist.m_name = "Heat Resistance";
                 db.m_StatusEffects.Add(resist);
+                GameObject boss = Character<global::Character>("Wastes_colossus", "Colossus of the Wastes", global::Character.Faction.Boss, 500f);
+                boss.GetComponent<global::Character>().m_boss = true;
+                scene.m_prefabs.Add(boss);
             }
         }
     }

@@ -70,6 +70,9 @@ namespace Runic.Tests
                 Assert.True(RunicCasting.TryCastRune(Me, "SunforgeBrand"));
                 Assert.Contains("[hit] Troll takes", _host.Run("!wait 2.5"));
                 Assert.Contains("[object] Runic_Shard_Wastes x1", _host.Run("!spawn Boar 9800 -3", "!level Boar 2", "!kill Boar", "!objects 5"));
+                string boss = _host.Run("!spawn Wastes_colossus 9800 -10", "!kill Wastes_colossus", "!goto 9800 -10", "!objects 3");
+                Assert.Contains("[object] Runic_Tablet_Sirocco x1", boss);
+                Assert.DoesNotContain("Runic_Tablet_Fehu", boss);
 
                 PluginInfo wastes = Chainloader.PluginInfos[WastesCompat.PluginGuid];
                 Chainloader.PluginInfos.Remove(WastesCompat.PluginGuid);
