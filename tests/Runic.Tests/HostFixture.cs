@@ -18,7 +18,9 @@ namespace Runic.Tests
         public HostFixture()
         {
             System.Console.SetOut(new StringWriter(_out));
-            World = HostWorld.Boot(SaveDir);
+            // The partner mods load before Runic, as the loader would; their tests get the "without" from the Ninefall Link
+            // setting, the loader's table or a player-built chest.
+            World = HostWorld.Boot(SaveDir, "ninefall", "hearthshare", "wastes");
         }
 
         /// <summary>Everything printed since the host started.</summary>
