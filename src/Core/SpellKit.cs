@@ -61,7 +61,7 @@ namespace CalneVio.Core
             return caster != null && target != null && caster != target && BaseAI.IsEnemy(caster, target);
         }
 
-        /// <summary>Whether the owner's spells and bursts may hurt the target (players: both in PvP).</summary>
+        /// <summary>Whether the owner's spells and bursts may hurt the target, by the game's enemy rule.</summary>
         public static bool CanHarm(Character owner, Character target)
         {
             return IsFoe(owner, target);

@@ -74,7 +74,7 @@ namespace Runic.Tests
         public void UsingATabletLearnsItsRuneThenBreaksIntoShardsAndIsRateLimited()
         {
             Clear();
-            _host.Run("!wait 61", "!give Runic_Tablet_Berkano 4");
+            _host.Run("runic_revoke me Berkano", "!wait 61", "!give Runic_Tablet_Berkano 4");
             Assert.Contains("[center] You learned Berkano", _host.Run("!use Runic_Tablet_Berkano", "!tick 5"));
             Assert.Matches(@"learned \d+ \[.*Berkano", _host.Run("runic_who"));
             Assert.Contains("[center] You already know Berkano. The tablet breaks into 2 Black Forest Rune Shard.", _host.Run("!use Runic_Tablet_Berkano", "!tick 5"));
