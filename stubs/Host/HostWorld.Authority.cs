@@ -25,10 +25,7 @@ namespace RunicHost
             Vector3 at = old.transform.position;
             ZNetScene.instance.Destroy(old.gameObject);
             Tick(1);
-            var p = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
-            p.SetLocalPlayer();
-            p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
-            p.OnSpawned(false);
+            SpawnPlayer(at);
             Tick(1);
         }
 

@@ -89,14 +89,19 @@ namespace RunicHost
 
             ZNet.m_world = new global::World { m_name = WorldName };
             _main.AddComponent<ZNet>();
-            GameObject player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
-            var p = player.GetComponent<Player>();
+            SpawnPlayer(Vector3.zero);
+            if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
+            Tick(1);
+        }
+
+        /// <summary>The local player spawns with the profile's data, as the game spawns it.</summary>
+        private void SpawnPlayer(Vector3 at)
+        {
+            var p = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
             p.SetLocalPlayer();
             p.SetPlayerID(LocalPlatform.PlayerId, LocalPlatform.PlayerName);
             Game.instance.GetPlayerProfile().LoadPlayerData(p);
             p.OnSpawned(false);
-            if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
-            Tick(1);
         }
 
         /// <summary>A '!' line is the player's or the world's part; any other line is typed into the console.</summary>
