@@ -49,6 +49,7 @@ namespace RunicHost
             _commands["chars"] = a => { foreach (global::Character c in global::Character.GetAllCharacters()) HostLog.Print(Describe(c)); };
             _commands["goto"] = a => Player.transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
             _commands["kill"] = a => { FindCharacter(a[1]).SetHealth(0f); Tick(1); };
+            _commands["weather"] = a => { EnvMan.instance.m_currentEnv = new EnvSetup { m_name = a[1] }; HostLog.Print("[weather] " + a[1]); };
             // Each feature's '!' commands live in a HostWorld.<Feature>.cs part of their own.
             AddAuthorityCommands(); AddItemsCommands(); AddCastingCommands(); AddSpellCommands(); AddFreyrCommands();
             AddInscriptionsCommands(); AddUiCommands(); AddWorldCommands(); AddPartnerCommands();
@@ -82,6 +83,7 @@ namespace RunicHost
             _main.AddComponent<Hud>();
             _main.AddComponent<InventoryGui>();
             _main.AddComponent<Minimap>();
+            _main.AddComponent<EnvMan>().m_currentEnv = new EnvSetup { m_name = "Clear" };
             _main.AddComponent<Game>();
             new GameObject("GameCamera").AddComponent<GameCamera>().transform.SetParent(_main.transform, false);
             _main.SetActive(true);
@@ -109,8 +111,9 @@ namespace RunicHost
         {
             if (!line.StartsWith("!")) { Console.instance.TryRunCommand(line); Tick(1); return; }
             string[] a = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (a.Length > 0 && _commands.TryGetValue(a[0], out Action<string[]> command)) command(a);
-            else HostLog.Print("[host] unknown command: " + line);
+            if (a.Length == 0 || !_commands.TryGetValue(a[0], out Action<string[]> command)) { HostLog.Print("[host] unknown command: " + line); return; }
+            try { command(a); }
+            catch (Exception e) { HostLog.Print("[host] could not carry out " + line + ": " + e.Message); }
         }
 
         public static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);

@@ -37,9 +37,11 @@ namespace Runic.Tests
         [Fact]
         public void RecordsAreSavedWithTheWorldAndLoadedAtTheNextStart()
         {
-            _host.Run("runic_revoke me all", "runic_grant me Isa");
+            // The clock is kept with the world, so a cooldown reads what was left of it.
+            CastingTests.Ready(_host, true, 0, "Tiwaz");
+            _host.Run("!spawn Greyling 0 5", "!aim Greyling", "!press LeftAlt+Alpha1", "!wait 4");
             _host.Restart();
-            Assert.Contains("learned 1 [Isa]", _host.Run("runic_who Ymir"));
+            Assert.Matches(@"learned 1 \[Tiwaz\]; .*; cooldowns \[Tiwaz 6s\]", _host.Run("runic_who Ymir"));
         }
 
         [Fact]

@@ -29,9 +29,10 @@ namespace Runic.Tests
             int items = 0, scenes = 0;
             RunicRegistry.AddItemStage("test items", () => items++);
             RunicRegistry.AddSceneStage("test scene", () => scenes++);
-            RunicConfig.CooldownMultiplier.Value = RunicConfig.CooldownMultiplier.Value + 0.5f;
+            RunicConfig.CooldownMultiplier.Value = 1.5f;
             Assert.Equal(0, items);
             _host.Run("!tick");
+            RunicConfig.CooldownMultiplier.Value = 1f;
             Assert.Equal(1, items);
             Assert.Equal(1, scenes);
         }

@@ -50,6 +50,9 @@ namespace Runic.Tests
         [InlineData("Sirocco", "!spawn Troll 0 -5", "!tick 5", @"\[center\] No foes in range")]
         [InlineData("Sirocco", "!spawn Troll 0 6|!aim Troll", "!wait 1.5|!chars|!wait 2|!chars", @"\[hit\] Troll takes 61\.2 from Ymir",
             @"\[status\] Troll \+Sand-Blind", @"Troll hp 538\.8/600 at \(0, 5\.\d\).*-Sand-Blind.*Troll hp 538\.8/600 at \(0, 1\.5\)")]
+        // A Wastes sandstorm doubles its reach (8 m) to strike a foe 13 m ahead; under a clear sky it does not reach.
+        [InlineData("Sirocco", "!realm Wastes 9400 0 100|!goto 9400 0|!weather SandStorm|!spawn Troll 9400 13|!aim Troll",
+            "!wait 1.5|!weather Clear|runic_cdreset|!press LeftAlt+Alpha1|!tick 5", @"\[hit\] Troll takes 61\.2 from Ymir.*\[center\] No foes in range")]
         public void EachSpellCastsFromTheBookAsItsFileSays(string rune, string before, string after, params string[] expected)
         {
             Ready(rune);

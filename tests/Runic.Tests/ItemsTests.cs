@@ -104,7 +104,11 @@ namespace Runic.Tests
             Assert.DoesNotContain("Feature Lost", _host.Output);
             Assert.DoesNotContain("[Error", _host.Output);
             Assert.True(ArmorSpec.Ready);
-            Assert.True(ArmorLook.IsRepainted("Runic_Armor_Paladin_T4_Chest"));
+            // Without the mask art the worn base layer is the donor's (120,110,100) times the class tint.
+            var worn = (UnityEngine.Texture2D)PrefabCloner.Get("Runic_Armor_Paladin_T4_Chest").GetComponent<ItemDrop>().m_itemData.m_shared.m_armorMaterial.GetTexture("_ChestTex");
+            var tint = ArmorSets.TintFor(RunicClass.Paladin);
+            Assert.Equal(8, worn.width);
+            Assert.Equal(new UnityEngine.Color32((byte)(120 * tint.r + 0.5f), (byte)(110 * tint.g + 0.5f), (byte)(100 * tint.b + 0.5f), 255), worn.GetPixels32()[0]);
             Assert.NotNull(ArmorLook.IconFor("Runic_Armor_Mage_T1_Helmet"));
             Assert.Equal("Runic_Icon_tablet_Fehu.png", PrefabCloner.Get("Runic_Tablet_Fehu").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].name);
             Assert.Contains("'Runic_Station' keeps the vanilla donor look: the bundle 'Runic.Bundles.runic_assets' is not available.", _host.Output);

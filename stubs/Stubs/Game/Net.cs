@@ -1,6 +1,7 @@
-// Stand-in for the game's own code: ZNet (one process as a listen host), World, ZNetPeer, ISocket, ZRpc (a loopback rpc).
+// Stand-in for the game's own code: ZNet (one process as a listen host; its world file keeps the clock), World, ZNetPeer, ISocket, ZRpc (a loopback rpc).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,6 +22,7 @@ public partial class ZNet : MonoBehaviour
     {
         instance = this;
         new ZDOMan();
+        if (m_world != null && File.Exists(DbPath)) m_netTime = BitConverter.ToDouble(File.ReadAllBytes(DbPath), 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -84,7 +86,15 @@ public partial class ZNet : MonoBehaviour
         if (Console.instance != null) Console.instance.Print(text);
     }
 
-    public void Save(bool sync) => WorldSaveStarted?.Invoke();
+    // The world's file keeps its clock (the stand-in keeps no ZDOs in it).
+    string DbPath => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "worlds_local", m_world.m_name + ".db");
+
+    public void Save(bool sync)
+    {
+        WorldSaveStarted?.Invoke();
+        Directory.CreateDirectory(Path.GetDirectoryName(DbPath));
+        File.WriteAllBytes(DbPath, BitConverter.GetBytes(m_netTime));
+    }
 }
 
 public partial class World
