@@ -56,6 +56,10 @@ namespace Runic.Tests
             Assert.Contains("[hud] spell bar at (0, 244) scale 1", _host.Run("!rclick bar", "!hud"));
             Assert.Equal(SpellBar.DefaultOffsetY, UIFeature.BarOffsetY.Value);
             _host.Run("!inventory");
+            // The next login builds a new HUD, and its bar shows the hint too.
+            Fresh(310, "!give Runic_Spellbook", "!equip Runic_Spellbook");
+            Assert.Contains("[hud] move hint \"Drag to move. Right-click to reset.\"", _host.Run("!inventory", "!hud"));
+            _host.Run("!inventory");
         }
 
         [Fact]

@@ -485,7 +485,9 @@ namespace CalneVio.Features.UI
             _hexRect = new Rect(x, y - SharedUI.GiltFrameTheme.S(2f),
                 SharedUI.GiltFrameTheme.S(100f), ss + SharedUI.GiltFrameTheme.S(4f));
             x += _hexRect.width + SharedUI.GiltFrameTheme.S(8f);
-            _resetRect = new Rect(x, y - SharedUI.GiltFrameTheme.S(2f), SharedUI.GiltFrameTheme.S(80f),
+            // Sized to its text here, so a click tests the rect that is drawn.
+            float resetW = Mathf.Max(SharedUI.GiltFrameTheme.S(80f), _resetStyle.CalcSize(new GUIContent(L("$runic_ui_reset"))).x + SharedUI.GiltFrameTheme.S(16f));
+            _resetRect = new Rect(x, y - SharedUI.GiltFrameTheme.S(2f), resetW,
                 ss + SharedUI.GiltFrameTheme.S(4f));
         }
 
@@ -865,9 +867,7 @@ namespace CalneVio.Features.UI
 
                 SharedUI.GiltFrameTheme.DrawFill(_glowPreview, saved);
                 SharedUI.GiltFrameTheme.DrawOutline(_glowPreview, SharedUI.GiltFrameTheme.Metal(0.9f), 1f * line);
-                // Size to its text.
                 GUIContent resetContent = new GUIContent(L("$runic_ui_reset"));
-                _resetRect.width = Mathf.Max(SharedUI.GiltFrameTheme.S(80f), _resetStyle.CalcSize(resetContent).x + SharedUI.GiltFrameTheme.S(16f));
                 _resetStyle.Draw(_resetRect, resetContent, _resetRect.Contains(Event.current.mousePosition), false, false, false);
             }
 
@@ -878,8 +878,10 @@ namespace CalneVio.Features.UI
             {
                 _hex = typed;
                 // Only a parsable colour that differs from the saved one is stored. Half-typed
-                // input leaves the saved colour alone. Setting _hexShownFor to the new value keeps
-                // the sync above from overwriting what the user typed with the normalised form.
+                // input leaves the saved colour alone, and null brings it back into the box once
+                // the box loses focus. Setting _hexShownFor to the new value keeps the sync above
+                // from overwriting what the user typed with the normalised form.
+                _hexShownFor = null;
                 if (RunicGlowColor.TryParseHex(typed, out Color c) && ColorUtility.ToHtmlStringRGB(c) != savedHex)
                 {
                     RunicGlowColor.Set(player, c);
