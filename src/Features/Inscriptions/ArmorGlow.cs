@@ -51,10 +51,10 @@ namespace CalneVio.Features.Inscriptions
         internal static ArmorGlow Dress(GameObject instance, Color colour, float level, float flare)
         {
             if (instance == null || InscriptionGlow.Headless) return null;
-            var previous = instance.GetComponent<ArmorGlow>();
             // Restore the previous glow first, so Build snapshots the real shared materials and
             // not the old clones. Its deferred Destroy finds _undressed set and does nothing more.
-            if (previous != null) previous.Undress();
+            // Every one is undone: an earlier one undone this frame still waits for its Destroy.
+            foreach (var previous in instance.GetComponents<ArmorGlow>()) previous.Undress();
             var glow = instance.AddComponent<ArmorGlow>();
             try
             {

@@ -47,10 +47,10 @@ internal static class InscriptionGlow
     {
         // A headless process gets no component at all.
         if (instance == null || rune == null || Headless) return null;
-        var stale = instance.GetComponent<RuneGlow>();
         // Destroy is deferred, so the stale component lingers beside the new one until the frame
-        // ends. Its _undressed flag keeps its OnDestroy from freeing anything twice.
-        if (stale != null) stale.Undress();
+        // ends. Its _undressed flag keeps its OnDestroy from freeing anything twice, and each one
+        // is undone, as the live glow may sit behind one undone earlier this frame.
+        foreach (var stale in instance.GetComponents<RuneGlow>()) stale.Undress();
         // Nothing to show: the item config turned the surface glow off and this is not
         // a held item.
         if (!hand && !InscriptionsFeature.ItemGlowOn) return null;
