@@ -385,11 +385,11 @@ namespace CalneVio.Features.World
             }
 
             // Up is world up laid into the panel plane, so the glyph stands upright. A panel
-            // facing straight up or down falls back to world up.
+            // facing straight up or down falls back to world forward, which lies in its plane.
             Vector3 up = Vector3.ProjectOnPlane(Vector3.up, normal).normalized;
             if (up.sqrMagnitude < 1e-06f)
             {
-                up = Vector3.up;
+                up = Vector3.forward;
             }
             // Crossing up with the inward direction gives the right-hand axis for a viewer facing
             // the panel.

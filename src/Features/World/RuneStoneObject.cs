@@ -105,13 +105,13 @@ namespace CalneVio.Features.World
             if (!_tinted) TintForAett();
             if (z.GetInt("calnevio_stone_snap", 0) == 0)
             {
-                // Already seated: follow the ZDO's position once, then stop ticking.
+                // Already seated: follow the ZDO's position, then stop ticking once the tint is on.
                 if ((transform.position - z.GetPosition()).sqrMagnitude > 0.01f)
                 {
                     // A gap over 10 cm (0.01 squared) is closed by jumping to the ZDO's position.
                     transform.position = z.GetPosition();
                 }
-                enabled = false;
+                enabled = !_tinted;
                 return;
             }
 
