@@ -159,12 +159,12 @@ namespace CalneVio.Core
                     continue;
                 }
 
-                Skills.Skill villageSkill = skills.GetSkill(type);
-                if (villageSkill != null)
+                Skills.Skill vanillaSkill = skills.GetSkill(type);
+                if (vanillaSkill != null)
                 {
                     // The fields are written directly, so no level-up event fires.
-                    villageSkill.m_level = RunicMirror.Level[i];
-                    villageSkill.m_accumulator = RunicMirror.Accum[i];
+                    vanillaSkill.m_level = RunicMirror.Level[i];
+                    vanillaSkill.m_accumulator = RunicMirror.Accum[i];
                 }
             }
         }
