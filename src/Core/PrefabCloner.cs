@@ -146,7 +146,7 @@ namespace CalneVio.Core
             // Returns the existing clone without comparing donors. A second call with the same new
             // name and a different donor gets the first clone back.
             GameObject existing = Get(newName);
-            if ((UnityEngine.Object)existing != null) return existing;
+            if (existing != null) return existing;
 
             // Checked before the ObjectDB test so a bad name is reported even while cloning is
             // deferred.
@@ -180,7 +180,7 @@ namespace CalneVio.Core
         {
             // Same early return as CloneItem. The donor name is not compared.
             GameObject existing = Get(newName);
-            if ((UnityEngine.Object)existing != null) return existing;
+            if (existing != null) return existing;
 
             if (!IsNameSafe(newName)) return null;
 

@@ -38,7 +38,7 @@ namespace CalneVio.Core
         public static T Get<T>(string name) where T : UnityEngine.Object
         {
             AssetBundle ab = Bundle;
-            if (ab == (UnityEngine.Object)null)
+            if (ab == null)
             {
                 // default(T) is null here, since T is a Unity object type.
                 return default(T);
@@ -64,7 +64,7 @@ namespace CalneVio.Core
             {
                 AssetBundle ab = Bundle;
                 // With no bundle, or on any failure, this gives an empty array, never null.
-                try { return (UnityEngine.Object)ab != (UnityEngine.Object)null ? ab.GetAllAssetNames() : new string[0]; }
+                try { return ab != null ? ab.GetAllAssetNames() : new string[0]; }
                 catch { return new string[0]; }
             }
         }
@@ -105,7 +105,7 @@ namespace CalneVio.Core
                 }
 
                 _bundle = AssetBundle.LoadFromMemory(data);
-                if (_bundle == (UnityEngine.Object)null)
+                if (_bundle == null)
                 {
                     // KB uses integer division: 1536 bytes logs as 1.
                     Plugin.Log.LogWarning("Runic: '" + ResourceName + "' (" + (data.Length / 1024) + " KB) did not open as an AssetBundle (built with a different Unity?) - the rune stone and the Runic station use vanilla meshes.");

@@ -18,7 +18,7 @@ namespace CalneVio.Core
             // Because of the short-circuit order, the handler never sees a null player or an empty
             // rune id.
             return CastRuneHandler != null
-                && (UnityEngine.Object)player != (UnityEngine.Object)null
+                && player != null
                 && !string.IsNullOrEmpty(runeId)
                 && CastRuneHandler(player, runeId);
         }
