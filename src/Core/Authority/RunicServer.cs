@@ -493,11 +493,11 @@ namespace CalneVio.Core.Authority
             }
 
             // Reply order: seq, rune id, outcome as an int. A reply goes out for every request.
-            ZPackage pkg2 = new ZPackage();
-            pkg2.Write(seq);
-            pkg2.Write(raw ?? "");
-            pkg2.Write((int)o);
-            RunicRpc.SendToClient(who.Uid, LearnReply, pkg2);
+            ZPackage reply = new ZPackage();
+            reply.Write(seq);
+            reply.Write(raw ?? "");
+            reply.Write((int)o);
+            RunicRpc.SendToClient(who.Uid, LearnReply, reply);
         }
 
         /// <summary>
