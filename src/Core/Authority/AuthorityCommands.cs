@@ -51,9 +51,9 @@ namespace CalneVio.Core.Authority
         /// </summary>
         private static List<string> RuneOptions()
         {
-            var returnedResult = new List<string> { "all" };
-            returnedResult.AddRange(RuneCatalog.All.Select(r => r.Id));
-            return returnedResult;
+            var options = new List<string> { "all" };
+            options.AddRange(RuneCatalog.All.Select(r => r.Id));
+            return options;
         }
 
         // Remembers which rpc the command being executed came from, so the answer can be
