@@ -739,8 +739,8 @@ namespace CalneVio.Core.Authority
             if (_hardDeathCooldown >= 0f) { return; }
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
             Player p = prefab != null ? prefab.GetComponent<Player>() : null;
-            Skills ks = prefab != null ? prefab.GetComponent<Skills>() : null;
-            if (p != null && ks != null) { _hardDeathCooldown = p.m_hardDeathCooldown; _deathLowerFactor = ks.m_DeathLowerFactor; }
+            Skills skills = prefab != null ? prefab.GetComponent<Skills>() : null;
+            if (p != null && skills != null) { _hardDeathCooldown = p.m_hardDeathCooldown; _deathLowerFactor = skills.m_DeathLowerFactor; }
         }
 
         private static float HardDeathCooldown { get { return _hardDeathCooldown >= 0f ? _hardDeathCooldown : 600f; } }
