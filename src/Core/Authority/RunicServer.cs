@@ -700,7 +700,7 @@ namespace CalneVio.Core.Authority
             double now = Now;
             ReadDeathRules();
 
-            bool hardcore = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey((GlobalKeys)22);
+            bool hardcore = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathSkillsReset);
             // LastDeath starts at -1e9, so a character's first death always loses skill.
             bool lose = now - rec.LastDeath > HardDeathCooldown;
             if (hardcore)
