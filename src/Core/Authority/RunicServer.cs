@@ -493,11 +493,11 @@ namespace CalneVio.Core.Authority
             }
 
             // Reply order: seq, rune id, outcome as an int. A reply goes out for every request.
-            ZPackage pkg2 = new ZPackage();
-            pkg2.Write(seq);
-            pkg2.Write(raw ?? "");
-            pkg2.Write((int)o);
-            RunicRpc.SendToClient(who.Uid, LearnReply, pkg2);
+            ZPackage reply = new ZPackage();
+            reply.Write(seq);
+            reply.Write(raw ?? "");
+            reply.Write((int)o);
+            RunicRpc.SendToClient(who.Uid, LearnReply, reply);
         }
 
         /// <summary>
@@ -700,7 +700,7 @@ namespace CalneVio.Core.Authority
             double now = Now;
             ReadDeathRules();
 
-            bool hardcore = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey((GlobalKeys)22);
+            bool hardcore = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathSkillsReset);
             // LastDeath starts at -1e9, so a character's first death always loses skill.
             bool lose = now - rec.LastDeath > HardDeathCooldown;
             if (hardcore)
@@ -739,8 +739,8 @@ namespace CalneVio.Core.Authority
             if (_hardDeathCooldown >= 0f) { return; }
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
             Player p = prefab != null ? prefab.GetComponent<Player>() : null;
-            Skills ks = prefab != null ? prefab.GetComponent<Skills>() : null;
-            if (p != null && ks != null) { _hardDeathCooldown = p.m_hardDeathCooldown; _deathLowerFactor = ks.m_DeathLowerFactor; }
+            Skills skills = prefab != null ? prefab.GetComponent<Skills>() : null;
+            if (p != null && skills != null) { _hardDeathCooldown = p.m_hardDeathCooldown; _deathLowerFactor = skills.m_DeathLowerFactor; }
         }
 
         private static float HardDeathCooldown { get { return _hardDeathCooldown >= 0f ? _hardDeathCooldown : 600f; } }
