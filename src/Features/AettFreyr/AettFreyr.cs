@@ -430,10 +430,10 @@ namespace CalneVio.Features.AettFreyr
             // The drop is measured from the lower of the highest air point and the charge's start
             // height, so height gained above the start does not count toward the drop.
             float peak = Mathf.Min(m_character.m_maxAirAltitude, _startY);
-            float airborne = peak - y;   // metres to forgive
+            float drop = peak - y;   // metres to forgive
             // For example, a 12 m drop below the start gives (12 - 4) / 16 * 100 = 50. This only
             // ever lowers the damage and never raises it.
-            float cap = airborne > 4f ? Mathf.Clamp01((airborne - 4f) / 16f) * 100f : 0f;
+            float cap = drop > 4f ? Mathf.Clamp01((drop - 4f) / 16f) * 100f : 0f;
             if (cap < damage) damage = cap;
         }
 

@@ -112,10 +112,10 @@ namespace CalneVio.Features.AettFreyr
         {
             if (ctx.Owner == null) return;
 
-            float damage = SpellScaling.BurstAmount(ctx, _burstShare.Value);
-            if (damage <= 0f) return;
+            float heal = SpellScaling.BurstAmount(ctx, _burstShare.Value);
+            if (heal <= 0f) return;
 
-            SpellStatus.ApplyBaseDuration(ctx.Owner, SpellEffects.Hash(BurstEffectName), damage);
+            SpellStatus.ApplyBaseDuration(ctx.Owner, SpellEffects.Hash(BurstEffectName), heal);
             // The proc is anchored on the owner only for armor bursts; otherwise it gets no
             // character.
             SpellRunes.Proc(ctx, RuneId, ctx.FromArmor ? (Character)ctx.Owner : null);

@@ -119,15 +119,15 @@ namespace CalneVio.Features.AettFreyr
             // The bolt starts just below and ahead of the eye and, when the aim
             // point is more than a metre away, heads straight for it.
             Vector3 eye = caster.GetEyePoint();
-            Vector3 frame = eye + Vector3.down * 0.25f + direction * 0.8f;
-            Vector3 toTarget = ctx.AimPoint - frame;
+            Vector3 spawnPoint = eye + Vector3.down * 0.25f + direction * 0.8f;
+            Vector3 toTarget = ctx.AimPoint - spawnPoint;
             // An aim point within a metre of the spawn point keeps the aim direction instead of
             // normalising a tiny offset.
             if (toTarget.sqrMagnitude > 1f) direction = toTarget.normalized;
             // This is the same 5 m/s floor the lifetime calculation uses.
             Vector3 velocity = direction * Mathf.Max(5f, _speed.Value);
 
-            GameObject bolt = Object.Instantiate(prefab, frame, Quaternion.LookRotation(direction));
+            GameObject bolt = Object.Instantiate(prefab, spawnPoint, Quaternion.LookRotation(direction));
             IProjectile projectile = bolt.GetComponent<IProjectile>();
             if (projectile == null)
             {
@@ -145,7 +145,7 @@ namespace CalneVio.Features.AettFreyr
             hit.m_skillRaiseAmount = Mathf.Max(0f, _xpPerHit.Value);
 
             projectile.Setup(caster, velocity, -1f, hit, null, null);
-            SpellFx.Play(frame, Quaternion.LookRotation(direction), "sfx_imp_fireball_launch", "sfx_GoblinShaman_fireball_launch");
+            SpellFx.Play(spawnPoint, Quaternion.LookRotation(direction), "sfx_imp_fireball_launch", "sfx_GoblinShaman_fireball_launch");
             SpellRunes.CastGlyph(caster, RuneId, 0.7f, direction);
             return true;
         }
