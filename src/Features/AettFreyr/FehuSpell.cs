@@ -118,7 +118,7 @@ namespace CalneVio.Features.AettFreyr
             SpellStatus.ApplyBaseDuration(ctx.Owner, SpellEffects.Hash(BurstEffectName), heal);
             // The proc is anchored on the owner only for armor bursts; otherwise it gets no
             // character.
-            SpellRunes.Proc(ctx, RuneId, ctx.FromArmor ? (Character)ctx.Owner : null);
+            SpellRunes.Proc(ctx, RuneId, ctx.FromArmor ? ctx.Owner : null);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace CalneVio.Features.AettFreyr
         // wielder. It does not heal.
         public override void Burst(BurstContext ctx)
         {
-            Player caster = ctx.Owner as Player;
+            Player caster = ctx.Owner;
             // Only the local player's own burst acts.
             if (caster == null || caster != Player.m_localPlayer || caster.IsDead()) return;
 
