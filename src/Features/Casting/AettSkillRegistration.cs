@@ -38,15 +38,15 @@ namespace CalneVio.Features.Casting
         {
             foreach (Aett aett in AllAetts)
             {
-                Skills.SkillType num = AettSkills.For(aett);
+                Skills.SkillType skill = AettSkills.For(aett);
                 // Values up to 999 and any named vanilla skill are rejected. The throw leaves
                 // _available false, so no aett skill is added anywhere.
-                if ((int)num <= 999 || Enum.IsDefined(typeof(Skills.SkillType), num))
+                if ((int)skill <= 999 || Enum.IsDefined(typeof(Skills.SkillType), skill))
                 {
                     throw new InvalidOperationException(string.Format(
-                        "aett skill {0} hashes to {1}, inside vanilla's skill range", RunicIds.SkillKey[(int)aett], (int)num));
+                        "aett skill {0} hashes to {1}, inside vanilla's skill range", RunicIds.SkillKey[(int)aett], (int)skill));
                 }
-                Defs[(int)aett] = new Skills.SkillDef { m_skill = num, m_description = CastingWords.SkillDescToken(aett), m_increseStep = 1f };
+                Defs[(int)aett] = new Skills.SkillDef { m_skill = skill, m_description = CastingWords.SkillDescToken(aett), m_increseStep = 1f };
             }
             // Set only after all three defs are built, and every hook checks it before doing
             // anything.
