@@ -73,7 +73,7 @@ namespace CalneVio.Features.Casting
         {
             // There are four quick slots, 0 to 3. A new cast is refused while an earlier request
             // awaits its verdict.
-            if (player == null || slot < 0 || slot >= 4 || RequestInFlight)
+            if (player == null || slot < 0 || slot >= ItemRunes.LoadoutSlots || RequestInFlight)
                 return false;
 
             /// One local gate, then the cast is one message out and one back.

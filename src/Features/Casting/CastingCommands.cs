@@ -116,9 +116,9 @@ namespace CalneVio.Features.Casting
             // The slot is 1-based for the user (1 to 4) and becomes 0-based when stored. Length
             // below 3 means the slot or the rune argument is missing.
             if (args.Length < 3 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int slot)
-                || slot < 1 || slot > 4)
+                || slot < 1 || slot > ItemRunes.LoadoutSlots)
             {
-                args.Context.AddString(string.Format("Usage: runic_slot <1-{0}> <RuneId|none>", 4));
+                args.Context.AddString(string.Format("Usage: runic_slot <1-{0}> <RuneId|none>", ItemRunes.LoadoutSlots));
                 return;
             }
 

@@ -23,7 +23,7 @@ namespace CalneVio.Features.Casting
             // checked.
             var defaultKeys = new[] { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4 };
             var names = new[] { "Spell Slot 1", "Spell Slot 2", "Spell Slot 3", "Spell Slot 4" };
-            SlotKeys = new ConfigEntry<KeyboardShortcut>[4];
+            SlotKeys = new ConfigEntry<KeyboardShortcut>[ItemRunes.LoadoutSlots];
             for (int i = 0; i < SlotKeys.Length; i++)
             {
                 SlotKeys[i] = RunicConfig.Local(KeysSection, names[i],
