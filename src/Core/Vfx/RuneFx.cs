@@ -31,7 +31,7 @@ namespace CalneVio.Core.Vfx
                 if (RuneCatalog.Get(runeId) == null) return;
                 // The follow target travels as the character's ZDO id. A character without a valid
                 // net view sends ZDOID.None, and the aura then stays at the position.
-                ZDOID follow2 = follow != null && follow.m_nview != null && follow.m_nview.IsValid()
+                ZDOID followId = follow != null && follow.m_nview != null && follow.m_nview.IsValid()
                     ? follow.m_nview.GetZDO().m_uid : ZDOID.None;
 
                 // Registration is lazy, so the first Play on either side sets up the channel.
@@ -43,7 +43,7 @@ namespace CalneVio.Core.Vfx
                 pkg.Write(position);
                 pkg.Write(runeId);
                 pkg.Write(scale);
-                pkg.Write(follow2);
+                pkg.Write(followId);
                 pkg.Write(duration);
 
                 // This local path skips TryRead, so it applies the same clamps the network path
@@ -53,7 +53,7 @@ namespace CalneVio.Core.Vfx
                     // No delivery channel (solo/offline) or the send failed: the
                     // effect is cosmetic, so it degrades to a local-only burst.
                     Render(kind, position, runeId,
-                        Mathf.Clamp(scale, 0.1f, 6f), follow2, Mathf.Clamp(duration, 0.2f, 30f));
+                        Mathf.Clamp(scale, 0.1f, 6f), followId, Mathf.Clamp(duration, 0.2f, 30f));
                 }
             }
             catch (Exception ex)
@@ -158,15 +158,15 @@ namespace CalneVio.Core.Vfx
                 case RuneFxKind.Ring: Ring(pos, color, scale); break;
                 case RuneFxKind.Glyph: Glyph(pos, color, runeId, scale); break;
                 case RuneFxKind.Aura:
-                    Transform follow2 = null;
+                    Transform followed = null;
                     // If the followed object isn't instantiated on this client, the aura stays at
                     // the fixed position.
                     if (!follow.IsNone() && ZNetScene.instance != null)
                     {
                         GameObject go = ZNetScene.instance.FindInstance(follow);
-                        if (go != null) follow2 = go.transform;
+                        if (go != null) followed = go.transform;
                     }
-                    Aura(follow2, pos, color, scale, duration); break;
+                    Aura(followed, pos, color, scale, duration); break;
             }
         }
 
