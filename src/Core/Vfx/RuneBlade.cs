@@ -104,7 +104,7 @@ public sealed class RuneBlade : MonoBehaviour
         int span = SecondAxis(b.size, main);
         const float bladeMinWidth = 0.02f;                 // metres: floor for paper-thin meshes
         var width = local.MultiplyVector(Axis(span) * b.size[span]);
-        float rune = Mathf.Max(bladeMinWidth, width.magnitude);
+        float bladeWidth = Mathf.Max(bladeMinWidth, width.magnitude);
 
         // When the model carries the equip trail's base and tip, run the rune along that line
         // instead of the bounding box. Otherwise the box start is moved forward by the skipped span.
@@ -138,10 +138,8 @@ public sealed class RuneBlade : MonoBehaviour
         _style = RuneVisuals.StyleOf(_rune);
         // Example: a 0.1 m wide blade gives 0.055; the 0.02 m floor gives 0.011, clamped up to
         // 0.03.
-        float particleSize = Mathf.Clamp(rune * 0.55f, 0.03f, 0.14f);
-        // ConfigureStyle's parameter named `rune` receives the particle size, and `width` receives
-        // the blade width.
-        ConfigureStyle(_ps, _style, particleSize, rune, length);
+        float particleSize = Mathf.Clamp(bladeWidth * 0.55f, 0.03f, 0.14f);
+        ConfigureStyle(_ps, _style, particleSize, bladeWidth, length);
         // Crackle particles live only 0.08–0.25 s, so they peak earlier.
         RunePs.FadeInOut(_ps, _style == BladeStyle.Crackle ? 0.05f : 0.12f);
 
@@ -156,7 +154,7 @@ public sealed class RuneBlade : MonoBehaviour
     }
 
     // One distinct look per blade style.
-    private static void ConfigureStyle(ParticleSystem ps, BladeStyle style, float rune, float width, float length)
+    private static void ConfigureStyle(ParticleSystem ps, BladeStyle style, float particleSize, float width, float length)
     {
         var main = ps.main;
         var em = ps.emission;
@@ -168,7 +166,7 @@ public sealed class RuneBlade : MonoBehaviour
         shape.scale = new Vector3(width * 0.55f, length, width * 0.55f);
         main.loop = true;
         main.maxParticles = 90;
-        main.startSize = new ParticleSystem.MinMaxCurve(rune * 0.6f, rune * 1.4f);
+        main.startSize = new ParticleSystem.MinMaxCurve(particleSize * 0.6f, particleSize * 1.4f);
 
         switch (style)
         {
