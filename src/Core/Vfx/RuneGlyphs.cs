@@ -302,10 +302,10 @@ namespace CalneVio.Core.Vfx
                     // gives an anti-aliased edge.
                     float core = Clamp01(half + 0.5f - best);
                     // Soft falloff halo around each stroke.
-                    float fell = Clamp01(1f - (best - half) / ramp);
+                    float halo = Clamp01(1f - (best - half) / ramp);
                     // The halo peaks at 0.45 alpha and falls off quadratically. Halfway through
                     // the ramp it is 0.5² × 0.45 ≈ 0.11.
-                    float coverage = Math.Max(core, fell * fell * 0.45f);
+                    float coverage = Math.Max(core, halo * halo * 0.45f);
                     // Skipped pixels keep the zeroed bytes from allocation, which are fully
                     // transparent.
                     if (coverage <= 0f) continue;
