@@ -39,14 +39,14 @@ internal static class RunePs
         main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
         var uv = ps.textureSheetAnimation;
         uv.enabled = true;
-        uv.numTilesX = 6;
-        uv.numTilesY = 6;
+        uv.numTilesX = RuneRaster.Columns;
+        uv.numTilesY = RuneRaster.Rows;
         uv.animation = ParticleSystemAnimationType.WholeSheet;
         uv.timeMode = ParticleSystemAnimationTimeMode.Lifetime;
         // A frame rate of 0 holds each particle on its start tile for its whole life.
         uv.frameOverTime = new ParticleSystem.MinMaxCurve(0f);
         // Picks one of the 36 tiles (6 × 6) at birth, so each particle shows a fixed random glyph.
-        uv.startFrame = new ParticleSystem.MinMaxCurve(0f, 36f);
+        uv.startFrame = new ParticleSystem.MinMaxCurve(0f, RuneGlyphs.Count);
 
         renderer = go.GetComponent<ParticleSystemRenderer>();
         renderer.renderMode = ParticleSystemRenderMode.Billboard;
