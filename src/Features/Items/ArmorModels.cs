@@ -369,11 +369,11 @@ internal static class ArmorModels
 /// </summary>
 public sealed class RunicArmorMount : MonoBehaviour
 {
-    private void Awake() => Reset1();
-    private void OnEnable() => Reset1();
-    private void Start() => Reset1();
-    private void OnTransformParentChanged() => Reset1();
-    private void Reset1()
+    private void Awake() => KeepUnitScale();
+    private void OnEnable() => KeepUnitScale();
+    private void Start() => KeepUnitScale();
+    private void OnTransformParentChanged() => KeepUnitScale();
+    private void KeepUnitScale()
     {
         // The scale is compared first to avoid a needless transform write. The four hooks cover
         // creation, enabling and reparenting.
