@@ -295,11 +295,11 @@ namespace CalneVio.Features.Items
 
                 // Only the recorded base texture of the matching body pass is repainted;
                 // _MainTex tries both passes.
-                var male = prop == "_ChestTex" ? (bool?)true : prop == "_LegsTex" ? (bool?)false : null;
+                var chestPass = prop == "_ChestTex" ? (bool?)true : prop == "_LegsTex" ? (bool?)false : null;
                 Texture2D rt = null;
                 // An unnamed _MainTex is tried as chest first, then as legs. The first pass that
                 // repaints wins.
-                foreach (var pass in male.HasValue ? new[] { male.Value } : new[] { true, false })
+                foreach (var pass in chestPass.HasValue ? new[] { chestPass.Value } : new[] { true, false })
                 {
                     var repaint = ArmorSpec.Repaint;
                     if (repaint != null

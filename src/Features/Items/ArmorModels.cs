@@ -169,11 +169,11 @@ internal static class ArmorModels
         part.transform.localScale = Vector3.one;
         // A prefab without a MeshRenderer throws on the next line, and Dress catches it and
         // reports the failure.
-        var smr = part.GetComponent<MeshRenderer>();
+        var meshRenderer = part.GetComponent<MeshRenderer>();
         // One material per mesh slot, in MaterialKeys order.
-        smr.sharedMaterials = mats;
-        smr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
-        smr.receiveShadows = true;
+        meshRenderer.sharedMaterials = mats;
+        meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+        meshRenderer.receiveShadows = true;
         // The worn model must not collide with anything.
         foreach (var c in part.GetComponentsInChildren<Collider>(true))
             Object.DestroyImmediate(c);
@@ -250,10 +250,10 @@ internal static class ArmorModels
         SetF(mat, "_Glossiness", def.Glossiness);
         SetF(mat, "_MetalGloss", def.MetalGloss);
         if (mat.HasProperty("_MetalColor")) mat.SetVector("_MetalColor", new Vector4(1f, 1f, 1f, 1f));
-        var gloss2 = gloss != null;
+        var hasGlossMap = gloss != null;
         // The gloss map branch is switched on only when a metal mask is bound.
-        SetF(mat, "_UseGlossmap", gloss2 ? 1f : 0f);
-        if (gloss2) mat.EnableKeyword("_USEGLOSSMAP_ON");
+        SetF(mat, "_UseGlossmap", hasGlossMap ? 1f : 0f);
+        if (hasGlossMap) mat.EnableKeyword("_USEGLOSSMAP_ON");
         else mat.DisableKeyword("_USEGLOSSMAP_ON");
         SetF(mat, "_Hue", 0f);
         SetF(mat, "_Saturation", 0f);

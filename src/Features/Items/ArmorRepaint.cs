@@ -116,7 +116,7 @@ namespace CalneVio.Features.Items
             if (tw != mw || th != mh) tex = PilBilinear(tex, tw, th, mw, mh);
 
             int n = mw * mh;
-            var band = new byte[n]; var pulse = new byte[n]; var maskKey = new bool[n];
+            var band = new byte[n]; var outline = new byte[n]; var maskKey = new bool[n];
             var maskA = new float[n]; // the sleeve weight from the mask's alpha
             for (int i = 0; i < n; i++)
             {
@@ -124,7 +124,7 @@ namespace CalneVio.Features.Items
                 // r / 32 gives zones 0 to 7, and only 1 to 5 are painted. For example, r = 100
                 // gives zone 3, fur. g / 64 gives outline codes 0 to 3.
                 band[i] = (byte)(px.r / 32);
-                pulse[i] = (byte)(px.g / 64);
+                outline[i] = (byte)(px.g / 64);
                 maskKey[i] = px.b > 127;
                 // An alpha of 200 gives a full sleeve weight of 1, and 100 gives 0.5. Values above
                 // 200 give up to 1.275, which is clamped after the multiply.
@@ -164,7 +164,7 @@ namespace CalneVio.Features.Items
             // plus or minus GrainClamp.
             var liftAt = r.GrainClamp / r.Fine;
 
-            var cloakCol = cols["trim"];
+            var trimCol = cols["trim"];
             bool hasRim = cols.TryGetValue("accent", out var rimCol);
             // The sleeve colour is named per class in SleeveColour. A class without an entry uses
             // "cloth".
@@ -217,10 +217,10 @@ namespace CalneVio.Features.Items
                         alpha = 1f; sleeveDone++;
                     }
                     // the outline: the class trim, a darker trim edge, or the class accent
-                    switch (pulse[i])
+                    switch (outline[i])
                     {
-                        case 1: col = cloakCol; trimDone++; break;
-                        case 2: col = cloakCol * r.EdgeFactor; trimDone++; break;
+                        case 1: col = trimCol; trimDone++; break;
+                        case 2: col = trimCol * r.EdgeFactor; trimDone++; break;
                         case 3: if (hasRim) { col = rimCol; trimDone++; } break;
                     }
                     col = Clamp01(col);
@@ -296,11 +296,11 @@ namespace CalneVio.Features.Items
 
         // ---- small maths ----
 
-        private static float[] Blur(float[] a, int size, int nn)
+        private static float[] Blur(float[] a, int size, int passes)
         {
             var o = (float[])a.Clone();
             var b = new float[o.Length];
-            for (int pass = 0; pass < nn; pass++)
+            for (int pass = 0; pass < passes; pass++)
             {
                 for (int y = 0; y < size; y++)
                 {

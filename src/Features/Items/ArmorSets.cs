@@ -84,12 +84,12 @@ namespace CalneVio.Features.Items
                 for (int t = 1; t <= 4; t++)
                     for (int s = 0; s < 3; s++)
                     {
-                        string look = Donors[c][t - 1][s];
+                        string statDonor = Donors[c][t - 1][s];
                         // Only tier-4 chest and legs (s 1 and 2, so s-1 is 0 or 1) of Mage and
                         // Paladin take a separate look donor. SpellSword and every helmet keep the
                         // Donors entry for both look and stats.
-                        string donor = (t == 4 && s > 0 && T4LookDonors.TryGetValue(c, out var t4) ? t4[s - 1] : look);
-                        list.Add(new ArmorDef { Class = c, Tier = t, Slot = (Slot)s, Donor = donor, StatDonor = look });
+                        string donor = (t == 4 && s > 0 && T4LookDonors.TryGetValue(c, out var t4) ? t4[s - 1] : statDonor);
+                        list.Add(new ArmorDef { Class = c, Tier = t, Slot = (Slot)s, Donor = donor, StatDonor = statDonor });
                     }
             return list;
         }
