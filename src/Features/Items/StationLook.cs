@@ -254,9 +254,9 @@ namespace CalneVio.Features.Items
             r.sharedMaterials = materials;
             r.shadowCastingMode = ShadowCastingMode.On;
             r.receiveShadows = true;
-            MeshCollider box = visual.AddComponent<MeshCollider>();
-            box.sharedMesh = hull;
-            box.convex = true;
+            MeshCollider meshCollider = visual.AddComponent<MeshCollider>();
+            meshCollider.sharedMesh = hull;
+            meshCollider.convex = true;
 
             LODGroup lod = visual.AddComponent<LODGroup>();
             Bounds b = mesh.bounds;

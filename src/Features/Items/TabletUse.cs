@@ -232,13 +232,13 @@ namespace CalneVio.Features.Items
 
         private static ItemDrop.ItemData MakeItem(GameObject prefab, int stack)
         {
-            ItemDrop id = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (id == null)
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null)
             {
                 return null;
             }
             // Works on a copy, so the prefab's own ItemData is not the one added or dropped.
-            ItemDrop.ItemData value = id.m_itemData.Clone();
+            ItemDrop.ItemData value = drop.m_itemData.Clone();
             value.m_dropPrefab = prefab;
             // A stack of 0 or below becomes 1.
             value.m_stack = Math.Max(1, stack);
