@@ -254,8 +254,8 @@ namespace CalneVio.Features.Items
                     var eOut = new Color32[n];
                     for (int i = 0; i < n; i++)
                         eOut[i] = band[i] == 4
-                            ? new Color32((byte)255, (byte)255, (byte)255, B(255f))
-                            : new Color32((byte)0, (byte)0, (byte)0, B(255f));
+                            ? new Color32(255, 255, 255, B(255f))
+                            : new Color32(0, 0, 0, B(255f));
                     var et = new Texture2D(mw, mh, TextureFormat.RGBA32, withMips, false);
                     et.name = src.name + "_runic_glow_" + c + "_T" + tier;
                     et.hideFlags = HideFlags.HideAndDontSave;

@@ -174,10 +174,10 @@ namespace CalneVio.Features.Items
                 {
                     // Chord: keep the brighter fill at each pixel, on whichever icon it comes from.
                     pixels[i] = new Color32(
-                        (byte)System.Math.Max(pA[i].r, pB[i].r),
-                        (byte)System.Math.Max(pA[i].g, pB[i].g),
-                        (byte)System.Math.Max(pA[i].b, pB[i].b),
-                        (byte)System.Math.Max(pA[i].a, pB[i].a));
+                        System.Math.Max(pA[i].r, pB[i].r),
+                        System.Math.Max(pA[i].g, pB[i].g),
+                        System.Math.Max(pA[i].b, pB[i].b),
+                        System.Math.Max(pA[i].a, pB[i].a));
                     continue;
                 }
 
