@@ -95,7 +95,7 @@ namespace CalneVio.Features.Items
             why = null;
             var r = ArmorSpec.Repaint;
 
-            // 1. the mask
+            // the mask
 
             int mw, mh;
             var rgba = DecodePng(maskResource, out mw, out mh);
@@ -104,7 +104,7 @@ namespace CalneVio.Features.Items
             // supported.
             if (mw != mh) { why = "mask not square"; return null; }
 
-            // 2. the source colours, read back
+            // the source colours, read back
 
             int tw = src.width, th = src.height;
             Color32[] tex;
@@ -229,7 +229,7 @@ namespace CalneVio.Features.Items
                 outC[i] = new Color32(B(col.x), B(col.y), B(col.z), B(alpha));
             }
 
-            // 6. the texture - ours, on the source's wrapping and filtering
+            // the texture - ours, on the source's wrapping and filtering
 
             Texture2D t = null;
             try
