@@ -276,8 +276,7 @@ namespace CalneVio.Features.Items
 
             // ---- the report ----
 
-            string report;
-            report = string.Format(
+            string report = string.Format(
                 "{0} {1} T{2} '{3}' {4}x{5} -> {6}x{7}: ref {8:0.####}, cloth {9} leather {10} " +
                 "fur {11} accent {12} steel {13}, sleeves {14}, trim {15}",
                 body ? "body" : "extra", c, tier, src.name, tw, th, mw, mh, refVal,
