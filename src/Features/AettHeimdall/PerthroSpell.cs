@@ -98,10 +98,10 @@ namespace CalneVio.Features.AettHeimdall
             foreach (Boon b in _boons)
             {
                 // Invariant lowercasing keeps token names the same whatever the machine's culture.
-                string level = "runic_se_perthro_" + b.Key.ToLowerInvariant();
-                RunicWords.Add(level, b.English);
-                RunicWords.Add(level + "_lesser", "Lesser " + b.English);
-                RunicWords.Add(level + "_tt", b.Tooltip);
+                string token = "runic_se_perthro_" + b.Key.ToLowerInvariant();
+                RunicWords.Add(token, b.English);
+                RunicWords.Add(token + "_lesser", "Lesser " + b.English);
+                RunicWords.Add(token + "_tt", b.Tooltip);
             }
 
             RunicRegistry.AddItemStage("Heimdall Perthro effects", ItemStage);
@@ -111,13 +111,13 @@ namespace CalneVio.Features.AettHeimdall
         {
             foreach (Boon b in _boons)
             {
-                string level = "$runic_se_perthro_" + b.Key.ToLowerInvariant();
+                string token = "$runic_se_perthro_" + b.Key.ToLowerInvariant();
                 // The cast tier is built at full strength, and spell power may scale it up to
                 // MaxCastPower.
-                Build(CastName(b), level, level + "_tt", b, 1f, _seconds.Value, MaxCastPower);
+                Build(CastName(b), token, token + "_tt", b, 1f, _seconds.Value, MaxCastPower);
                 // The lesser tier's strength is clamped to 0..1 so it never exceeds the cast
                 // tier's base. Its magnitude stops at 2.
-                Build(BurstName(b), level + "_lesser", level + "_tt", b, Mathf.Clamp(_burstPower.Value, 0f, 1f), _burstSeconds.Value, 2f);
+                Build(BurstName(b), token + "_lesser", token + "_tt", b, Mathf.Clamp(_burstPower.Value, 0f, 1f), _burstSeconds.Value, 2f);
             }
         }
 
