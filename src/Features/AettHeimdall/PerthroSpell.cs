@@ -117,7 +117,7 @@ namespace CalneVio.Features.AettHeimdall
                 Build(CastName(b), token, token + "_tt", b, 1f, _seconds.Value, MaxCastPower);
                 // The lesser tier's strength is clamped to 0..1 so it never exceeds the cast
                 // tier's base. Its magnitude stops at 2.
-                Build(BurstName(b), token + "_lesser", token + "_tt", b, Mathf.Clamp(_burstPower.Value, 0f, 1f), _burstSeconds.Value, 2f);
+                Build(BurstName(b), token + "_lesser", token + "_tt", b, Mathf.Clamp(_burstPower.Value, 0f, 1f), _burstSeconds.Value, MaxBurstScale);
             }
         }
 
