@@ -208,12 +208,12 @@ namespace CalneVio.Features.AettHeimdall
                 // The drop point is random anywhere inside the circle, not only on its rim.
                 Vector2 flat = UnityEngine.Random.insideUnitCircle*_radius;
                 Vector3 ground = _center + new Vector3(flat.x, 0f,     flat.y);
-                float drift = DropHeight;
+                float height = DropHeight;
                 // A roof straight over the drop point shortens the fall.
                 if (SpellTargets.HasRoof(ground, DropHeight, out Vector3 roof))
-                    drift = Mathf.Max(1.5f, roof.y - (ground.y + 0.5f) - 0.3f);
+                    height = Mathf.Max(1.5f, roof.y - (ground.y + 0.5f) - 0.3f);
                 Vector3 start =
-                    ground + Vector3.up*drift + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0f,
+                    ground + Vector3.up*height + new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f), 0f,
                         UnityEngine.Random.Range(-0.5f, 0.5f));
                 // The vector's length is the speed. A full 14 m fall at 32 m/s takes about 0.44 s.
                 Vector3 dir = (ground - start).normalized*DropSpeed;
