@@ -41,10 +41,10 @@ namespace CalneVio.Features.AettHeimdall
             }
 
             // Linear: 1x at full health, 1+lowBonus at 0%.
-            float brink = Mathf.Clamp01(1f - pct);
+            float missing = Mathf.Clamp01(1f - pct);
             // The multiplier is 1 + lowBonus × missing fraction. For example, at 25% health with
             // bonus 2, missing is 0.75 and 30 × 2.5 = 75 before power. At 0% health it reaches 3×.
-            float heal = Mathf.Max(0f, _baseHeal.Value) * (1f + Mathf.Max(0f, _lowBonus.Value) * brink) * SpellScaling.SpellPower(ctx);
+            float heal = Mathf.Max(0f, _baseHeal.Value) * (1f + Mathf.Max(0f, _lowBonus.Value) * missing) * SpellScaling.SpellPower(ctx);
             caster.Heal(heal, true);
             SpellFx.Play(caster.transform.position, "vfx_Potion_health_medium");
             SpellFx.Play(caster.GetCenterPoint(), "fx_shield_start_frost");
