@@ -8,7 +8,7 @@ using CalneVio.Core.Spells;
 namespace CalneVio.Features.AettTyr
 {
     /// <summary>
-    /// Tyr, day two. Every ally in reach is mended at once, a fixed list of effects is stripped from them, and for a moment
+    /// Every ally in reach is mended at once, a fixed list of effects is stripped from them, and for a moment
     /// a screen of light cuts the damage they take.
     ///
     /// "Cleansing some status effects" is deliberate: the heal is the part that scales, and something has to be the part that does

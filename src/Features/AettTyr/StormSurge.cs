@@ -7,7 +7,7 @@ using CalneVio.Core.Spells;
 namespace CalneVio.Features.AettTyr
 {
     /// <summary>
-    /// Tyr, day three. The bolt strikes where you are looking, and it pays in full exposure: a foe that is Wet takes double
+    /// The bolt strikes where you are looking, and it pays in full exposure: a foe that is Wet takes double
     /// lightning and a short, meaningful stun.
     ///
     /// The bonus is computed on the foe's own machine, because that is where its Wet is actually known. The base hit is dealt

@@ -7,7 +7,7 @@ using CalneVio.Core.Spells;
 namespace CalneVio.Features.AettTyr
 {
     /// <summary>
-    /// Tyr, day four. The marquee clear: a pillar of godfire called down where you point, burning a ring on the ground,
+    /// The marquee clear: a pillar of godfire called down where you point, burning a ring on the ground,
     /// and a few seconds later nothing that was in the ring is still in it.
     ///
     /// The burning ground deals its damage every second, so a foe that enters the ring after the pillar still burns.
