@@ -188,17 +188,17 @@ namespace CalneVio.Features.AettTyr
         {
             // Null counts as empty, which yields an empty list and removes nothing.
             raw = raw ?? "";
-            if (Parsed.TryGetValue(raw, out var hash)) return hash;
-            hash = new List<int>();
+            if (Parsed.TryGetValue(raw, out var hashes)) return hashes;
+            hashes = new List<int>();
             foreach (string part in raw.Split(','))
             {
                 string name = part.Trim();
                 // Empty segments, such as "Wet,,Frost" or a trailing comma, are skipped.
                 // Duplicates stay in, and the second removal simply finds nothing.
-                if (name.Length > 0) hash.Add(name.GetStableHashCode());
+                if (name.Length > 0) hashes.Add(name.GetStableHashCode());
             }
-            Parsed[raw] = hash;
-            return hash;
+            Parsed[raw] = hashes;
+            return hashes;
         }
     }
 }
