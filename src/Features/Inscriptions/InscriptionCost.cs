@@ -101,16 +101,16 @@ internal static class InscriptionCost
     {
         var lines = new List<Line>(2);
         if (rune == null) return lines;
-        bool doubled = StationIsUpgrader(player);
+        bool upgrader = StationIsUpgrader(player);
         // A negative configured shard count becomes 0, and a 0-count line is always met.
-        lines.Add(MakeLine(RunicIds.ShardFor(rune), Mathf.Max(0, InscriptionsFeature.ShardCount.Value), doubled));
+        lines.Add(MakeLine(RunicIds.ShardFor(rune), Mathf.Max(0, InscriptionsFeature.ShardCount.Value), upgrader));
         string material = rune.WastesOnly ? InscriptionsFeature.WastesMaterial?.Value
                                           : InscriptionsFeature.TierMaterial[Mathf.Clamp(rune.Tier, 1, 8)]?.Value;
-        int what = Mathf.Max(0, InscriptionsFeature.MaterialCount.Value);
+        int materialCount = Mathf.Max(0, InscriptionsFeature.MaterialCount.Value);
         // The material line is omitted when the name is empty or the count is 0, so the cost can
         // be the shard alone.
-        if (!string.IsNullOrEmpty(material) && what > 0)
-            lines.Add(MakeLine(material.Trim(), what, doubled));
+        if (!string.IsNullOrEmpty(material) && materialCount > 0)
+            lines.Add(MakeLine(material.Trim(), materialCount, upgrader));
         // The GAME's verdict, one requirement at a time.
         foreach (Line line in lines)
             line.Met = line.Need <= 0 || !line.Missing && Have(player, new[] { line.Req });
