@@ -86,8 +86,8 @@ namespace CalneVio.Features.Inscriptions
         /// </summary>
         private static bool HasClassPiece(GameObject instance)
         {
-            var outer = instance.GetComponentsInChildren<Transform>(true);
-            foreach (var piece in outer)
+            var transforms = instance.GetComponentsInChildren<Transform>(true);
+            foreach (var piece in transforms)
             {
                 if (piece == null || !piece.name.StartsWith(ClassPiecePrefix, StringComparison.Ordinal)) continue;
                 return true;
@@ -103,13 +103,13 @@ namespace CalneVio.Features.Inscriptions
                 // Particle, line and trail renderers are skipped, so the spark systems GearFx
                 // parents under a wearer keep the shared rune material.
                 if (r == null || r is ParticleSystemRenderer || r is LineRenderer || r is TrailRenderer) continue;
-                var key = r.sharedMaterials;
-                if (key == null || key.Length == 0) continue;
-                var mats = new Material[key.Length];
+                var originals = r.sharedMaterials;
+                if (originals == null || originals.Length == 0) continue;
+                var mats = new Material[originals.Length];
                 var changed = false;
-                for (var i = 0; i < key.Length; i++)
+                for (var i = 0; i < originals.Length; i++)
                 {
-                    var src = key[i];
+                    var src = originals[i];
                     mats[i] = src;
                     // Slots failing these checks keep the source material; a renderer with no
                     // qualifying slot is never swapped.
@@ -150,7 +150,7 @@ namespace CalneVio.Features.Inscriptions
                 if (!changed) continue; // nothing emissive: the renderer keeps its shared material untouched
                 // _renderers and _originals stay index-aligned for Undress. The swap happens only
                 // after every slot of this renderer is built.
-                _renderers.Add(r); _originals.Add(key); r.sharedMaterials = mats;
+                _renderers.Add(r); _originals.Add(originals); r.sharedMaterials = mats;
             }
         }
 

@@ -85,7 +85,7 @@ internal static class InscriptionGlow
         if (instance == null) return;
         SkinnedMeshRenderer best = null;
         float bestSize = 0f;
-        float proxySize = 0f;
+        float filterSize = 0f;
         foreach (var child in instance.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             if (child == null || child.sharedMesh == null) continue;
@@ -100,15 +100,15 @@ internal static class InscriptionGlow
                 filter.GetComponentInParent<ParticleSystem>() != null) continue;
             // An existing proxy ends the method, so repeated calls add only one.
             if (filter.name == ProxyName) return; // already added
-            proxySize = Mathf.Max(proxySize, filter.sharedMesh.bounds.size.magnitude);
+            filterSize = Mathf.Max(filterSize, filter.sharedMesh.bounds.size.magnitude);
         }
         // On a tie the existing mesh filter wins.
-        if (proxySize >= bestSize) return; // the model already owns a real mesh filter
-        var swap = new GameObject(ProxyName) { layer = best.gameObject.layer };
-        swap.transform.SetParent(best.transform, false);
+        if (filterSize >= bestSize) return; // the model already owns a real mesh filter
+        var proxy = new GameObject(ProxyName) { layer = best.gameObject.layer };
+        proxy.transform.SetParent(best.transform, false);
         // The proxy is a MeshFilter only, with no renderer, so nothing extra is drawn. It follows
         // the skinned renderer's transform.
-        swap.AddComponent<MeshFilter>().sharedMesh = best.sharedMesh;
+        proxy.AddComponent<MeshFilter>().sharedMesh = best.sharedMesh;
     }
 
     /// <summary>True if <paramref name="t"/> or one of its parents, up to (excluding)
