@@ -262,9 +262,9 @@ namespace CalneVio.Features.Inscriptions
 
             // The theme is re-read on every paint, and the styles below are checked against
             // it, so a swapped sheet moves the window's own GUIStyles with it.
-            SharedUI.ThemeOptions ro = SharedUI.ThemeOptions.Default;
-            ro.Frame = SharedUI.FrameStyle.Runic;
-            GiltFrameTheme.EnsureBuilt(ro);
+            SharedUI.ThemeOptions opts = SharedUI.ThemeOptions.Default;
+            opts.Frame = SharedUI.FrameStyle.Runic;
+            GiltFrameTheme.EnsureBuilt(opts);
             EnsureStyles();
 
             // Placement is re-measured every half second, or at once when the screen size
@@ -619,8 +619,8 @@ namespace CalneVio.Features.Inscriptions
             float cw = Mathf.Min(GiltFrameTheme.S(440f), Screen.width - 20f);
             float ch = Mathf.Min(GiltFrameTheme.S(640f), Screen.height - 40f);
 
-            InventoryGui g0 = InventoryGui.instance;
-            RectTransform craft = g0 != null ? g0.m_crafting : null;
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform craft = gui != null ? gui.m_crafting : null;
 
             // No crafting panel on screen: the right edge, centred.
             if (craft == null || !craft.gameObject.activeInHierarchy) return new Rect(Screen.width - cw - 20f, (Screen.height - ch) * 0.5f, cw, ch);

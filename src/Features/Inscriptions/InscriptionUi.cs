@@ -41,7 +41,7 @@ namespace CalneVio.Features.Inscriptions
                 // Armor uses the shared armor requirement. Weapons ask for the local player's
                 // requirement.
                 int needed = isArmor ? ArmorCharge.HitsNeeded() : RunicCharge.HitsNeeded(Player.m_localPlayer);
-                string uncooked = SpellRegistry.Get(rune.Id) == null
+                string unknownSpellLine = SpellRegistry.Get(rune.Id) == null
                     ? "\n<color=#888888>$runic_inscr_unknown_spell</color>" : "";
                 string fillToken = isArmor ? "$runic_inscr_charge_taken"
                     : (blocker ? "$runic_inscr_charge_blocks" : "$runic_inscr_charge_hits");
@@ -56,7 +56,7 @@ namespace CalneVio.Features.Inscriptions
                     + ": <color=#" + hex + ">" + rune.BurstTextToken + "</color>"
                     + string.Format("\n<color=orange>{0}</color> {1}", needed, fillToken)
                     + (isArmor ? "\n$runic_inscr_armor_note" : "")
-                    + uncooked;
+                    + unknownSpellLine;
             }
             catch (System.Exception ex)
             {
