@@ -128,7 +128,7 @@ namespace CalneVio.Features.Inscriptions
                     _glows[slot].SetCharge(fraction, colour, flare, false);
                 // An unchanged slot can still gain or lose its blade here, for example when
                 // particles are toggled.
-                return Runes(slot, rune, instance, hand, fraction, colour);
+                return SyncBlade(slot, rune, instance, hand, fraction, colour);
             }
 
             bool changed = false;
@@ -158,12 +158,12 @@ namespace CalneVio.Features.Inscriptions
                 if (_glows[slot] != null)
                     changed = true;
             }
-            changed |= Runes(slot, rune, instance, hand, fraction, colour);
+            changed |= SyncBlade(slot, rune, instance, hand, fraction, colour);
             return changed;
         }
 
         // Hand-held inscribed mesh-blade emission. Anything else clears a blade that is showing.
-        private bool Runes(int slot, RuneDef rune, GameObject instance, bool hand,
+        private bool SyncBlade(int slot, RuneDef rune, GameObject instance, bool hand,
                float fraction, Color colour)
         {
             // The blade is shown only for a hand-held, inscribed instance with particles on.
