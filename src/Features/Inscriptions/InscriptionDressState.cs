@@ -237,14 +237,14 @@ namespace CalneVio.Features.Inscriptions
         private System.Collections.Generic.List<GameObject> InstancesOf(VisEquipment vis, int slot)
         {
             _scratch.Clear();
-            if (slot == 0)
+            if (slot == InscriptionSync.ArmorHelmet)
             {
                 if (vis.m_helmetItemInstance != null)
                     _scratch.Add(vis.m_helmetItemInstance);
             }
             else
             {
-                var instances = slot == 1 ? vis.m_chestItemInstances : vis.m_legItemInstances;
+                var instances = slot == InscriptionSync.ArmorChest ? vis.m_chestItemInstances : vis.m_legItemInstances;
                 if (instances != null)
                 {
                     foreach (var instance in instances)
@@ -341,9 +341,9 @@ namespace CalneVio.Features.Inscriptions
                     // three armor slots inscribed. For example, needed 5 shows sparks at 4 or 5.
                     // Needed 1 still requires 1.
                     if (armorCharge >= 1 && armorCharge >= armorNeeded - 1
-                        && InscriptionSync.ArmorSlot(armorPacked, 0) != 0
-                        && InscriptionSync.ArmorSlot(armorPacked, 1) != 0
-                        && InscriptionSync.ArmorSlot(armorPacked, 2) != 0)
+                        && InscriptionSync.ArmorSlot(armorPacked, InscriptionSync.ArmorHelmet) != 0
+                        && InscriptionSync.ArmorSlot(armorPacked, InscriptionSync.ArmorChest) != 0
+                        && InscriptionSync.ArmorSlot(armorPacked, InscriptionSync.ArmorLegs) != 0)
                     {
                         wanted = InscriptionSync.ClassSetOf(vis) != null;
                     }

@@ -244,9 +244,9 @@ namespace CalneVio.Features.Inscriptions
                 float armorFill = armorNeeded > 1 ? Mathf.Clamp01(armorCharge / (float)(armorNeeded - 1)) : 0f;
                 float armorFlare = state.ArmorFlare;
                 acted = acted
-                    | state.SyncArmor(0, RuneAt(ArmorSlot(armorPacked, 0)), __instance, paint, armorFill, armorFlare)
-                    | state.SyncArmor(1, RuneAt(ArmorSlot(armorPacked, 1)), __instance, paint, armorFill, armorFlare)
-                    | state.SyncArmor(2, RuneAt(ArmorSlot(armorPacked, 2)), __instance, paint, armorFill, armorFlare);
+                    | state.SyncArmor(ArmorHelmet, RuneAt(ArmorSlot(armorPacked, ArmorHelmet)), __instance, paint, armorFill, armorFlare)
+                    | state.SyncArmor(ArmorChest, RuneAt(ArmorSlot(armorPacked, ArmorChest)), __instance, paint, armorFill, armorFlare)
+                    | state.SyncArmor(ArmorLegs, RuneAt(ArmorSlot(armorPacked, ArmorLegs)), __instance, paint, armorFill, armorFlare);
                 state.SyncSparks(__instance, armorPacked, armorCharge, armorNeeded, paint);
 
                 // The LOD group is rebuilt only when at least one Sync reported a change.
