@@ -250,8 +250,8 @@ namespace CalneVio.Features.Inscriptions
             // random spin or every streak lines up facing one compass point
             var tex = ps.textureSheetAnimation;
             tex.enabled = true;
-            tex.numTilesX = 6;
-            tex.numTilesY = 6;
+            tex.numTilesX = CalneVio.Core.Vfx.RuneRaster.Columns;
+            tex.numTilesY = CalneVio.Core.Vfx.RuneRaster.Rows;
             tex.animation = ParticleSystemAnimationType.WholeSheet;
             tex.timeMode = ParticleSystemAnimationTimeMode.Lifetime;
             // Never scroll; each particle shows one random frame for its whole life.
