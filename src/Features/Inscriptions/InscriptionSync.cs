@@ -180,7 +180,6 @@ namespace CalneVio.Features.Inscriptions
         [HarmonyPostfix]
         private static void UpdateEquipmentVisuals_Postfix(VisEquipment __instance)
         {
-            bool changed = false;
             if (__instance == null || !__instance.m_isPlayer) return;
             // No graphics device (a dedicated server, or -batchmode -nographics): the glow is render
             // work, and nothing reads it there.
@@ -228,8 +227,7 @@ namespace CalneVio.Features.Inscriptions
 
                 // The single | does not short-circuit, so every slot is synced even after an
                 // earlier one reports a change.
-                bool acted = changed
-                    | state.Sync(SlotRight, RuneAt(Slot(packed, SlotRight)), __instance.m_rightItemInstance, true,
+                bool acted = state.Sync(SlotRight, RuneAt(Slot(packed, SlotRight)), __instance.m_rightItemInstance, true,
                                  __instance.m_currentRightItemQuality, fill, paint, flare)
                     | state.Sync(SlotLeft, RuneAt(Slot(packed, SlotLeft)), __instance.m_leftItemInstance, true,
                                  __instance.m_currentLeftItemQuality, fill, paint, flare)
