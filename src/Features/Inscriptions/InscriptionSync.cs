@@ -180,7 +180,6 @@ namespace CalneVio.Features.Inscriptions
         [HarmonyPostfix]
         private static void UpdateEquipmentVisuals_Postfix(VisEquipment __instance)
         {
-            bool changed = false;
             if (__instance == null || !__instance.m_isPlayer) return;
             // No graphics device (a dedicated server, or -batchmode -nographics): the glow is render
             // work, and nothing reads it there.
@@ -228,8 +227,7 @@ namespace CalneVio.Features.Inscriptions
 
                 // The single | does not short-circuit, so every slot is synced even after an
                 // earlier one reports a change.
-                bool acted = changed
-                    | state.Sync(SlotRight, RuneAt(Slot(packed, SlotRight)), __instance.m_rightItemInstance, true,
+                bool acted = state.Sync(SlotRight, RuneAt(Slot(packed, SlotRight)), __instance.m_rightItemInstance, true,
                                  __instance.m_currentRightItemQuality, fill, paint, flare)
                     | state.Sync(SlotLeft, RuneAt(Slot(packed, SlotLeft)), __instance.m_leftItemInstance, true,
                                  __instance.m_currentLeftItemQuality, fill, paint, flare)
@@ -244,9 +242,9 @@ namespace CalneVio.Features.Inscriptions
                 float armorFill = armorNeeded > 1 ? Mathf.Clamp01(armorCharge / (float)(armorNeeded - 1)) : 0f;
                 float armorFlare = state.ArmorFlare;
                 acted = acted
-                    | state.SyncArmor(0, RuneAt(ArmorSlot(armorPacked, 0)), __instance, paint, armorFill, armorFlare)
-                    | state.SyncArmor(1, RuneAt(ArmorSlot(armorPacked, 1)), __instance, paint, armorFill, armorFlare)
-                    | state.SyncArmor(2, RuneAt(ArmorSlot(armorPacked, 2)), __instance, paint, armorFill, armorFlare);
+                    | state.SyncArmor(ArmorHelmet, RuneAt(ArmorSlot(armorPacked, ArmorHelmet)), __instance, paint, armorFill, armorFlare)
+                    | state.SyncArmor(ArmorChest, RuneAt(ArmorSlot(armorPacked, ArmorChest)), __instance, paint, armorFill, armorFlare)
+                    | state.SyncArmor(ArmorLegs, RuneAt(ArmorSlot(armorPacked, ArmorLegs)), __instance, paint, armorFill, armorFlare);
                 state.SyncSparks(__instance, armorPacked, armorCharge, armorNeeded, paint);
 
                 // The LOD group is rebuilt only when at least one Sync reported a change.
