@@ -585,9 +585,9 @@ internal static class SpellBar
 
         Player p = Player.m_localPlayer;
         ItemDrop.ItemData book = p != null ? ItemRunes.EquippedSpellbook(p) : null;
-        bool raneblade = p != null
+        bool inscribedWeapon = p != null
             && (ItemRunes.IsInscribed(p.m_rightItem) || ItemRunes.IsInscribed(p.m_leftItem));
-        bool wanted = p != null && (book != null || raneblade) && UIFeature.ShowSpellBar.Value
+        bool wanted = p != null && (book != null || inscribedWeapon) && UIFeature.ShowSpellBar.Value
             && !p.IsDead() && !Hud.IsUserHidden() && !p.InPlaceMode() && !Minimap.IsOpen()
             && !SpellbookWindow.IsOpen;
 
@@ -705,10 +705,10 @@ internal static class SpellBar
         int shown = !cooling ? -1 : seconds ? Mathf.CeilToInt(remaining / 60f) : Mathf.CeilToInt(remaining);
         // The 100 000 offset keeps 2 minutes and 2 seconds as different cache keys, so the suffix
         // changes with the unit.
-        int key2 = seconds ? shown + 100_000 : shown;
-        if (v.TimerValue != key2)
+        int timerKey = seconds ? shown + 100_000 : shown;
+        if (v.TimerValue != timerKey)
         {
-            v.TimerValue = key2;
+            v.TimerValue = timerKey;
             v.Timer.text = !cooling ? "" : seconds ? shown + "m" : shown.ToString();
         }
     }

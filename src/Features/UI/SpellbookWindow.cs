@@ -629,20 +629,20 @@ namespace CalneVio.Features.UI
                 return;
             }
 
-            RuneDef r2 = RuneCatalog.Get(_dragRune);
+            RuneDef held = RuneCatalog.Get(_dragRune);
             bool wasDrag = _dragging;
             _dragRune = null;
             _dragging = false;
-            if (r2 != null)
+            if (held != null)
             {
                 if (wasDrag)
                 {
                     int slot = SlotAt(m);
                     if (slot >= 0)
-                        Equip(player, book, r2, slot);
+                        Equip(player, book, held, slot);
                 }
-                else if (HitRune(m, out Rect rect) == r2)
-                    ClickRune(player, book, r2);
+                else if (HitRune(m, out Rect rect) == held)
+                    ClickRune(player, book, held);
             }
 
             e.Use();
