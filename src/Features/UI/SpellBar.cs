@@ -21,7 +21,7 @@ internal static class SpellBar
     /// <summary>
     /// 4 × 52 + 3 × 6 = 226 units across four slots and three gaps.
     /// </summary>
-    private static float Width => 4f * Cell + 3f * Gap;
+    private static float Width => ItemRunes.LoadoutSlots * Cell + 3f * Gap;
 
     // The charge row sits just above the slots.
     private const float RowGap = 4f;
@@ -59,7 +59,7 @@ internal static class SpellBar
     private static Color _pipColor;
     private static int _builtForHud;
     private static TMP_Text _sample;
-    private static readonly SlotView[] Slots = new SlotView[4];
+    private static readonly SlotView[] Slots = new SlotView[ItemRunes.LoadoutSlots];
     private static readonly List<Image> Pips = new();
     private static int _pipCount = -1;
     private static int _pipFilled = -1;

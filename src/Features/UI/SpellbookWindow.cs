@@ -38,7 +38,7 @@ namespace CalneVio.Features.UI
         private static bool _hexFocused;
         private struct Hit { public Rect Rect; public RuneDef Rune; }
         private static readonly List<Hit> RuneHits = new List<Hit>();
-        private static readonly Rect[] SlotRects = new Rect[4];
+        private static readonly Rect[] SlotRects = new Rect[ItemRunes.LoadoutSlots];
         private static readonly Rect[] SwatchRects = new Rect[12];
 
         private static GUIStyle _cell;
@@ -195,7 +195,7 @@ namespace CalneVio.Features.UI
                 return;
             }
 
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < ItemRunes.LoadoutSlots; k++)
             {
                 // This relies on Alpha1-Alpha4 and Keypad1-Keypad4 being consecutive KeyCode
                 // values. Only the first key pressed in a frame is used.
@@ -411,8 +411,8 @@ namespace CalneVio.Features.UI
             float slotH = SharedUI.GiltFrameTheme.S(66f);
             // Four slots with three gaps between them. Example: width 900 and gap 8 give 219 per
             // slot.
-            float slotW = (body.width - 3f * gap) / 4f;
-            for (int i = 0; i < 4; i++)
+            float slotW = (body.width - 3f * gap) / ItemRunes.LoadoutSlots;
+            for (int i = 0; i < ItemRunes.LoadoutSlots; i++)
                 SlotRects[i] = new Rect(body.x + i * (slotW + gap), y, slotW, slotH);
             y += slotH + gap;
 
@@ -679,7 +679,7 @@ namespace CalneVio.Features.UI
 
         private static void DrawSlots(Event e, string[] loadout)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < ItemRunes.LoadoutSlots; i++)
             {
                 Rect r = SlotRects[i];
                 // Assumes the loadout has at least four entries.
