@@ -24,7 +24,7 @@ internal static class HudArt
     /// request.
     /// </summary>
     private static readonly Dictionary<string, Sprite> Cache = new Dictionary<string, Sprite>();
-    private static readonly Sprite[] Glyphs = new Sprite[36];
+    private static readonly Sprite[] Glyphs = new Sprite[RuneGlyphs.Count];
 
     /// <summary>Beveled iron ring around a dark radial core, nine-sliced so the
     /// panel stays crisp at any size.</summary>
@@ -94,9 +94,9 @@ internal static class HudArt
         if (idx < 0) return null;
         if (Glyphs[idx] != null) return Glyphs[idx];
         var tex = RuneMaterials.Atlas;
-        var w = 64;
-        var col = idx % 6;
-        var row = idx / 6;
+        var w = RuneMaterials.CellPx;
+        var col = idx % RuneRaster.Columns;
+        var row = idx / RuneRaster.Columns;
         // Six 64 px columns, with rows counted from the atlas top. For example index 8 is column
         // 2, row 1, so x=128 and y=height-128.
         var rect = new Rect(col * w, tex.height - (row + 1) * w, w, w);

@@ -664,10 +664,10 @@ namespace CalneVio.Features.UI
                 return;
             }
 
-            int col = idx % 6;
-            int rowFromTop = idx / 6;
-            float cellW = 1f / 6f;
-            float cellH = 1f / 6f;
+            int col = idx % RuneRaster.Columns;
+            int rowFromTop = idx / RuneRaster.Columns;
+            float cellW = 1f / RuneRaster.Columns;
+            float cellH = 1f / RuneRaster.Rows;
             Color prev = GUI.color;
             GUI.color = tint;
             // Unity texture coordinates start at the bottom, so a row counted from the top is
