@@ -68,7 +68,7 @@ internal static class HudArt
     }
 
     /// <summary>A thin rim: 2 px shell just inside the ring (tinted per state, not a flat
-    /// constant gold — spec's state colors).</summary>
+    /// constant gold).</summary>
     public static Sprite Rim()
     {
         return Cached("rim", () =>
