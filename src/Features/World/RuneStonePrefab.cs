@@ -113,8 +113,7 @@ namespace CalneVio.Features.World
                 {
                     layer = 0;
                 }
-                Transform[] componentsInChildren = game.GetComponentsInChildren<Transform>(includeInactive: true);
-                foreach (Transform transform in componentsInChildren)
+                foreach (Transform transform in game.GetComponentsInChildren<Transform>(includeInactive: true))
                 {
                     transform.gameObject.layer = layer;
                 }
@@ -150,8 +149,7 @@ namespace CalneVio.Features.World
         {
             // Removes item stands and effects from the donor, except when one of them is the clone
             // itself, because destroying that would destroy the whole stone.
-            BossStone[] componentsInChildren = clone.GetComponentsInChildren<BossStone>(includeInactive: true);
-            foreach (BossStone stand in componentsInChildren)
+            foreach (BossStone stand in clone.GetComponentsInChildren<BossStone>(includeInactive: true))
             {
                 if (stand.m_itemStand != null && stand.m_itemStand.gameObject != clone)
                 {
@@ -177,21 +175,18 @@ namespace CalneVio.Features.World
                 }
             }
             // Only the root keeps a ZNetView, so the stone maps to a single network record.
-            ZNetView[] componentsInChildren2 = clone.GetComponentsInChildren<ZNetView>(includeInactive: true);
-            foreach (ZNetView view in componentsInChildren2)
+            foreach (ZNetView view in clone.GetComponentsInChildren<ZNetView>(includeInactive: true))
             {
                 if (view != null && view.gameObject != clone)
                 {
                     UnityEngine.Object.DestroyImmediate(view);
                 }
             }
-            Rigidbody[] componentsInChildren3 = clone.GetComponentsInChildren<Rigidbody>(includeInactive: true);
-            foreach (Rigidbody rb in componentsInChildren3)
+            foreach (Rigidbody rb in clone.GetComponentsInChildren<Rigidbody>(includeInactive: true))
             {
                 UnityEngine.Object.DestroyImmediate(rb);
             }
-            ParticleSystem[] componentsInChildren4 = clone.GetComponentsInChildren<ParticleSystem>(includeInactive: true);
-            foreach (ParticleSystem ps in componentsInChildren4)
+            foreach (ParticleSystem ps in clone.GetComponentsInChildren<ParticleSystem>(includeInactive: true))
             {
                 // Particles on the root are left alone, because deactivating the root would hide
                 // the stone.
@@ -200,8 +195,7 @@ namespace CalneVio.Features.World
                     ps.gameObject.SetActive(value: false);
                 }
             }
-            Light[] componentsInChildren5 = clone.GetComponentsInChildren<Light>(includeInactive: true);
-            foreach (Light light in componentsInChildren5)
+            foreach (Light light in clone.GetComponentsInChildren<Light>(includeInactive: true))
             {
                 if (light != null)
                 {
@@ -395,8 +389,7 @@ namespace CalneVio.Features.World
                     new Vector3(0f, 0f, size.z * 0.25f),
                     new Vector3(0f, 0f, (0f - size.z) * 0.25f)
                 };
-                Vector3[] array = offsets;
-                foreach (Vector3 off in array)
+                foreach (Vector3 off in offsets)
                 {
                     Vector3 worldCentre = room2.transform.position + room2.transform.rotation * off;
                     if (!FloorAt(worldCentre, size.y, placedSet, out var floor))
