@@ -101,7 +101,7 @@ namespace CalneVio.Features.World
                 if (Dropped.TryGetValue(__instance, out _)) return;
                 Dropped.Add(__instance, null);
 
-                var runes = new List<GameObject>();
+                var tablets = new List<GameObject>();
                 foreach (var rune in RuneCatalog.All)
                 {
                     // The Wastes boss drops only available WastesOnly runes. Tier bosses drop
@@ -111,14 +111,14 @@ namespace CalneVio.Features.World
                     if (!mine) continue;
 
                     var tablet = WorldTiers.ItemPrefab(RunicIds.Tablet(rune.Id));
-                    if (tablet != null) runes.Add(tablet);
+                    if (tablet != null) tablets.Add(tablet);
                     else if (Warned.Add(rune.Id))
                         Plugin.Log.LogWarning("Runic: tablet prefab for " + rune.Id
                                             + " is missing; the boss of "
                                             + (tier == WastesBoss ? "the Wastes" : "tier " + tier)
                                             + " will not drop it.");
                 }
-                if (runes.Count == 0) return;
+                if (tablets.Count == 0) return;
 
                 bool perPlayer = WorldConfig.BossOnePerPlayer != null
                               && WorldConfig.BossOnePerPlayer.Value;
@@ -126,9 +126,9 @@ namespace CalneVio.Features.World
                 // For example, 3 players near gives 3 sets, 0 counted gives 1, and 14 gives 10.
                 int sets = perPlayer ? Mathf.Clamp(CountPlayersNear(point, PlayerRange), 1, MaxSets) : 1;
 
-                var drops = new List<KeyValuePair<GameObject, int>>(runes.Count);
-                foreach (var rune in runes)
-                    drops.Add(new KeyValuePair<GameObject, int>(rune, sets));
+                var drops = new List<KeyValuePair<GameObject, int>>(tablets.Count);
+                foreach (var tablet in tablets)
+                    drops.Add(new KeyValuePair<GameObject, int>(tablet, sets));
 
                 ZDO zdo = nview.GetZDO();
                 bool cheated = zdo.GetInt(ZDOVars.s_cheated, 0) == 2;
@@ -136,7 +136,7 @@ namespace CalneVio.Features.World
                 CharacterDrop.DropItems(drops, point + Vector3.up, 1f, cheated);
 
                 RunicConfig.LogDebug("World: boss " + (tier == WastesBoss ? "Ragnaros" : "tier " + tier)
-                                   + " dropped " + runes.Count + " tablet(s) x " + sets + " set(s).");
+                                   + " dropped " + tablets.Count + " tablet(s) x " + sets + " set(s).");
             }
             catch (System.Exception exception)
             {

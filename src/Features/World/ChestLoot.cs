@@ -140,7 +140,7 @@ internal static class ChestLoot
         if (!ChestTablets.TabletsReady()) return drops;
 
         var tier = WorldTiers.TierAt(at);
-        var ash = WorldTiers.IsWastesSpot(at);
+        var wastes = WorldTiers.IsWastesSpot(at);
 
         if (tablets)
         {
@@ -154,7 +154,7 @@ internal static class ChestLoot
                     if (UnityEngine.Random.value <= chance) count++;
             if (count > 0)
             {
-                foreach (var rune in WorldTiers.PickDistinct(WorldTiers.TabletPool(tier, WorldConfig.ChestOwnTierWeight.Value, ash), count, null))
+                foreach (var rune in WorldTiers.PickDistinct(WorldTiers.TabletPool(tier, WorldConfig.ChestOwnTierWeight.Value, wastes), count, null))
                 {
                     var tablet = WorldTiers.MakeItem(WorldTiers.ItemPrefab(RunicIds.Tablet(rune.Id)), 1);
                     // A tablet whose prefab is missing is skipped, so fewer than count may be
@@ -178,7 +178,7 @@ internal static class ChestLoot
                 // The int Range excludes its upper bound, so +1 makes max reachable: min 2, max 5
                 // gives 2 to 5.
                 var count = UnityEngine.Random.Range(min, max + 1);
-                var id = ash ? "Runic_Shard_Wastes" : RunicIds.Shard(tier);
+                var id = wastes ? "Runic_Shard_Wastes" : RunicIds.Shard(tier);
                 var drop = WorldTiers.MakeItem(WorldTiers.ItemPrefab(id), 1);
                 if (drop is not null)
                 {

@@ -90,7 +90,7 @@ namespace CalneVio.Features.World
             {
                 return null;
             }
-            GameObject game = null;
+            GameObject stone = null;
             try
             {
                 if (!IsAlive(_holder))
@@ -102,44 +102,44 @@ namespace CalneVio.Features.World
                     _holder.SetActive(value: false);
                     UnityEngine.Object.DontDestroyOnLoad(_holder);
                 }
-                game = UnityEngine.Object.Instantiate(model, _holder.transform, worldPositionStays: false);
-                game.name = "Runic_RuneStone";
-                game.transform.localPosition = Vector3.zero;
-                game.transform.localRotation = Quaternion.identity;
-                game.transform.localScale = Vector3.one;
+                stone = UnityEngine.Object.Instantiate(model, _holder.transform, worldPositionStays: false);
+                stone.name = "Runic_RuneStone";
+                stone.transform.localPosition = Vector3.zero;
+                stone.transform.localRotation = Quaternion.identity;
+                stone.transform.localScale = Vector3.one;
                 int layer = LayerMask.NameToLayer("static_solid");
                 // Falls back to the default layer when the named layer does not exist.
                 if (layer < 0)
                 {
                     layer = 0;
                 }
-                foreach (Transform transform in game.GetComponentsInChildren<Transform>(includeInactive: true))
+                foreach (Transform transform in stone.GetComponentsInChildren<Transform>(includeInactive: true))
                 {
                     transform.gameObject.layer = layer;
                 }
-                ZNetView view = game.AddComponent<ZNetView>();
+                ZNetView view = stone.AddComponent<ZNetView>();
                 view.m_persistent = true;
                 view.m_distant = false;
                 view.m_type = ZDO.ObjectType.Default;
                 view.m_syncInitialScale = false;
-                game.AddComponent<RuneStoneObject>();
+                stone.AddComponent<RuneStoneObject>();
                 // If dressing fails, the half-built object is destroyed and null is returned, so
                 // Register moves on to the donor stones.
-                if (!RuneStoneLook.DressPrefab(game))
+                if (!RuneStoneLook.DressPrefab(stone))
                 {
-                    UnityEngine.Object.DestroyImmediate(game);
+                    UnityEngine.Object.DestroyImmediate(stone);
                     return null;
                 }
-                MeshFilter face = game.GetComponent<MeshFilter>();
+                MeshFilter face = stone.GetComponent<MeshFilter>();
                 RunicConfig.LogDebug($"World: rune stone built from the bundle ({face.sharedMesh.vertexCount} verts, layer {LayerMask.LayerToName(layer)}).");
-                return game;
+                return stone;
             }
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning($"Runic: building the rune stone from the bundle failed - using the cloned vanilla stone. {ex}");
-                if (game != null)
+                if (stone != null)
                 {
-                    UnityEngine.Object.DestroyImmediate(game);
+                    UnityEngine.Object.DestroyImmediate(stone);
                 }
                 return null;
             }
@@ -372,13 +372,13 @@ namespace CalneVio.Features.World
                 candidates[i] = candidates[j];
                 candidates[j] = tmp;
             }
-            foreach (Room room2 in candidates)
+            foreach (Room room in candidates)
             {
                 if (spots.Count >= want)
                 {
                     break;
                 }
-                Vector3 size = room2.m_size;
+                Vector3 size = room.m_size;
                 // Tries the room centre first, then points a quarter of the room size off-centre.
                 // For a room 20 wide, those points are ±5 along the room's own x axis.
                 Vector3[] offsets = new Vector3[5]
@@ -391,7 +391,7 @@ namespace CalneVio.Features.World
                 };
                 foreach (Vector3 off in offsets)
                 {
-                    Vector3 worldCentre = room2.transform.position + room2.transform.rotation * off;
+                    Vector3 worldCentre = room.transform.position + room.transform.rotation * off;
                     if (!FloorAt(worldCentre, size.y, placedSet, out var floor))
                     {
                         continue;
