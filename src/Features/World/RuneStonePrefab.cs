@@ -409,7 +409,7 @@ namespace CalneVio.Features.World
                     if (!taken)
                     {
                         // Yaw in steps of 22.5 degrees, from 0 to 337.5.
-                        Quaternion rot = Quaternion.Euler(0f, (float)r.Next(0, 16) * 22.5f, 0f);
+                        Quaternion rot = Quaternion.Euler(0f, r.Next(0, 16) * 22.5f, 0f);
                         spots.Add(new KeyValuePair<Vector3, Quaternion>(floor, rot));
                         // At most one stone per room.
                         break;

@@ -142,7 +142,7 @@ internal static class WorldTiers
             {
                 // Dropped 1 unit above the player, scattered within 0.3 units, at a random yaw.
                 var spot = player.transform.position + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.3f;
-                ItemDrop.DropItem(MakeItem(prefab, chunk), chunk, spot, Quaternion.Euler(0f, (float)UnityEngine.Random.Range(0, 360), 0f));
+                ItemDrop.DropItem(MakeItem(prefab, chunk), chunk, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
             }
         }
     }
