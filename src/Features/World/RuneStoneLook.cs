@@ -322,13 +322,13 @@ namespace CalneVio.Features.World
         private static Mesh GlyphMesh(Mesh model, int cell)
         {
             // Cells outside the 6 x 6 atlas get no quad.
-            if (cell < 0 || cell >= 36) return null;
+            if (cell < 0 || cell >= RuneGlyphs.Count) return null;
             // The panel is measured before the cache is read, since a quad only makes sense on a
             // measured panel.
             if (!MeasurePanel(model)) return null;
             if (GlyphMeshes.TryGetValue(cell, out Mesh cached) && IsAlive(cached)) return cached;
 
-            const float step = 1f / 6f;
+            const float step = 1f / RuneRaster.Columns;
             // The quad is square, with a side equal to the lesser of 1.25 x panel width and 0.9 x
             // panel height. A 0.4 x 0.6 m panel gives min(0.5, 0.54), so a 0.5 m quad.
             float half = Mathf.Min(_panelSize.x * 1.25f, _panelSize.y * 0.9f) * 0.5f;
@@ -336,10 +336,10 @@ namespace CalneVio.Features.World
             Vector3 centre = _panelCentre + _panelNormal * 0.008f;
             Vector3 right = _panelRight * half;
             Vector3 up = _panelUp * half;
-            float u = cell % 6 * step;
+            float u = cell % RuneRaster.Columns * step;
             // Row 0 is the top of the atlas, so v counts down. Cell 7 is column 1, row 1, giving u
             // = 1/6 and v = 4/6.
-            float v = 1f - (cell / 6 + 1) * step;
+            float v = 1f - (cell / RuneRaster.Columns + 1) * step;
 
             Mesh mesh = new Mesh { name = "Runic_StoneGlyph_" + RuneGlyphs.Order[cell], hideFlags = HideFlags.HideAndDontSave };
             // Corners run bottom-left, top-left, top-right, bottom-right, matching the UVs. Seen

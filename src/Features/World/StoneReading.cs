@@ -84,7 +84,7 @@ namespace CalneVio.Features.World
 
             // The window is inclusive (5 s). Clearing _knownId means a third use needs a fresh
             // "known" answer before it can break the stone again.
-            var confirmed = _knownId == stone && Time.time - _knownAt <= 5f;
+            var confirmed = _knownId == stone && Time.time - _knownAt <= RuneStoneObject.DoubleUseSeconds;
             var mode = ModeLearn;
             if (confirmed)
             {

@@ -56,7 +56,7 @@ internal static class WorldTiers
     {
         // The Wastes check runs before the Ninefall lookup, so a Wastes biome is tier 7 either
         // way.
-        if (WastesCompat.IsWastes(biome)) return 7;
+        if (WastesCompat.IsWastes(biome)) return RuneCatalog.WastesTier;
         // Ninefall link off -> the realm biomes read as their scaled vanilla ring instead (0 = not a mapped realm biome).
         var nf = WorldConfig.NinefallLinkOn ? NinefallCompat.RealmTier(biome) : 0;
         if (nf > 0) return nf;
