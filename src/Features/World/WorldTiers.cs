@@ -5,7 +5,7 @@ using CalneVio.Core;
 
 namespace CalneVio.Features.World;
 
-/// <summary>Content-tier lookups plus shared world-gen helpers (V2).</summary>
+/// <summary>Content-tier lookups plus shared world-gen helpers.</summary>
 internal static class WorldTiers
 {
     /// <summary>Locations that count as a camp when slain.</summary>
