@@ -90,7 +90,7 @@ namespace CalneVio.Features.World
             {
                 return null;
             }
-            GameObject game = null;
+            GameObject stone = null;
             try
             {
                 if (!IsAlive(_holder))
@@ -102,45 +102,44 @@ namespace CalneVio.Features.World
                     _holder.SetActive(value: false);
                     UnityEngine.Object.DontDestroyOnLoad(_holder);
                 }
-                game = UnityEngine.Object.Instantiate(model, _holder.transform, worldPositionStays: false);
-                game.name = "Runic_RuneStone";
-                game.transform.localPosition = Vector3.zero;
-                game.transform.localRotation = Quaternion.identity;
-                game.transform.localScale = Vector3.one;
+                stone = UnityEngine.Object.Instantiate(model, _holder.transform, worldPositionStays: false);
+                stone.name = "Runic_RuneStone";
+                stone.transform.localPosition = Vector3.zero;
+                stone.transform.localRotation = Quaternion.identity;
+                stone.transform.localScale = Vector3.one;
                 int layer = LayerMask.NameToLayer("static_solid");
                 // Falls back to the default layer when the named layer does not exist.
                 if (layer < 0)
                 {
                     layer = 0;
                 }
-                Transform[] componentsInChildren = game.GetComponentsInChildren<Transform>(includeInactive: true);
-                foreach (Transform transform in componentsInChildren)
+                foreach (Transform transform in stone.GetComponentsInChildren<Transform>(includeInactive: true))
                 {
                     transform.gameObject.layer = layer;
                 }
-                ZNetView view = game.AddComponent<ZNetView>();
+                ZNetView view = stone.AddComponent<ZNetView>();
                 view.m_persistent = true;
                 view.m_distant = false;
                 view.m_type = ZDO.ObjectType.Default;
                 view.m_syncInitialScale = false;
-                game.AddComponent<RuneStoneObject>();
+                stone.AddComponent<RuneStoneObject>();
                 // If dressing fails, the half-built object is destroyed and null is returned, so
                 // Register moves on to the donor stones.
-                if (!RuneStoneLook.DressPrefab(game))
+                if (!RuneStoneLook.DressPrefab(stone))
                 {
-                    UnityEngine.Object.DestroyImmediate(game);
+                    UnityEngine.Object.DestroyImmediate(stone);
                     return null;
                 }
-                MeshFilter face = game.GetComponent<MeshFilter>();
+                MeshFilter face = stone.GetComponent<MeshFilter>();
                 RunicConfig.LogDebug($"World: rune stone built from the bundle ({face.sharedMesh.vertexCount} verts, layer {LayerMask.LayerToName(layer)}).");
-                return game;
+                return stone;
             }
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning($"Runic: building the rune stone from the bundle failed - using the cloned vanilla stone. {ex}");
-                if (game != null)
+                if (stone != null)
                 {
-                    UnityEngine.Object.DestroyImmediate(game);
+                    UnityEngine.Object.DestroyImmediate(stone);
                 }
                 return null;
             }
@@ -150,8 +149,7 @@ namespace CalneVio.Features.World
         {
             // Removes item stands and effects from the donor, except when one of them is the clone
             // itself, because destroying that would destroy the whole stone.
-            BossStone[] componentsInChildren = clone.GetComponentsInChildren<BossStone>(includeInactive: true);
-            foreach (BossStone stand in componentsInChildren)
+            foreach (BossStone stand in clone.GetComponentsInChildren<BossStone>(includeInactive: true))
             {
                 if (stand.m_itemStand != null && stand.m_itemStand.gameObject != clone)
                 {
@@ -177,21 +175,18 @@ namespace CalneVio.Features.World
                 }
             }
             // Only the root keeps a ZNetView, so the stone maps to a single network record.
-            ZNetView[] componentsInChildren2 = clone.GetComponentsInChildren<ZNetView>(includeInactive: true);
-            foreach (ZNetView view in componentsInChildren2)
+            foreach (ZNetView view in clone.GetComponentsInChildren<ZNetView>(includeInactive: true))
             {
                 if (view != null && view.gameObject != clone)
                 {
                     UnityEngine.Object.DestroyImmediate(view);
                 }
             }
-            Rigidbody[] componentsInChildren3 = clone.GetComponentsInChildren<Rigidbody>(includeInactive: true);
-            foreach (Rigidbody rb in componentsInChildren3)
+            foreach (Rigidbody rb in clone.GetComponentsInChildren<Rigidbody>(includeInactive: true))
             {
                 UnityEngine.Object.DestroyImmediate(rb);
             }
-            ParticleSystem[] componentsInChildren4 = clone.GetComponentsInChildren<ParticleSystem>(includeInactive: true);
-            foreach (ParticleSystem ps in componentsInChildren4)
+            foreach (ParticleSystem ps in clone.GetComponentsInChildren<ParticleSystem>(includeInactive: true))
             {
                 // Particles on the root are left alone, because deactivating the root would hide
                 // the stone.
@@ -200,8 +195,7 @@ namespace CalneVio.Features.World
                     ps.gameObject.SetActive(value: false);
                 }
             }
-            Light[] componentsInChildren5 = clone.GetComponentsInChildren<Light>(includeInactive: true);
-            foreach (Light light in componentsInChildren5)
+            foreach (Light light in clone.GetComponentsInChildren<Light>(includeInactive: true))
             {
                 if (light != null)
                 {
@@ -378,13 +372,13 @@ namespace CalneVio.Features.World
                 candidates[i] = candidates[j];
                 candidates[j] = tmp;
             }
-            foreach (Room room2 in candidates)
+            foreach (Room room in candidates)
             {
                 if (spots.Count >= want)
                 {
                     break;
                 }
-                Vector3 size = room2.m_size;
+                Vector3 size = room.m_size;
                 // Tries the room centre first, then points a quarter of the room size off-centre.
                 // For a room 20 wide, those points are ±5 along the room's own x axis.
                 Vector3[] offsets = new Vector3[5]
@@ -395,10 +389,9 @@ namespace CalneVio.Features.World
                     new Vector3(0f, 0f, size.z * 0.25f),
                     new Vector3(0f, 0f, (0f - size.z) * 0.25f)
                 };
-                Vector3[] array = offsets;
-                foreach (Vector3 off in array)
+                foreach (Vector3 off in offsets)
                 {
-                    Vector3 worldCentre = room2.transform.position + room2.transform.rotation * off;
+                    Vector3 worldCentre = room.transform.position + room.transform.rotation * off;
                     if (!FloorAt(worldCentre, size.y, placedSet, out var floor))
                     {
                         continue;
@@ -416,7 +409,7 @@ namespace CalneVio.Features.World
                     if (!taken)
                     {
                         // Yaw in steps of 22.5 degrees, from 0 to 337.5.
-                        Quaternion rot = Quaternion.Euler(0f, (float)r.Next(0, 16) * 22.5f, 0f);
+                        Quaternion rot = Quaternion.Euler(0f, r.Next(0, 16) * 22.5f, 0f);
                         spots.Add(new KeyValuePair<Vector3, Quaternion>(floor, rot));
                         // At most one stone per room.
                         break;

@@ -5,7 +5,7 @@ using CalneVio.Core;
 
 namespace CalneVio.Features.World;
 
-/// <summary>Content-tier lookups plus shared world-gen helpers (V2).</summary>
+/// <summary>Content-tier lookups plus shared world-gen helpers.</summary>
 internal static class WorldTiers
 {
     /// <summary>Locations that count as a camp when slain.</summary>
@@ -56,7 +56,7 @@ internal static class WorldTiers
     {
         // The Wastes check runs before the Ninefall lookup, so a Wastes biome is tier 7 either
         // way.
-        if (WastesCompat.IsWastes(biome)) return 7;
+        if (WastesCompat.IsWastes(biome)) return RuneCatalog.WastesTier;
         // Ninefall link off -> the realm biomes read as their scaled vanilla ring instead (0 = not a mapped realm biome).
         var nf = WorldConfig.NinefallLinkOn ? NinefallCompat.RealmTier(biome) : 0;
         if (nf > 0) return nf;
@@ -142,7 +142,7 @@ internal static class WorldTiers
             {
                 // Dropped 1 unit above the player, scattered within 0.3 units, at a random yaw.
                 var spot = player.transform.position + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.3f;
-                ItemDrop.DropItem(MakeItem(prefab, chunk), chunk, spot, Quaternion.Euler(0f, (float)UnityEngine.Random.Range(0, 360), 0f));
+                ItemDrop.DropItem(MakeItem(prefab, chunk), chunk, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
             }
         }
     }
